@@ -10,6 +10,7 @@ using TISCOPELib;
 using CommonTypesParms;
 
 using FileManager;
+using HardwareBase;
 
 namespace Hardware
 {

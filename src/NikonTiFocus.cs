@@ -5,7 +5,6 @@ using System.Threading;
 
 using HardwareBase;
 using CommonTypesParms;
-using SerialComm;
 using FileManager;
 
 using TISCOPELib;

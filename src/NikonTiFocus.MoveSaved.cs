@@ -1,0 +1,16 @@
+using CommonTypesParms;
+
+namespace Hardware
+{
+    public partial class NikonTiFocus
+    {
+        /// <summary>
+        /// Moves to the saved position of the slot. Saved positions are par-focal relative, so
+        /// adjParZ adds the lens offset back; curZPos ends at the target.
+        /// </summary>
+        private bool MovefocusSaved(stageMoveType typeMove, int slot, bool adjParZ)
+        {
+            return Movefocus(typeMove, savedZpos[slot], adjParZ);
+        }
+    }
+}
