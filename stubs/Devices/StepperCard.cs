@@ -1,18 +1,167 @@
-// Stand-in for the serial devices: the stepper (to be written).
+// Stand-in for the serial devices: the stepper motor card with its axes X, Y (stage) and Z (focus).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+
 namespace Devices
 {
+    /// <summary>
+    /// Commands are "#A" + code + axis letter + optional value:
+    ///   #AMAx n  set the target of x, started by #APGG    #AMGx n  move x to n at once
+    ///   #APGG    start the set targets                     #AHMx    home x to its reference
+    ///   #ACPx    read the position counter, #ACPx n sets it, both reply *ACPx + steps
+    ///   #ASTx    read status and switch word, reply *ASTx + status,switch
+    ///   #ASPx    stop x                                     #APcc x n set parameter cc of x
+    /// Status bits: 1 target reached, 2 stopped at the low limit, 4 reference found, 8 stopped at
+    /// the high limit. Switch bits: 0x12 low limit switch, 0x20 high limit switch.
+    /// </summary>
     public class StepperCard : Device
     {
+        private class Axis
+        {
+            public double from;
+            public int target;
+            public int pending;
+            public bool hasPending;
+            public int min = 0;
+            public int max = 2000000;
+            public int reference = 0;
+            public Dictionary<string, int> parameters = new Dictionary<string, int>();
+            public Stopwatch moving = new Stopwatch();
+            public double duration;
+            public int status = 1;
+            public int switches = 0;
+
+            public int Velocity
+            {
+                get { int v; return parameters.TryGetValue("VM", out v) && v > 0 ? v : 500; }
+            }
+
+            public int Position
+            {
+                get
+                {
+                    if (!moving.IsRunning || moving.Elapsed.TotalSeconds >= duration)
+                        return target;
+                    return (int)(from + (target - from) * moving.Elapsed.TotalSeconds / duration);
+                }
+            }
+
+            public int Status
+            {
+                get { return (moving.IsRunning && moving.Elapsed.TotalSeconds < duration) ? status & ~1 : status; }
+            }
+
+            /// <summary>
+            /// Travels toward n at the configured velocity (100 steps a second per unit, at most
+            /// a quarter second here), stopping at a limit.
+            /// </summary>
+            public void MoveTo(int n)
+            {
+                from = Position;
+                target = Math.Max(min, Math.Min(max, n));
+                status = (n < min) ? 2 : (n > max) ? 8 : 1;
+                switches = (n <= min) ? 0x12 : (n >= max) ? 0x20 : 0;
+                duration = Math.Min(0.25, Math.Abs(target - from) / (Velocity * 100.0));
+                moving.Restart();
+            }
+
+            public void Stop()
+            {
+                target = Position;
+                moving.Reset();
+                status = 1;
+            }
+        }
+
+        private Dictionary<char, Axis> axes = new Dictionary<char, Axis>
+        {
+            { 'X', new Axis() }, { 'Y', new Axis() }, { 'Z', new Axis() },
+        };
+
         public override string Name { get { return "stepper"; } }
 
         public override bool Handles(string command)
         {
-            return command.StartsWith("#");
+            return command.StartsWith("#A");
         }
 
         public override string Reply(string command)
         {
-            return "?";
+            string body = command.Substring(2);
+            if (body.StartsWith("PGG"))
+            {
+                int status = 1, switches = 0;
+                foreach (Axis a in axes.Values)
+                {
+                    if (a.hasPending)
+                    {
+                        a.hasPending = false;
+                        a.MoveTo(a.pending);
+                    }
+                    status = (status & a.Status & 1) | ((status | a.Status) & ~1);
+                    switches |= a.switches;
+                }
+                return "*APGG" + status + "," + switches;
+            }
+
+            Axis axis;
+            string code = body.StartsWith("P") ? body.Substring(0, 3) : body.Substring(0, Math.Min(2, body.Length));
+            if (body.Length <= code.Length || !axes.TryGetValue(body[code.Length], out axis))
+                return "*A" + body;
+            char name = body[code.Length];
+            string arg = body.Substring(code.Length + 1);
+            int value = 0;
+            bool hasValue = int.TryParse(arg, out value);
+
+            switch (code)
+            {
+                case "MA":
+                    axis.pending = value;
+                    axis.hasPending = true;
+                    return "*AMA" + name + value;
+                case "MG":
+                    axis.MoveTo(value);
+                    return "*AMG" + name + value;
+                case "HM":
+                    axis.Stop();
+                    axis.target = axis.reference = 0;
+                    axis.status = 1 | 4;
+                    axis.switches = 0;
+                    return "*AHM" + name;
+                case "CP":
+                    if (hasValue)
+                    {
+                        axis.Stop();
+                        axis.target = value;
+                    }
+                    return "*ACP" + name + axis.Position;
+                case "ST":
+                    return "*AST" + name + axis.Status + "," + axis.switches;
+                case "SP":
+                    axis.Stop();
+                    return "*ASP" + name;
+                default:
+                    if (code.StartsWith("P") && hasValue)
+                        axis.parameters[code.Substring(1)] = value;
+                    return "*A" + body;
+            }
+        }
+
+        /// <summary>
+        /// Keys: X.min, X.max (steps) and the same for Y and Z.
+        /// </summary>
+        public override void Set(string key, string value)
+        {
+            string[] parts = key.Split('.');
+            Axis axis;
+            if (parts.Length == 2 && axes.TryGetValue(parts[0][0], out axis))
+            {
+                if (parts[1] == "min")
+                    axis.min = int.Parse(value);
+                else if (parts[1] == "max")
+                    axis.max = int.Parse(value);
+            }
         }
     }
 }
