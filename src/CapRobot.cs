@@ -321,6 +321,7 @@ namespace Hardware
                                 break;
                             case hardwareCommands.CMD_STOP:
                                 ret = StopCapRobot();
+                                CurrentState = hardwareState.Idle;
                                 break;
                             case hardwareCommands.CMD_CR_INSERT:
                                 if (parmsIn == null)
@@ -747,6 +748,9 @@ namespace Hardware
             command += stepsToMove < 0 ? stepsToMove.ToString("00000") : stepsToMove.ToString("000000");
             string reply = null;
             firmwareComm.SendCommand(command, comPort.enmCOMMode.COMMAND_MODE, true, ref reply);
+            // The target is recorded once the move is sent, even if the thread reports an error or
+            // a timeout; a stop during the move corrects it by the steps not travelled.
+            curPos = pos;
 
             query = getStatusCommands[0];
             command = query;
@@ -767,8 +771,6 @@ namespace Hardware
                     Thread.Sleep(100);
                 }
             }
-            // The target is recorded even if the thread reported an error or a timeout.
-            curPos = pos;
             return ret;
         }
 
@@ -911,15 +913,16 @@ namespace Hardware
                 if (index >= 0)
                 {
                     // Reads the 6 digits after "/e" in the last reply as the steps that were not
-                    // travelled. With stepsToMove 500 and 120 left, curPos grows by 380.
+                    // travelled. curPos holds the target: with stepsToMove 500 and 120 left, it goes
+                    // back by 120.
                     int pos = Convert.ToInt32(reply.Substring(index + 2, 6));
                     if (stepsToMove > 0)
                     {
-                        curPos += stepsToMove - pos;
+                        curPos -= pos;
                     }
                     else
                     {
-                        curPos += stepsToMove + pos;
+                        curPos += pos;
                     }
                 }
             }

@@ -1104,7 +1104,7 @@ namespace Hardware
             int ndxGF = (bLensMagnifier) ? 6 : 5;
             if (adjParZ)
                 zPos = zPos - focusData[_CurrentLens, ndxGF];
-            return false;
+            return true;
         }
 
 
@@ -1129,7 +1129,7 @@ namespace Hardware
             afParam[6] = this.afDofFine;
             afParam[7] = this.afDelay;
             afParam[8] = this.afAbort;
-            afParam[9] = this.afAbort;
+            afParam[9] = this.afAcceptMin;
             return true;
         }
 
@@ -1337,9 +1337,9 @@ namespace Hardware
             if (bMagnifier != bLensMagnifier)
             {
                 if (bMagnifier)
-                    deltaZ = focusData[_CurrentLens, 6] - focusData[_CurrentLens, 6];
+                    deltaZ = focusData[_CurrentLens, 6] - focusData[_CurrentLens, 5];
                 else
-                    deltaZ = focusData[_CurrentLens, 5] - focusData[_CurrentLens, 5];
+                    deltaZ = focusData[_CurrentLens, 5] - focusData[_CurrentLens, 6];
 
                 if (deltaZ == 0)
                     endOfThread(this._savedState);
@@ -1555,7 +1555,7 @@ namespace Hardware
                 }
             }
             stageMoveType mtype = (mult == (int)deltaZDirection.zUP) ? stageMoveType.zDeltabackNOWAIT : stageMoveType.zDeltabackSlow;
-            bRtn = MovefocusRel(mtype, deltaZ, true);
+            bRtn = MovefocusRel(mtype, deltaZ, false);
             if (bRtn)
                 movedDeltaZ += deltaZ;
 
