@@ -404,9 +404,9 @@ namespace Hardware
         protected virtual void UVSetPower(int uvpower, bool capInView)
         {
             // Clamped to 0..100 and then scaled to device units. For example, 40% gives
-            // (int)(40*2.55)=102, 100% gives 255, and 0% gives 0, which is raised to 1.
+            // 40*255/100=102, 100% gives 255, and 0% gives 0, which is raised to 1.
             uvPowerPct = (uvpower < 0 ? 0 : (uvpower > 100 ? 100 : uvpower));
-            uvLaserPower = (int)(uvPowerPct * 2.55);
+            uvLaserPower = uvPowerPct * 255 / 100;
             if (uvLaserPower < 1) uvLaserPower = 1;
 
             // Power is resent only while firing. actualUVPower is 0 after a shot off, and the

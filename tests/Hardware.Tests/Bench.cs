@@ -58,7 +58,7 @@ namespace Hardware.Tests
             string log = Path.Combine(Dir, "COM" + n + ".log");
             int before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
             action();
-            return File.ReadAllLines(log).Skip(before).ToArray();
+            return File.Exists(log) ? File.ReadAllLines(log).Skip(before).ToArray() : new string[0];
         }
 
         /// <summary>
