@@ -48,6 +48,8 @@ namespace Hardware
 
             try
             {
+                lpMipPosition = (MipParameter)NikonTi.Ti.LightPathDrive.Value;
+                lpMipPosition.OnValueChanged += lpMipPosition_OnValueChanged;
                 GetConfigParameters();
                 SendConfigurationParameters();
 

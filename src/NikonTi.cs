@@ -110,8 +110,8 @@ namespace Hardware
 
             /// <summary>
             /// Polls ThreadEndCondition with ExitString until it returns true or the timer fires.
-            /// On timeout only a log line is written: the timer is not disposed and the delegate is
-            /// not invoked.
+            /// On timeout the timer is disposed and a log line is written; the delegate is not
+            /// invoked.
             /// </summary>
             public void NikonTiQueryThread()
             {
@@ -146,6 +146,7 @@ namespace Hardware
 
                     if (Instrument.timeoutFlag)
                     {
+                        timerr.Dispose();
                         comm.log.WriteToLog("NikonTiQueryThread: Timeout error.");
                     }
                 }

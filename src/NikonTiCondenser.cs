@@ -67,9 +67,6 @@ namespace Hardware
                     }
                 }
             }
-            // Overrides both branches above, so this always returns true. The query thread
-            // therefore ends on its first condition check, whatever the turret reports.
-            b = true;
             return b;
         }
         #endregion
@@ -79,6 +76,9 @@ namespace Hardware
         {
             if (!base.Initialize())
             { return false; }
+            TiCondenserMipPosition = (MipParameter)Ti.CondenserCassette.Value;
+            TiCondenserMipPosition.OnValueChanged += TiCondenserMipPosition_OnValueChanged;
+            TiCondenserMipPosition_OnValueChanged();
             GetConfigParameters();
             CurrentState = hardwareState.Idle;
             CurrentState = hardwareState.Idle;
@@ -269,8 +269,9 @@ namespace Hardware
             }
             DICEnabled = (nikMotor.CondenserTurret.DIC == 1);
             PhEnabled = (nikMotor.CondenserTurret.PhaseContrast == 1);
-            // CondensersOnTurret and MaxTurretPos are never assigned in the shown code. The array
-            // must already exist, or this loop throws on its Length.
+            // One slot per cassette position.
+            MaxTurretPos = TiCondenserUpperLimit;
+            CondensersOnTurret = new int[MaxTurretPos];
             foreach (TurretItem tItem in nikMotor.CondenserTurret.Condensers)
             {
                 // Positions in the file are 1-based. Entries at zero, negative, or above the array

@@ -28,13 +28,13 @@ namespace Hardware
         private int[] InstalledFiltersOnTurret;
         private int MaxTurretPos;
 
-        private int moveTime;
+        private int moveTime = 8000;
         private int TargetPosition;
-        private int MaxRetries;
+        private int MaxRetries = 3;
 
         private MipParameter TiFluoTurretMipPosition;
 
-        private Object thisLock;
+        private Object thisLock = new object();
         private hardwareAction lastAction;
         private hardwareCommands lastCommand;
         #endregion
@@ -103,6 +103,9 @@ namespace Hardware
         {
             if (!base.Initialize())
                 return false;
+            TiFluoTurretMipPosition = (MipParameter)NikonTi.Ti.FilterBlockCassette1.Value;
+            TiFluoTurretMipPosition.OnValueChanged += TiFluoTurretMipPosition_OnValueChanged;
+            TiFluoTurretMipPosition_OnValueChanged();
             GetConfigParameters();
 
             CurrentState = hardwareState.Idle;
@@ -269,7 +272,9 @@ namespace Hardware
 
             // Each cube is written to index TurretPosition - 1. For example, a cube at position 3
             // fills element 2. Positions of 0 or below, or above the array length, are skipped.
-            // Slots not listed keep their previous value.
+            // One slot per cassette position; slots not listed hold 0.
+            MaxTurretPos = TiFluoTurretUpperLimit;
+            InstalledFiltersOnTurret = new int[MaxTurretPos];
             foreach (TurretItem ti in mds.FluorescenceTurret.FilterCubes)
             {
                 if (ti.TurretPosition > 0 && ti.TurretPosition <= InstalledFiltersOnTurret.Length)

@@ -180,6 +180,12 @@ namespace Hardware
 
             try
             {
+                TiFocusMipPosition = (MipParameter)((INikonTi)NikonTi.Ti).ZDrive.Value;
+                TiFocusMipPosition.OnValueChanged += TiFocusMipPosition_OnValueChanged;
+                TiFocusMipZEscape = (MipParameter)((INikonTi)NikonTi.Ti).ZDrive.IsZEscape;
+                TiFocusMipZEscape.OnValueChanged += TiFocusMipZEscape_OnValueChanged;
+                TiFocusMipDialSens = (MipParameter)((INikonTi)NikonTi.Ti).ZDrive.DialSensitivity;
+                TiFocusMipDialSens.OnValueChanged += TiFocusMipDialSens_OnValueChanged;
                 // Configuration is read before the move profile is sent, because
                 // SendConfigurationParameters indexes TiFocusProf with _CurrentLens.
                 GetConfigParameters();
@@ -964,8 +970,7 @@ namespace Hardware
             afParam[6] = afDofFine;
             afParam[7] = afDelay;
             afParam[8] = afAbort;
-            // Slot 9 gets afAbort, not afAcceptMin.
-            afParam[9] = afAbort;
+            afParam[9] = afAcceptMin;
 
             return true;
         }
@@ -1339,19 +1344,19 @@ namespace Hardware
             bool bSuccess = true;
             float zTarget = 0;
 
-            // Acts only when the magnifier state changes. Both differences subtract a column from
-            // itself, so zTarget is always 0 and the state is just restored.
+            // Acts only when the magnifier state changes. The move is the difference between the
+            // parfocal offsets with (column 6) and without (column 5) the magnifier.
             if (bMagnifier != bLensMagnifier)
             {
                 // change the magnification, there is a move profie change. 
 
                 if (bMagnifier)
                 {
-                    zTarget = focusData[_CurrentLens, 6] - focusData[_CurrentLens, 6];
+                    zTarget = focusData[_CurrentLens, 6] - focusData[_CurrentLens, 5];
                 }
                 else
                 {
-                    zTarget = focusData[_CurrentLens, 5] - focusData[_CurrentLens, 5];
+                    zTarget = focusData[_CurrentLens, 5] - focusData[_CurrentLens, 6];
                 }
                 if (zTarget == 0)
                 {
@@ -1859,8 +1864,8 @@ namespace Hardware
             float newvalue = zTarget * MicronsPerStep;
             try
             {
-                // zTarget is in steps but is checked against limits that are in microns.
-                if ((zTarget < minimumZ) || (zTarget > maximumZ))
+                // The target in microns is checked against the limits in microns.
+                if ((newvalue < minimumZ) || (newvalue > maximumZ))
                 {
                     return false;
                 }

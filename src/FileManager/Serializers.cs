@@ -156,6 +156,10 @@ namespace FileManager
 
         public void GetObjFocusInfo(ref int[,,] moveProf, ref float[,] focusData)
         {
+            if (moveProf == null)
+                moveProf = new int[7, 2, 12];
+            if (focusData == null)
+                focusData = new float[7, 9];
             Table.Fill(FocusMoveProfile, moveProf);
             Table.Fill(FocusData, focusData);
         }

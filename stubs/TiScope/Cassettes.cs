@@ -8,8 +8,8 @@ namespace TISCOPELib
 {
     /// <summary>
     /// A turret with slots numbered 1 to the slot count. Value is the position parameter: its
-    /// RawValue is the current slot (the turret starts on slot 1). LowerLimit is 1, UpperLimit the
-    /// slot count, Resolution 1.
+    /// RawValue is the current slot (the turret starts on slot 1), or 0 while it is in motion.
+    /// LowerLimit is 1, UpperLimit the slot count, Resolution 1.
     /// </summary>
     public abstract class Cassette : Unit
     {
@@ -17,6 +17,7 @@ namespace TISCOPELib
         private readonly MipParameter lowerLimit = new MipParameter(1);
         private readonly MipParameter upperLimit;
         private readonly MipParameter resolution = new MipParameter(1);
+        private bool jammed;
 
         protected Cassette(string name, int slots)
             : base(name)
@@ -45,6 +46,16 @@ namespace TISCOPELib
         }
 
         /// <summary>
+        /// Jammed state for a test to set: a jammed turret starts every move (Value goes to 0)
+        /// and never arrives.
+        /// </summary>
+        public bool Jammed
+        {
+            get { return jammed; }
+            set { jammed = value; }
+        }
+
+        /// <summary>
         /// The current slot. A write moves there; a slot outside the limits throws
         /// ArgumentOutOfRangeException.
         /// </summary>
@@ -59,7 +70,7 @@ namespace TISCOPELib
                     string message = string.Format("Slots run from {0} to {1}.", lowerLimit.RawValue, upperLimit.RawValue);
                     throw new ArgumentOutOfRangeException("value", value, message);
                 }
-                position.RawValue = value;
+                MoveTo(value);
             }
         }
 
@@ -70,7 +81,7 @@ namespace TISCOPELib
         {
             CheckMounted();
             int next = position.RawValue + 1;
-            position.RawValue = next > upperLimit.RawValue ? lowerLimit.RawValue : next;
+            MoveTo(next > upperLimit.RawValue ? lowerLimit.RawValue : next);
         }
 
         /// <summary>
@@ -80,7 +91,12 @@ namespace TISCOPELib
         {
             CheckMounted();
             int previous = position.RawValue - 1;
-            position.RawValue = previous < lowerLimit.RawValue ? upperLimit.RawValue : previous;
+            MoveTo(previous < lowerLimit.RawValue ? upperLimit.RawValue : previous);
+        }
+
+        private void MoveTo(int slot)
+        {
+            position.RawValue = jammed ? 0 : slot;
         }
     }
 
