@@ -573,7 +573,7 @@ namespace Hardware
                             case hardwareCommands.StageMoveToLoadPosition:
                                 // Defines a box of ±unknownSafeLen around the load position, so
                                 // the move to it is not limited by the slide region.
-                                SetStageRegionInfo(0, xload + unknownSafeLen, unknownSafeLen, yload + unknownSafeLen, unknownSafeLen);
+                                SetStageRegionInfo(0, xload, 0, yload, 0);
                                 bSuccess = MoveStage(parmsIn.typeMove, xload, yload);
                                 parmsReturn.intValue1 = MicronToStep(maxRegSafeX);
                                 parmsReturn.intValue2 = MicronToStep(maxRegSafeY);
@@ -2042,6 +2042,8 @@ namespace Hardware
                 }
                 bLensMagnifier = bMagnifier;
             }
+            else
+                endOfThread(_savedState);
             return bSuccess;
         }
 

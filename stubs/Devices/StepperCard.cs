@@ -8,12 +8,18 @@ namespace Devices
     /// <summary>
     /// Commands are "#A" + code + axis letter + optional value:
     ///   #AMAx n  set the target of x, started by #APGG    #AMGx n  move x to n at once
-    ///   #APGG    start the set targets                     #AHMx    home x to its reference
+    ///   #APGG    start the set targets, which are reached together, and reply *APGG + the
+    ///            status word of all axes (bit 1 only when every axis has reached its target, the
+    ///            other bits of any axis) + "," + their switch words
+    ///   #AHMx    home x: to its reference, counter zeroed   #ARSA    reset: every axis stops
     ///   #ACPx    read the position counter, #ACPx n sets it, both reply *ACPx + steps
     ///   #ASTx    read status and switch word, reply *ASTx + status,switch
-    ///   #ASPx    stop x                                     #APcc x n set parameter cc of x
+    ///   #ASPx    stop x                                     #APccx n set parameter cc of x
+    ///   #APccx   read parameter cc of x, reply *APccx + n   #AENx n  enable (1) or disable (0) x
+    /// Other commands are answered with their text after "#A". Parameter VM is the velocity.
     /// Status bits: 1 target reached, 2 stopped at the low limit, 4 reference found, 8 stopped at
-    /// the high limit. Switch bits: 0x12 low limit switch, 0x20 high limit switch.
+    /// the high limit. Switch bits: 0x12 low limit switch, 0x20 high limit switch. Both words read
+    /// 0 while the axis moves. Moves take at most a quarter second here.
     /// </summary>
     public class StepperCard : Device
     {
@@ -47,9 +53,19 @@ namespace Devices
                 }
             }
 
+            public bool Moving
+            {
+                get { return moving.IsRunning && moving.Elapsed.TotalSeconds < duration; }
+            }
+
             public int Status
             {
-                get { return (moving.IsRunning && moving.Elapsed.TotalSeconds < duration) ? status & ~1 : status; }
+                get { return Moving ? 0 : status; }
+            }
+
+            public int Switches
+            {
+                get { return Moving ? 0 : switches; }
             }
 
             /// <summary>
@@ -92,17 +108,33 @@ namespace Devices
             if (body.StartsWith("PGG"))
             {
                 int status = 1, switches = 0;
+                double duration = 0;
+                foreach (Axis a in axes.Values)
+                {
+                    if (a.hasPending)
+                    {
+                        a.MoveTo(a.pending);
+                        duration = Math.Max(duration, a.duration);
+                    }
+                }
                 foreach (Axis a in axes.Values)
                 {
                     if (a.hasPending)
                     {
                         a.hasPending = false;
-                        a.MoveTo(a.pending);
+                        a.duration = duration;
                     }
                     status = (status & a.Status & 1) | ((status | a.Status) & ~1);
-                    switches |= a.switches;
+                    switches |= a.Switches;
                 }
                 return "*APGG" + status + "," + switches;
+            }
+
+            if (body == "RSA")
+            {
+                foreach (Axis a in axes.Values)
+                    a.Stop();
+                return "*ARSA";
             }
 
             Axis axis;
@@ -137,13 +169,16 @@ namespace Devices
                     }
                     return "*ACP" + name + axis.Position;
                 case "ST":
-                    return "*AST" + name + axis.Status + "," + axis.switches;
+                    return "*AST" + name + axis.Status + "," + axis.Switches;
                 case "SP":
                     axis.Stop();
                     return "*ASP" + name;
                 default:
-                    if (code.StartsWith("P") && hasValue)
-                        axis.parameters[code.Substring(1)] = value;
+                    string key = code.StartsWith("P") ? code.Substring(1) : code;
+                    if (hasValue)
+                        axis.parameters[key] = value;
+                    else if (arg.Length == 0 && axis.parameters.TryGetValue(key, out value))
+                        return "*A" + body + value;
                     return "*A" + body;
             }
         }
