@@ -1348,6 +1348,8 @@ namespace Hardware
 
                 bLensMagnifier = bMagnifier;
             }
+            else
+                endOfThread(this._savedState);
             return bRtn;
         }
 

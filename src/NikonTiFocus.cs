@@ -1368,6 +1368,10 @@ namespace Hardware
                 }
                 bLensMagnifier = bMagnifier;
             }
+            else
+            {
+                endOfThread(_savedState);
+            }
             return bSuccess;
         }
 

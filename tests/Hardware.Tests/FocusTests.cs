@@ -193,6 +193,8 @@ namespace Hardware.Tests
             Move(f, 3, 1000);
             Exec(f, hardwareCommands.changeFocusLensMag, new P { Objective = 3, boolValue = true });
             AssertAt(1015, f);
+            Exec(f, hardwareCommands.changeFocusLensMag, new P { Objective = 3, boolValue = true });   // no change: stays, and idle
+            AssertAt(1015, f);
             Exec(f, hardwareCommands.changeFocusLensMag, new P { Objective = 3, boolValue = false });
             AssertAt(1000, f);
         }

@@ -140,6 +140,8 @@ namespace Hardware.Tests
             Assert.Equal(61320, Z);     // UV offset of lens 3: 3 um
             Run(f, hardwareAction.Set, hardwareCommands.FocusParZLensChange, new HP { Objective = 3, boolValue = true });
             Assert.Equal(61920, Z);     // with magnifier 45, without 30: 15 um
+            Run(f, hardwareAction.Set, hardwareCommands.FocusParZLensChange, new HP { Objective = 3, boolValue = true });
+            Assert.Equal(61920, Z);     // no change: stays, and ready for the next
             Run(f, hardwareAction.Set, hardwareCommands.FocusParZLensChange, new HP { Objective = 3, boolValue = false });
             Assert.Equal(61320, Z);
         }
