@@ -36,7 +36,8 @@ namespace Hardware.Tests
         }
 
         /// <summary>
-        /// Starts a device stand-in on COM{n} in the bench directory; it stops with the test run.
+        /// Starts a device stand-in on COM{n} in the bench directory; it stops with the test run
+        /// (devices.sh watches the process that started it).
         /// </summary>
         public static void StartDevices(string n, string only)
         {
@@ -45,9 +46,8 @@ namespace Hardware.Tests
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             Process p = Process.Start(psi);
-            int pid = int.Parse(p.StandardOutput.ReadToEnd().Trim());
+            p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Process.Start("kill", pid.ToString()).WaitForExit();
         }
 
         /// <summary>
