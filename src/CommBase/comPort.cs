@@ -41,7 +41,7 @@ namespace JH.CommBase
         public LogFile log = new LogFile();
         public bool simulate = false;
         public string commandReturnString = "";
-        public int readTimeout = 1000;
+        private const int ReadTimeout = 1000;
 
         private SerialPort port = null;
         private int baudRate;
@@ -74,8 +74,8 @@ namespace JH.CommBase
             try
             {
                 port = new SerialPort("COM" + portNumber, baudRate);
-                port.ReadTimeout = readTimeout;
-                port.WriteTimeout = readTimeout;
+                port.ReadTimeout = ReadTimeout;
+                port.WriteTimeout = ReadTimeout;
                 port.NewLine = Terminator;
                 port.Open();
                 log.WriteToLog(msgID.Ser_Init_Success);

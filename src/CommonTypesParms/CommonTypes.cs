@@ -351,11 +351,10 @@ namespace CommonTypesParms
     }
 
     /// <summary>
-    /// Status bits of a stepper axis that a wait condition tests.
+    /// Status bit of a stepper axis stopped at its high limit, which ends a focus wait as an error.
     /// </summary>
     public enum stepperCondition
     {
-        wfTargetReached = 1,
         wfEndOfMove = 8,
     }
 

@@ -75,9 +75,10 @@ namespace Devices
                         MoveBy(value);
                     break;
                 case "T":
-                    extra = "/e" + Math.Abs(commanded - Position).ToString("000000");
-                    target = commanded = Position;
+                    target = Position;
                     moving.Reset();
+                    extra = "/e" + Math.Abs(commanded - target).ToString("000000");
+                    commanded = target;
                     break;
             }
             return State() + extra;
