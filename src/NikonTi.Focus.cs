@@ -102,10 +102,8 @@ namespace Hardware
                     switch (command)
                     {
                         case hardwareCommands.LightPathPosition:
-                            // Unlike the index case, this branch does not reset the state to Idle
-                            // here. SetLightPathPosition only returns to Idle when the drive is
-                            // not mounted, so after a real move the state stays Busy.
                             if (parmsIn != null) { SetLightPathPosition((LightPathSelection)parmsIn.O); }
+                            CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.SetLightPathIndex:
                             if (parmsIn != null)

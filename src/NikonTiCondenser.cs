@@ -31,6 +31,7 @@ namespace Hardware
         public override bool StopNow()
         {
             KillCommandThread();
+            _currentState = hardwareState.Idle;
             return true;
         }
         public void endOfThread(hardwareState state)
@@ -112,7 +113,7 @@ namespace Hardware
                         if (CurrentState == hardwareState.Idle)
                         {
                             // Set to Action before dispatch, so a second Execute during a move is
-                            // refused. The STOP and MOVE paths do not all reset it to Idle.
+                            // refused. The MOVE paths do not all reset it to Idle.
                             CurrentState = hardwareState.Action;   // method is non-query type
                             switch (command)
                             {
@@ -305,6 +306,7 @@ namespace Hardware
             // The poll runs on a separate thread. commandThread is overwritten on each retry, so
             // StopNow only reaches the latest one.
             commandThread = new Thread(new ThreadStart(motor.NikonTiQueryThread));
+            Instrument.timeoutFlag = false;
             commandThread.Start();
             return true;
         }

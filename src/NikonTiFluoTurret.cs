@@ -42,6 +42,7 @@ namespace Hardware
        public override bool StopNow()
         {
             KillCommandThread();
+            _currentState = hardwareState.Idle;
 
             return true;
         }
@@ -307,6 +308,7 @@ namespace Hardware
             tiOb.ThreadEndCondition = new conditionDelegate(threadCondition);
 
             commandThread = new Thread(tiOb.NikonTiQueryThread);
+            Instrument.timeoutFlag = false;
             commandThread.Start();
             return true;
         }

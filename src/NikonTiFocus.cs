@@ -805,18 +805,15 @@ namespace Hardware
             int i = GetBaseMoveType(_CurrentMoveType);
             int j = GetBaseMoveType(newType);
 
-            if (TiFocusDialSensChanged == false)
+            // don't need to change profile if both move use the same one.
+            if ((TiFocusDialSensChanged == false) && (i == j) && (curmoveLens == _CurrentLens))
             {
-                // don't need to change profile if both move use the same one.
-                if ((i == j) && (curmoveLens == _CurrentLens))
-                {
-                    _CurrentMoveType = newType;
-                    return;
-                }
-                else if (_CurrentLens < 0) // should don't be here
-                {
-                    return;
-                }
+                _CurrentMoveType = newType;
+                return;
+            }
+            else if (_CurrentLens < 0) // should don't be here
+            {
+                return;
             }
 
             // TiFocusProf has only two profile rows, so every base type above 1 uses row 1.
@@ -829,6 +826,7 @@ namespace Hardware
             firmwareComm.log.WriteToLog(msgID.Focus_MoveProfile);
             _CurrentMoveType = newType;
             curmoveLens = _CurrentLens;
+            TiFocusDialSensChanged = false;
             
             Thread.Sleep(cmdDelay);
             return;
@@ -992,10 +990,10 @@ namespace Hardware
             int curPosition2 = TiFocusStepPosition;
 
             // The drive counts as on target when two readings 10 ms apart differ by less than one
-            // resolution unit. The raw step position is compared with the limits.
+            // resolution unit. The position in microns is compared with the limits.
             fStatus.targetZ = Math.Abs(curPosition2 - curPosition) < TiFocusStepResolution;
-            fStatus.botlimitZ = (curPosition2 <= minimumZ);
-            fStatus.toplimitZ = (curPosition2 >= maximumZ);
+            fStatus.botlimitZ = (curPosition2 * MicronsPerStep <= minimumZ);
+            fStatus.toplimitZ = (curPosition2 * MicronsPerStep >= maximumZ);
 
             return true;
         }
@@ -1146,12 +1144,11 @@ namespace Hardware
             // Settle window for each move is one eighth of a step. Example: 100 um per move gives
             // 12.5 um.
             thrMicronDiff = Math.Abs(thrMicronPerMove / 8);
-            // Distance left to the limit in the direction of travel, from the raw drive position.
-            // The limits are compared to raw step counts here, but elsewhere they are compared to
-            // microns. Example: maximumZ 26000 and raw 10000 give maxdiff 16000.
-            int maxdiff = (int)(moveup ? maximumZ : minimumZ) - (int)(TiFocusMipPosition).RawValue;
-            // Number of fixed-size moves the thread may make before it stops. Example: 16000 steps
-            // * 0.025 um / 100 um per move gives 4 moves. A negative maxdiff on the way down
+            // Distance left to the limit in the direction of travel, in steps. Example: maximumZ
+            // 10000 um (400000 steps) and raw 100000 give maxdiff 300000.
+            int maxdiff = (int)((moveup ? maximumZ : minimumZ) / MicronsPerStep) - (int)(TiFocusMipPosition).RawValue;
+            // Number of fixed-size moves the thread may make before it stops. Example: 300000 steps
+            // * 0.025 um / 100 um per move gives 75 moves. A negative maxdiff on the way down
             // divided by a negative step still gives a positive count.
             thrMaxNumberOfMoves = (int)(maxdiff * MicronsPerStep / thrMicronPerMove);
             thrChangeSpeed = ChangeSpeed;
@@ -1183,7 +1180,7 @@ namespace Hardware
         {
             int i = 0;
 
-            EnumSpeed currSpeed = this.thrSpeed;
+            EnumSpeed currSpeed = this.TiFocusSpeed;
             int curpos = (int)(TiFocusMipPosition.RawValue);
             int savcurpos = curpos;
             float savmicpos = savcurpos * MicronsPerStep;
@@ -1240,6 +1237,9 @@ namespace Hardware
                 // one of thrMaxNumberOfMoves.
                 i++; // attempted this move once
             }
+
+            // let the thread exists.
+            TiFocusThread = null;
         }
 
         public void ThreadedFocusMove(float z, bool relMove)
@@ -1610,9 +1610,7 @@ namespace Hardware
 
                     s = string.Format("Focus: delta move to {0}.", (lastknownZ + addDelta));
                     firmwareComm.log.WriteToLog(s);
-                    // The log shows lastknownZ + addDelta, but the move uses lastknownZ -
-                    // addDelta.
-                    return Movefocus(stageMoveType.ZMove, (lastknownZ - addDelta), false);
+                    return Movefocus(stageMoveType.ZMove, (lastknownZ + addDelta), false);
                 }
                 
                 _currentState = _savedState;
@@ -1644,7 +1642,7 @@ namespace Hardware
                 s = string.Format("Focus: delta move to {0}..", (lastknownZ + addDelta));
                 firmwareComm.log.WriteToLog(s);
 
-                bSuccess = Movefocus(stageMoveType.ZMove, (lastknownZ - addDelta), false);
+                bSuccess = Movefocus(stageMoveType.ZMove, (lastknownZ + addDelta), false);
             }
             return bSuccess;
         }

@@ -10,7 +10,7 @@ namespace Hardware.Tests
 {
     /// <summary>
     /// The focus drive (Z axis of the stepper card) as a host runs it, against the device
-    /// stand-in. Lens file columns used: 2-3 range 100-12000, 4 escape lift 1000 + 100 per lens,
+    /// stand-in. Lens file columns used: 2-3 range 100-9000, 4 escape lift 1000 + 100 per lens,
     /// 5 parfocal 10 per lens, 6 parfocal with magnifier 15 + 10 per lens, 7 UV offset = lens,
     /// 8 depth of field 0.5 per lens step.
     /// </summary>
@@ -299,7 +299,7 @@ namespace Hardware.Tests
             Func<hardwareCommands, int, P> get = (c, lens) =>
                 Get(f, c, new P { Objective = lens });
             P o = get(hardwareCommands.range, 3);
-            Assert.Equal(new[] { 100f, 12000f }, new[] { o.PositionZ, o.singleValue1 });
+            Assert.Equal(new[] { 100f, 9000f }, new[] { o.PositionZ, o.singleValue1 });
             o = get(hardwareCommands.range, -1);
             Assert.Equal(new[] { 50f, 15000f }, new[] { o.PositionZ, o.singleValue1 });
             Assert.Equal(1300f, get(hardwareCommands.zstream, 3).PositionZ);
@@ -337,7 +337,7 @@ namespace Hardware.Tests
         {
             Focus f = NewFocus(2);
             Move(f, 2, 20000);
-            AssertAt(12000, f);
+            AssertAt(9000, f);
             Move(f, 2, 10);
             AssertAt(100, f);
             Move(f, -1, 20000);

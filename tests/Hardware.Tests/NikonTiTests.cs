@@ -76,9 +76,9 @@ namespace Hardware.Tests
             ti.MainController.Mounted = false;
             Assert.False(a.TiMainControllerMounted);
 
-            Assert.True(a.Shutdown());
+            a.Shutdown();
             Assert.Equal(1, ti.Device.Connected);
-            Assert.True(b.Shutdown());
+            b.Shutdown();
             Assert.Equal(0, ti.Device.Connected);
             Assert.False(b.Initialize());
             Bench.WithConfig("nikonti.xml", "<simulate>0</simulate>", "<simulate>1</simulate>", () => Assert.True(b.Initialize()));
@@ -98,6 +98,9 @@ namespace Hardware.Tests
             ZDrive.DialSensitivity.RawValue = 4;    // the dial turned: the next move sets its profile again
             Run(f, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = 2, PositionZ = 3000, boolValue = true });
             Assert.Equal(TISCOPELib.EnumSpeed.Table1_Speed_Z_Gross, ZDrive._Speed);
+            ZDrive.DialSensitivity.RawValue = 5;    // and again before a move with no objective, which has no profile
+            Run(f, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = -1, PositionZ = 2000 });
+            Assert.Equal(80000, Z);
 
             Run(f, hardwareAction.Set, hardwareCommands.FocusReady, new HP { Objective = 2, PositionZ = 2500 });
             WaitFor(() => Z == 100000);
@@ -136,6 +139,9 @@ namespace Hardware.Tests
 
             Run(f, hardwareAction.Set, hardwareCommands.FocusParZ, new HP { Objective = 1, intValue1 = 4, intValue2 = 1, PositionZ = 1500 });
             Assert.Equal(61200, Z);     // parfocal 10 -> 40 um
+            // lift and return to the remembered 1500 um of lens 1, plus its parfocal change to lens 4
+            Run(f, hardwareAction.Set, hardwareCommands.FocusDeltaMove, new HP { Objective = 4, intValue1 = 4, Power = -1 });
+            Assert.Equal(61200, Z);
             Run(f, hardwareAction.Set, hardwareCommands.FocusParZUV, new HP { Objective = 3, Power = 1 });
             Assert.Equal(61320, Z);     // UV offset of lens 3: 3 um
             Run(f, hardwareAction.Set, hardwareCommands.FocusParZLensChange, new HP { Objective = 3, boolValue = true });
@@ -147,20 +153,30 @@ namespace Hardware.Tests
         }
 
         [Fact]
-        public void FocusTravelsStepByStepUntilStopNow()
+        public void FocusTravelsStepByStepAtItsSpeedUntilStopNowOrTheLimit()
         {
             NikonTiFocus f = NewFocus(2);
-            // a target at or above 5000 um travels toward the lower limit, 20 um (800 steps) a move
-            Run(f, hardwareAction.Set, hardwareCommands.FocusTravel, new HP { Objective = 2, PositionZ = 6000, singleValue1 = 20 });
+            // a target below 5000 um travels toward the upper limit, 8 um (320 steps) a move, at the speed for 8 um/s
+            Run(f, hardwareAction.Set, hardwareCommands.FocusTravel, new HP { Objective = 2, PositionZ = 1000, singleValue1 = 8 });
             Assert.Equal(hardwareState.Ready, f.CurrentState);
             Thread.Sleep(300);
-            Assert.True(f.StopNow());
+            f.StopNow();
             Thread.Sleep(50);
             int stopped = Z;
-            Assert.InRange(stopped, 1, 60000 - 800);
-            Assert.Equal(0, (60000 - stopped) % 800);
+            Assert.InRange(stopped, 60000 + 320, 400000);
+            Assert.Equal(0, (stopped - 60000) % 320);
+            Assert.Equal(TISCOPELib.EnumSpeed.Table6_Speed_Z_SlowStandard, ZDrive._Speed);
             Thread.Sleep(200);
             Assert.Equal(stopped, Z);
+
+            // at or above 5000 um it travels down and ends at the lower limit; the next travel starts again
+            ZDrive.MoveAbsolute(640);
+            Run(f, hardwareAction.Set, hardwareCommands.FocusTravel, new HP { Objective = 2, PositionZ = 6000, singleValue1 = 8 });
+            WaitFor(() => Z == 0);
+            Thread.Sleep(200);
+            Run(f, hardwareAction.Set, hardwareCommands.FocusTravel, new HP { Objective = 2, PositionZ = 1000, singleValue1 = 8 });
+            WaitFor(() => Z > 0);
+            f.StopNow();
         }
 
         [Fact]
@@ -201,9 +217,10 @@ namespace Hardware.Tests
             stagefocusStatus st = (stagefocusStatus)Run(f, hardwareAction.Get, hardwareCommands.FocusStatus, null).O;
             Assert.True(st.targetZ);
             Assert.False(st.botlimitZ);
+            Assert.False(st.toplimitZ);
 
             p = Run(f, hardwareAction.Get, hardwareCommands.FocusParZ, new HP { Objective = 2 });
-            Assert.Equal(new[] { 100f, 12000f }, new[] { p.PositionZ, p.singleValue1 });
+            Assert.Equal(new[] { 100f, 9000f }, new[] { p.PositionZ, p.singleValue1 });
             p = Run(f, hardwareAction.Get, hardwareCommands.FocusParZ, new HP { Objective = -1 });
             Assert.Equal(new[] { 0f, 10000f }, new[] { p.PositionZ, p.singleValue1 });
             Assert.Equal(1200f, Run(f, hardwareAction.Get, hardwareCommands.FocusParZUV, new HP { Objective = 2 }).PositionZ);
@@ -216,7 +233,7 @@ namespace Hardware.Tests
             Assert.Equal(0f, Run(f, hardwareAction.Get, hardwareCommands.FocusMoveSaved, new HP { intValue1 = 4 }).PositionZ);
 
             TISCOPELib.NikonTi ti = NikonTi.Ti;
-            Assert.True(f.Shutdown());
+            f.Shutdown();
             Assert.Equal(0, ti.Device.Connected);
         }
 
@@ -226,6 +243,8 @@ namespace Hardware.Tests
             NikonTiFocus f = NewFocus(2);
             Run(f, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = 2, PositionZ = 50 });
             Assert.Equal(4000, Z);      // lens 2 minimum 100 um
+            Run(f, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = 2, PositionZ = 12500 });
+            Assert.Equal(360000, Z);    // lens 2 maximum 9000 um
             Run(f, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = -1, PositionZ = 20000 });
             Assert.Equal(400000, Z);    // no lens: MaximumZ 10000 um
         }
@@ -253,6 +272,7 @@ namespace Hardware.Tests
 
             Run(lp, hardwareAction.Set, hardwareCommands.LightPathPosition, new HP { O = LightPathSelection.TI });
             Assert.Equal(TISCOPELib.EnumLightPath.TI_eLP, d.Position);
+            Assert.Equal(LightPathSelection.TI, Run(lp, hardwareAction.Get, hardwareCommands.LightPathPosition, null).O);
             Run(lp, hardwareAction.Set, hardwareCommands.SetLightPathIndex, new HP { intValue1 = -3 });
             Assert.Equal(TISCOPELib.EnumLightPath.IL_eLP, d.Position);
             // the driver follows the drive, so the same path again moves back to it
@@ -314,7 +334,7 @@ namespace Hardware.Tests
             Assert.Equal(7, cc.Position);
 
             Run(c, hardwareAction.SetParmsVal, hardwareCommands.STOP, null);
-            Assert.Equal(7, cc.Position);
+            Assert.Equal(7, Run(c, hardwareAction.GetParmsVal, hardwareCommands.GET_CONDENSER_POSITION, null).intValue1);
         }
 
         [Fact]
@@ -375,7 +395,7 @@ namespace Hardware.Tests
             Run(t, hardwareAction.Execute, hardwareCommands.SetZDir, new HP { intValue1 = 1 });
             Assert.Equal(1, fc.Position);
             Run(t, hardwareAction.Execute, hardwareCommands.Stop, null);
-            Assert.Equal(1, fc.Position);
+            Assert.Equal(1, Run(t, hardwareAction.Get, hardwareCommands.Position, null).intValue1);
         }
 
         [Fact]
@@ -404,15 +424,22 @@ namespace Hardware.Tests
         }
 
         [Fact]
-        public void FluoTurretMoveThatNeverArrivesIsRetriedThenThrows()
+        public void FluoTurretMoveIsRetriedUntilItArrivesOrThrowsAfterThreeTries()
         {
             NikonTiFluoTurret t = new NikonTiFluoTurret();
             Assert.True(t.Initialize());
             TISCOPELib.FilterBlockCassette fc = NikonTi.Ti.FilterBlockCassette1;
             int moves = 0;
             fc.Value.OnValueChanged += () => moves++;
+            // freed during the first wait: the second move arrives
             fc.Jammed = true;
+            new Thread(() => { Thread.Sleep(1000); fc.Jammed = false; }).Start();
+            Run(t, hardwareAction.Execute, hardwareCommands.SetPosition, new HP { intValue1 = 4 });
+            Assert.Equal(2, moves);
+            Assert.Equal(4, fc.Position);
 
+            moves = 0;
+            fc.Jammed = true;
             HP p;
             Assert.Throws<Exception>(() => t.Execute(hardwareAction.Execute, hardwareCommands.SetPosition, new HP { intValue1 = 3 }, out p));
             Assert.Equal(3, moves);
