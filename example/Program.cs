@@ -49,6 +49,7 @@ public static class Program
         CapRobot robot = new CapRobot();
         robot.actioncallbackMethod = Report;
         robot.Initialize();
+        robot.InitCaptureDevice();
         Run(robot, hardwareAction.actionSET, hardwareCommands.CMD_HOME, null);
         Run(robot, hardwareAction.actionSET, hardwareCommands.CMD_MOVEEX, new HardwareParameters { intValue1 = (int)crPosition.middle });
         p = Run(robot, hardwareAction.actionGET, hardwareCommands.CMD_GET_POSITION, null);

@@ -238,7 +238,7 @@ namespace Hardware
             // through, COMINIT included; everything else returns false.
             if (!fluoInitialized || !commInitialized)
             {
-                if (command != hardwareCommands.CONNECT)
+                if (command != hardwareCommands.CONNECT && command != hardwareCommands.COMINIT)
                     return false;
             }  
           

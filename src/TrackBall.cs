@@ -124,6 +124,7 @@ namespace Hardware
 			{
 				if (_isSwitchedOn)
 				{
+					_isSwitchedOn=false;
 					queryTimer.Dispose();
 
 					// The switch-off command is sent only while the critical state is normal; the

@@ -241,6 +241,9 @@ namespace Hardware
         {
             if ((uvpower > 0) && !CheckUVStatus(capInView))
                 return false;
+            this.actualUVPower = uvpower;
+            if (uvpower > 0)
+                firstTimeOn = false;
             return this.UVSendStandbyCmd(uvpower > 0 ? 1 : 0);
         }
 

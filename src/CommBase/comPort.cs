@@ -10,7 +10,6 @@ namespace JH.CommBase
     {
         Success = 0,
         comNoError = Success,
-        CommNotOpen,
         CommWriteError,
         CommReadError,
     }
@@ -102,7 +101,7 @@ namespace JH.CommBase
                 if (simulate)
                     return COMErrorCode.Success;
                 if (!IsOpen)
-                    return COMErrorCode.CommNotOpen;
+                    return COMErrorCode.CommWriteError;
 
                 int gap = (sendMode == enmCOMMode.CCU) ? ccuDelay : stepperDelay;
                 while (lastSend.GetElapsedTime() * 1000 < gap)

@@ -201,7 +201,7 @@ namespace FileManager
 
     public class ehLaserThresholdSerializer
     {
-        public float uvEmitThreshold;
+        public float uvEmitThreshold = 33.0f;
     }
 
     /// <summary>

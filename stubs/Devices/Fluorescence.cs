@@ -32,6 +32,7 @@ namespace Devices
         private int errors = 0;
         private Stopwatch lampTime = new Stopwatch();
         private Stopwatch exposure = new Stopwatch();
+        private double exposureSeconds = 0;     // the length the running exposure started with
 
         public override string Name { get { return "fluorescence"; } }
 
@@ -42,7 +43,7 @@ namespace Devices
 
         private bool ShutterOpen
         {
-            get { return shutterOpen || (exposure.IsRunning && exposure.Elapsed.TotalSeconds < exposureTime / 100.0); }
+            get { return shutterOpen || (exposure.IsRunning && exposure.Elapsed.TotalSeconds < exposureSeconds); }
         }
 
         private int Status
@@ -96,6 +97,7 @@ namespace Devices
                     break;
                 case "TE":
                     shutterOpen = false;
+                    exposureSeconds = exposureTime / 100.0;
                     exposure.Restart();
                     break;
                 case "PL":

@@ -11,7 +11,7 @@ namespace Devices
     ///           while it is 1 the laser emits (the enhanced laser gates emission with it)
     ///   &amp;q      status: &amp;q + flags at fixed places from the echo's start: [2] 'T' tower tilted,
     ///           [3] 'C' cap in view, [4] 'B' hardware interlock bypass, [5] 'U' out of standby
-    ///           ('S' in standby), [6] the standby input, then the power as four digits
+    ///           or emitting ('S' in standby), [6] the standby input, then the power as four digits
     ///   &amp;r      read: &amp;r + power, pulse frequency and light threshold, four digits each
     ///   &amp;i1n    set the light threshold   &amp;fn  set the pulse frequency   &amp;d  stop the pulses
     /// A flag that is not set reads '-'. The laser starts in standby.
@@ -54,7 +54,7 @@ namespace Devices
                     return "&s" + input;
                 case 'q':
                     return "&q" + (tilted ? 'T' : '-') + (cap ? 'C' : '-') + (bypass ? 'B' : '-')
-                        + (standby ? 'S' : 'U') + input + power.ToString("0000");
+                        + (standby && input == 0 ? 'S' : 'U') + input + power.ToString("0000");
                 case 'r':
                     return "&r" + power.ToString("0000") + frequency.ToString("0000") + threshold.ToString("0000");
                 case 'i':

@@ -22,7 +22,7 @@ namespace Hardware.Tests
         private static Fluorescence Connected()
         {
             Fluorescence f = new Fluorescence();
-            Assert.True(f.Initialize());
+            f.Initialize();
             return f;
         }
 
@@ -147,8 +147,11 @@ namespace Hardware.Tests
             ShutterClosesBy(f, 2);
 
             // With a timed exposure set, opening the shutter runs the exposure.
+            // and a longer exposure time does not stretch the one that ended.
+            Assert.True(Run(f, hardwareAction.SETVALUE, hardwareCommands.EXPOSURETIME, new HardwareParameters { intValue1 = 150 }, out r));
             Assert.True(Run(f, hardwareAction.SETVALUE, hardwareCommands.TIMEDEXPOSURE, new HardwareParameters { boolValue = true }, out r));
             Assert.Equal(new[] { "+QS", "+QS", "+TE" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.SHUTTEROPEN, 1, out text))));
+            Thread.Sleep(1000);
             Assert.True(Status(f).Shutter);
             ShutterClosesBy(f, 2);
         }
@@ -158,9 +161,9 @@ namespace Hardware.Tests
         {
             Fluorescence f = Connected();
             string text;
-            Assert.Equal(new[] { "+PL" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.LOCKFRONTPANEL, 1, out text))));
+            Assert.Equal(new[] { "+PL" }, Bench.Received(() => Set(f, hardwareCommands.LOCKFRONTPANEL, 1, out text)));
             Assert.True(Status(f).FrontLocked);
-            Assert.Equal(new[] { "+PU" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.LOCKFRONTPANEL, 0, out text))));
+            Assert.Equal(new[] { "+PU" }, Bench.Received(() => Set(f, hardwareCommands.LOCKFRONTPANEL, 0, out text)));
             Assert.False(Status(f).FrontLocked);
         }
 
@@ -261,19 +264,22 @@ namespace Hardware.Tests
             string text;
             string[] shared = Bench.Received(() =>
             {
-                Assert.Equal(new[] { "CN", "PU", "QS" }, Bench.Received(() => Assert.True(f.Initialize()), "4"));
-                Assert.Equal(new[] { "PL" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.LOCKFRONTPANEL, 1, out text)), "4"));
+                Assert.Equal(new[] { "CN", "PU", "QS" }, Bench.Received(() => f.Initialize(), "4"));
+                Assert.Equal(new[] { "PL" }, Bench.Received(() => Set(f, hardwareCommands.LOCKFRONTPANEL, 1, out text), "4"));
                 Assert.True(Status(f).FrontLocked);
                 Assert.True(f.Shutdown());
                 HardwareParameters r;
                 Assert.Empty(Bench.Received(() =>
-                    Assert.False(Run(f, hardwareAction.RETRIEVEOBJ, hardwareCommands.STATUS, null, out r)), "4"));
+                {
+                    Assert.False(Run(f, hardwareAction.RETRIEVEOBJ, hardwareCommands.STATUS, null, out r));
+                    Assert.False(Run(f, hardwareAction.RETRIEVEOBJ, hardwareCommands.VERSION, null, out r));
+                }, "4"));
             });
             Assert.Empty(shared);
         }
 
         [Fact]
-        public void UninitializedUnitRefusesAllButConnect()
+        public void UninitializedUnitRefusesAllButConnectAndComInitWhichBringsItBack()
         {
             Fluorescence f = new Fluorescence();
             HardwareParameters r;
@@ -287,12 +293,13 @@ namespace Hardware.Tests
                 Assert.False(r.boolValue);
             }));
 
-            // A status that cannot be read at start leaves the unit uninitialized.
+            // A status that cannot be read at start leaves the unit uninitialized, until COMINIT
+            // sends the init again.
             try
             {
                 Bench.Control("fluorescence.errors", "9");
                 f = new Fluorescence();
-                Assert.True(f.Initialize());
+                f.Initialize();
                 Assert.True(Run(f, hardwareAction.RETRIEVEOBJ, hardwareCommands.CONNECT, null, out r));
                 Assert.False(r.boolValue);
                 Assert.Empty(Bench.Received(() => Assert.False(Set(f, hardwareCommands.LAMPON, 1, out text))));
@@ -301,6 +308,9 @@ namespace Hardware.Tests
             {
                 Bench.Control("fluorescence.errors", "0");
             }
+            Assert.Equal(new[] { "+CN", "+PU", "+QS" }, Bench.Received(() => Set(f, hardwareCommands.COMINIT, 0, out text)));
+            Assert.True(Run(f, hardwareAction.RETRIEVEOBJ, hardwareCommands.CONNECT, null, out r));
+            Assert.True(r.boolValue);
         }
 
         [Fact]

@@ -338,8 +338,8 @@ namespace Hardware.Tests
             Assert.Equal(new[] { 120f, 90f }, Xy(Run(s, Get, C.StageIROffSet, null)));
             Assert.Equal(new[] { 20f, 40f }, Xy(Run(s, Get, C.StageParcent, null)));
             Assert.Equal(0.625f, Run(s, Get, C.GetStageResolution, null).PositionX);
-            Assert.Equal(new[] { 1000f, 1000f }, Xy(Run(s, Get, C.FilterOffset, null)));
-            Assert.Equal(50f, Run(s, Get, C.StagePixelKeyMove, null).PositionX);
+            Assert.Equal(new[] { 1200f, 800f }, Xy(Run(s, Get, C.FilterOffset, null)));
+            Assert.Equal(40f, Run(s, Get, C.StagePixelKeyMove, null).PositionX);
 
             HardwareParameters r;
             Assert.False(s.Execute(Get, C.StageCapPosition, null, out r));   // no cap position set

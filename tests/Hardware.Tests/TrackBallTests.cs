@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using CommonTypesParms;
@@ -151,18 +150,17 @@ namespace Hardware.Tests
         }
 
         [Fact]
-        public void ShutdownStopsPollingAndSwitchesOff()
+        public void ShutdownDuringAPollStopsPollingAndSwitchesOff()
         {
-            TrackBall tb = Ready(0, 0, 0, 0);
+            TrackBall tb = Ready(1000, 1000, 0, 0);
+            ManualResetEvent inPoll = new ManualResetEvent(false);
+            tb.actioncallbackMethod = (a, v1, v2) => { if (a == callbackAction.caStageMoved) { inPoll.Set(); Thread.Sleep(300); } };
             Switch(tb, 1);
-            // Shut down just after a poll: Shutdown leaves the switched-on flag set, so a poll
-            // still running when the timer is disposed would restart the disposed timer.
-            string log = Path.Combine(Bench.Dir, "COM3.log");
-            int before = File.ReadAllLines(log).Length;
-            while (File.ReadAllLines(log).Skip(before).All(c => c != "@t"))
-                Thread.Sleep(5);
-            Thread.Sleep(20);
-            Assert.Equal("@f", Bench.Received(() => Assert.True(tb.Shutdown())).Last());
+            Assert.True(inPoll.WaitOne(3000));
+            Assert.Equal("@f", Bench.Received(() => tb.Shutdown()).Last());
+            // switched off, so the running poll does not restart the disposed timer: in a host
+            // (not in the test host) that exception on a pool thread ends the process
+            Assert.False(tb.isSwitchedOn);
             Assert.DoesNotContain("@t", Bench.Received(() => Thread.Sleep(500)));
         }
     }

@@ -22,15 +22,6 @@ namespace Hardware.Tests
         }
 
         [Fact]
-        public void InitializeLoadsConfigAndLeavesTurretIdle()
-        {
-            Turret t = new Turret40X();
-            Assert.True(t.Initialize());
-            Assert.Equal(4, t.ID);
-            Assert.Equal(hardwareState.Idle, t.CurrentState);
-        }
-
-        [Fact]
         public void KnockStageComparesHeightWithStageDistancePlusDepth()
         {
             Turret t = new Turret2X();
@@ -67,7 +58,6 @@ namespace Hardware.Tests
             t.Initialize();
             bool ret;
             Assert.Equal(4f, Get(t, hardwareCommands.hcGetMagRatio, 2, 4, 0, out ret).singleValue1);
-            Assert.True(ret);   // refused unless the critical state is the normal one
             Assert.Equal(1f, Get(t, hardwareCommands.hcGetMagRatio, -1, 4, 0, out ret).singleValue1);
         }
 

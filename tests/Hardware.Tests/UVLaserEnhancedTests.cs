@@ -1,3 +1,4 @@
+using System.IO;
 using CommonTypesParms;
 using HardwareBase;
 using Xunit;
@@ -47,6 +48,18 @@ namespace Hardware.Tests
             Bench.WithConfig("ehlaserthreshold.xml", "33.0", "41.5", () => uv = Ready());
             Assert.Equal(new[] { "&i1415", "&f1000", "&s0" }, Bench.Received(() => Assert.True(uv.PreCutCommanding())));
             Assert.Equal(new[] { "&d" }, Bench.Received(() => Assert.True(uv.PostCutCommanding())));
+            // a file that cannot be read leaves the default 33.0
+            string file = Path.Combine(Bench.Dir, "ehlaserthreshold.xml");
+            File.Move(file, file + ".off");
+            try
+            {
+                uv = Ready();
+            }
+            finally
+            {
+                File.Move(file + ".off", file);
+            }
+            Assert.Equal("&i1330", Bench.Received(() => uv.PreCutCommanding())[0]);
         }
 
         [Fact]
@@ -85,8 +98,14 @@ namespace Hardware.Tests
             Run(uv, hardwareAction.heCommand, hardwareCommands.heLaserPower, power: 400);
             Assert.Equal(new[] { "&q", "&s1" }, Run(uv, hardwareAction.heCommand, hardwareCommands.heEmitEnable, 1));
             Assert.True(ret);
-            Assert.Equal('1', Status(uv, true).status[6]);
+            Assert.True(got.boolValue);     // the first emission
+            laserStatus st = Status(uv, true);
+            Assert.True(st.laserOn);
+            Assert.Equal('1', st.status[6]);
             Assert.Equal(new[] { "&s0" }, Run(uv, hardwareAction.heCommand, hardwareCommands.heEmitEnable, 0));
+            Run(uv, hardwareAction.heCommand, hardwareCommands.heEmitEnable, 1);
+            Assert.False(got.boolValue);
+            Run(uv, hardwareAction.heCommand, hardwareCommands.heEmitEnable, 0);
 
             Bench.Control("uv.tilt", "1");
             Assert.Equal(new[] { "&q" }, Run(uv, hardwareAction.heCommand, hardwareCommands.heEmitEnable, 1));
