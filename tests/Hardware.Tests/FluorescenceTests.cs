@@ -146,8 +146,8 @@ namespace Hardware.Tests
             Assert.True(Status(f).Shutter);
             ShutterClosesBy(f, 2);
 
-            // With a timed exposure set, opening the shutter runs the exposure.
-            // and a longer exposure time does not stretch the one that ended.
+            // With a timed exposure set, opening the shutter runs the exposure, for the exposure
+            // time set after the last one ended.
             Assert.True(Run(f, hardwareAction.SETVALUE, hardwareCommands.EXPOSURETIME, new HardwareParameters { intValue1 = 150 }, out r));
             Assert.True(Run(f, hardwareAction.SETVALUE, hardwareCommands.TIMEDEXPOSURE, new HardwareParameters { boolValue = true }, out r));
             Assert.Equal(new[] { "+QS", "+QS", "+TE" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.SHUTTEROPEN, 1, out text))));
