@@ -28,6 +28,7 @@ namespace Devices
         private int commanded = -1000;
         private Stopwatch moving = new Stopwatch();
         private double duration;
+        private string silent = "";
 
         public override string Name { get { return "caprobot"; } }
 
@@ -53,6 +54,8 @@ namespace Devices
 
         public override string Reply(string command)
         {
+            if (command == silent)
+                return null;
             string code = command.Length > 1 ? command.Substring(1, 1) : "";
             int value;
             bool hasValue = int.TryParse(command.Length > 2 ? command.Substring(2) : "", out value);
@@ -101,12 +104,15 @@ namespace Devices
         }
 
         /// <summary>
-        /// Key: energized (0 or 1), the drive's enable as at power-up.
+        /// Keys: energized (0 or 1), the drive's enable as at power-up; silent, a command left
+        /// unanswered.
         /// </summary>
         public override void Set(string key, string value)
         {
             if (key == "energized")
                 energized = value == "1";
+            else if (key == "silent")
+                silent = value;
         }
     }
 }

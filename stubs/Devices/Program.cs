@@ -1,6 +1,7 @@
 // Stand-in for the serial devices of the microscope: one program that answers on the shared
 // serial link as each device does. socat runs it on a pseudo-terminal (devices.sh). Every command
-// is a line ending in a carriage return, and every command gets one reply line.
+// is a line ending in a carriage return, and every command gets one reply line, unless a test has
+// made the device leave it unanswered (its "silent" key).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,6 +74,8 @@ namespace Devices
                         }
                     }
                 }
+                if (reply == null)
+                    continue;   // a command the device leaves unanswered
                 byte[] bytes = Encoding.ASCII.GetBytes(reply + "\r");
                 output.Write(bytes, 0, bytes.Length);
                 output.Flush();

@@ -97,6 +97,8 @@ namespace Devices
 
         public override string Name { get { return "stepper"; } }
 
+        private string silent = "";
+
         public override bool Handles(string command)
         {
             return command.StartsWith("#A");
@@ -104,6 +106,8 @@ namespace Devices
 
         public override string Reply(string command)
         {
+            if (command == silent)
+                return null;
             string body = command.Substring(2);
             if (body.StartsWith("PGG"))
             {
@@ -184,10 +188,12 @@ namespace Devices
         }
 
         /// <summary>
-        /// Keys: X.min, X.max (steps) and the same for Y and Z.
+        /// Keys: X.min, X.max (steps) and the same for Y and Z; silent, a command left unanswered.
         /// </summary>
         public override void Set(string key, string value)
         {
+            if (key == "silent")
+                silent = value;
             string[] parts = key.Split('.');
             Axis axis;
             if (parts.Length == 2 && axes.TryGetValue(parts[0][0], out axis))
