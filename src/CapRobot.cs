@@ -272,19 +272,19 @@ namespace Hardware
                 if (action == hardwareAction.actionSET)
                 {
                     // Only an idle robot accepts an action; the state stays Executing until the
-                    // move code or the thread end callback sets it back.
+                    // command's code or the thread end callback sets it back.
                     if (CurrentState == hardwareState.Idle)
                     {
                         CurrentState = hardwareState.Executing;
                         float tempZ;
                         switch (command)
                         {
-                            // These commands leave CurrentState at Executing, because nothing here
-                            // resets it.
+                            // These commands do nothing here, so the robot goes back to Idle.
                             case hardwareCommands.CMD_INIT:
                             case hardwareCommands.CMD_SHUTDOWN:
                             case hardwareCommands.CMD_GETSTATUS:
                             case hardwareCommands.CMD_GET_OFFSET:
+                                CurrentState = hardwareState.Idle;
                                 break;
                             case hardwareCommands.CMD_MOVE:
                                 // Without parameters the target is 0 microns; MoveCapRobot ignores
@@ -294,7 +294,10 @@ namespace Hardware
                                 break;
                             case hardwareCommands.CMD_MOVEEX:
                                 if (parmsIn == null)
+                                {
+                                    CurrentState = hardwareState.Idle;
                                     break;
+                                }
                                 switch (parmsIn.intValue1)
                                 {
                                     case 0:
@@ -307,17 +310,18 @@ namespace Hardware
                                         ret = MoveCapRobotEx(crPosition.down);
                                         break;
                                     default:
+                                        CurrentState = hardwareState.Idle;
                                         break;
                                 }
 
                                 break;
                             // After homing the axis configuration is sent again, then the robot
-                            // goes to the up position. The homing result is overwritten by the
-                            // result of that move.
+                            // goes to the up position only if homing succeeded.
                             case hardwareCommands.CMD_HOME:
                                 ret = HomeCapRobot();
                                 SendConfigurationParameters();
-                                ret = MoveCapRobotEx(crPosition.up);
+                                if (ret)
+                                    ret = MoveCapRobotEx(crPosition.up);
                                 break;
                             case hardwareCommands.CMD_STOP:
                                 ret = StopCapRobot();
@@ -325,7 +329,10 @@ namespace Hardware
                                 break;
                             case hardwareCommands.CMD_CR_INSERT:
                                 if (parmsIn == null)
+                                {
+                                    CurrentState = hardwareState.Idle;
                                     break;
+                                }
                                 // Clears the abort flag so that the sequence below runs; a StopNow
                                 // issued while it runs sets the flag again.
                                 stopCaprobotOps = false;
@@ -333,11 +340,15 @@ namespace Hardware
                                 break;
                             case hardwareCommands.CMD_CR_REMOVE:
                                 if (parmsIn == null)
+                                {
+                                    CurrentState = hardwareState.Idle;
                                     break;
+                                }
                                 stopCaprobotOps = false;
                                 ret = DropContainer(parmsIn.boolValue, parmsIn.intValue1);
                                 break;
                             default:
+                                CurrentState = hardwareState.Idle;
                                 break;
                         }   // end switch(command)
                     }
@@ -771,6 +782,9 @@ namespace Hardware
                     Thread.Sleep(100);
                 }
             }
+            // A move that timed out or whose status query failed reports failure.
+            if (timeoutFlag || commandSendError)
+                ret = false;
             return ret;
         }
 
@@ -819,6 +833,8 @@ namespace Hardware
                     Thread.Sleep(100);
                 }
             }
+            if (timeoutFlag || commandSendError)
+                ret = false;
             curPos += pos;
             return ret;
         }
@@ -873,10 +889,13 @@ namespace Hardware
                         }
                     }
 
-                    // A failed step ends homing at once, leaving curPos unchanged and the saved
-                    // callback not restored when index 0 was the failing step.
+                    // A failed step ends homing at once, leaving curPos unchanged; the saved
+                    // callback is restored.
                     if (timeoutFlag || commandSendError)
+                    {
+                        commandEndMethod = savedEndMethod;
                         return false;
+                    }
                 }
             }
             firmwareComm.log.WriteToLog(FileManager.msgID.Caprobot_Homing);

@@ -167,6 +167,37 @@ namespace Hardware.Tests
         }
 
         [Fact]
+        public void SetsThatDoNothingLeaveTheRobotIdle()
+        {
+            CapRobot r = NewRobot();
+            Set(r, hardwareCommands.CMD_GETSTATUS, null);
+            Assert.Equal(hardwareState.Idle, r.CurrentState);
+            Set(r, hardwareCommands.CMD_MOVEEX, null);
+            Assert.Equal(hardwareState.Idle, r.CurrentState);
+            Set(r, hardwareCommands.CMD_MOVEEX, new P { intValue1 = 3 });
+            Assert.Equal(hardwareState.Idle, r.CurrentState);
+        }
+
+        [Fact]
+        public void AFailedMoveOrHomeIsReported()
+        {
+            P o;
+            CapRobot r = NewRobot();
+            r.moveTime = 100;   // the move down takes 300 ms on the stand-in
+            Assert.False(r.Execute(hardwareAction.actionSET, hardwareCommands.CMD_MOVEEX, new P { intValue1 = 2 }, out o));
+            r = NewRobot();
+            Bench.Control("caprobot.silent", "/Q");   // homing never hears the home switch
+            try
+            {
+                Assert.False(r.Execute(hardwareAction.actionSET, hardwareCommands.CMD_HOME, null, out o));
+            }
+            finally
+            {
+                Bench.Control("caprobot.silent", "");
+            }
+        }
+
+        [Fact]
         public void ReadsGiveStatusDigitsCaptureOffsetsAndPosition()
         {
             CapRobot r = NewRobot();
