@@ -409,8 +409,8 @@ namespace Hardware
                 // instance initialises it.
                 if (StepperCard.StepperInitialized == false)
                 {
-                    StepperCard.StepperInitialized = true;
-                    if (InitStepper() == false)
+                    StepperCard.StepperInitialized = InitStepper();
+                    if (StepperCard.StepperInitialized == false)
                     {
                         s = firmwareComm.log.GetMessage(msgID.ErrorStepperCardCommsDown);
                         throw new Exception(s);
@@ -1077,19 +1077,18 @@ namespace Hardware
             int mvt = (int)_CurrentMoveType;
 
             firmwareComm.log.WriteToLog(msgID.StageMoveParametersStart);
+            // Every entry is sent, since homing can leave the controller with other values than
+            // curParams, the cache of what the controller was last told.
             for (int i = 0; i < 12; i++)
             {
-                if (curParams[i] != moveProf[obj, mvt, i])
-                {
-                    curParams[i] = moveProf[obj, mvt, i];
-                    command = axisConfigurationCommands[i] + curParams[i].ToString();
-                    this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
-                    Thread.Sleep(cmdDelay);
+                curParams[i] = moveProf[obj, mvt, i];
+                command = axisConfigurationCommands[i] + curParams[i].ToString();
+                this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
+                Thread.Sleep(cmdDelay);
 
-                    command = axisConfigurationCommands[i + k] + curParams[i].ToString();
-                    this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
-                    Thread.Sleep(cmdDelay);
-                }
+                command = axisConfigurationCommands[i + k] + curParams[i].ToString();
+                this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
+                Thread.Sleep(cmdDelay);
             }
             firmwareComm.log.WriteToLog(msgID.StageMoveParametersDone);
             Thread.Sleep(cmdDelay);
@@ -2126,9 +2125,8 @@ namespace Hardware
             string command = "";
             string lastresult = null;
 
-             // The caller's completion delegate is captured first, because SendCommandToFirmware
-             // hands commandEndMethod to the thread's end handler.
-             instrumentDelegate realendmethod = commandEndMethod;
+             // SendCommandToFirmware hands commandEndMethod to the thread's end handler, which
+             // notifies the caller once.
           
             if (typeMove != this._CurrentMoveType || curmoveLens != _CurrentLens)
                 SetMoveProfile(typeMove);
@@ -2212,8 +2210,6 @@ namespace Hardware
             _currentState = hardwareState.Idle;
             curXPos = moveX;
             curYPos = moveY;
-            if (realendmethod != null)
-                realendmethod(_currentState);
 
             return bSuccess;
         }
@@ -2317,9 +2313,12 @@ namespace Hardware
                         }
                     }
                     
+                    // A failed step ends homing: stepperHoming is cleared and the delegate restored.
                     if (Instrument.timeoutFlag || Instrument.commandSendError)
                     {
                         _currentState = hardwareState.Error;
+                        stepperHoming = false;
+                        commandEndMethod = realendmethod;
                         return false;
                     }
                 }

@@ -117,15 +117,16 @@ namespace Hardware
 
             firmwareComm.log.WriteToLog(FileManager.msgID.Ser_Exe_Move);
             string reply = null;
+            bool ret = true;
             try
             {
                 // Send initial commands
 
                 for (int i = 0; i < n; i++)
                 {
-                    // Send errors are logged and skipped, so InitStepper always returns true once
-                    // the file has loaded.
-                    firmwareComm.SendCommand(initCommands[i], modeStepper, false, ref reply);
+                    // Every command is sent; a send error makes InitStepper return false.
+                    if (firmwareComm.SendCommand(initCommands[i], modeStepper, false, ref reply) != COMErrorCode.Success)
+                        ret = false;
                 }
 
             }
@@ -134,10 +135,11 @@ namespace Hardware
                 errMsg = firmwareComm.log.GetLogMessage(FileManager.msgID.Ser_Exe_Fail);
                 exeMessage = string.Format(errMsg, "stepper initialization", ex.Message);
                 firmwareComm.log.WriteToLog(exeMessage);
+                ret = false;
             }
 
             firmwareComm.log.WriteToLog(FileManager.msgID.Ser_Exe_Stop);
-            return true;
+            return ret;
         }
 
         /// <summary>

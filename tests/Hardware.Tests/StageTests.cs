@@ -150,9 +150,11 @@ namespace Hardware.Tests
             Stage s = NewStage(0);
             Run(s, Set, C.Move, At(20000, 20000, 0));
             Run(s, Set, C.StageMoveToPosEx, At(10, 10, 0));   // jog profile loaded
+            Ask(s, "#APAMX100");   // as a homing step might
             string[] got = Bench.Received(() => Run(s, Set, C.Home, At(0, 0, 0)));
             Assert.Equal(new[] { "#AHMX", "#AHMY", "#APGG", "#ASTX", "#ASTX" }, got.Take(5));
-            Assert.Equal(new[] { "#ACPX", "#ACPY", "#APVMX500", "#APVMY500" }, got.Skip(got.Length - 4));
+            Assert.Equal(new[] { "#ACPX", "#ACPY", "#APPCX200" }, got.Skip(got.Length - 26).Take(3));   // the whole profile
+            Assert.Equal(new[] { "*APVMX500", "*APVMY500", "*APAMX2047" }, new[] { Ask(s, "#APVMX"), Ask(s, "#APVMY"), Ask(s, "#APAMX") });
             Assert.Equal(new[] { 0f, 0f }, Device(s));
             Assert.Equal("*ASTX5,0", Ask(s, "#ASTX"));   // target reached, reference found
         }
@@ -395,6 +397,59 @@ namespace Hardware.Tests
                 Exception refused = Assert.Throws<Exception>(() => s.Execute(Set, C.Move, At(0, 0, 0), out r));
                 Assert.Equal("Stage is in use; Execute command refused.", refused.Message);
             });
+        }
+
+        [Fact]
+        public void FailedStepperInitFailsInitializeAndIsRetried()
+        {
+            StepperCard.StepperInitialized = false;
+            Bench.Control("stepper.silent", "#ARSA");
+            try
+            {
+                Assert.Throws<Exception>(() => new Stage().Initialize());
+            }
+            finally
+            {
+                Bench.Control("stepper.silent", "");
+            }
+            Assert.Equal("#ARSA", Bench.Received(() => NewStage(0))[0]);
+        }
+
+        [Fact]
+        public void BlockingMoveNotifiesItsCallerOnce()
+        {
+            Stage s = NewStage(0);
+            List<hardwareState> states = new List<hardwareState>();
+            s.commandEndMethod = st => states.Add(st);
+            Run(s, Set, C.Move, At(15000, 15000, 0));
+            Assert.Equal(hardwareState.Idle, Assert.Single(states));
+        }
+
+        [Fact]
+        public void AfterAFailedHomeALimitSwitchHitStillEndsTheWait()
+        {
+            Stage s = NewStage(0);
+            Bench.Control("stepper.silent", "#ASTX");   // the homing wait fails
+            try
+            {
+                Run(s, Set, C.Home, At(0, 0, 0), false);
+            }
+            finally
+            {
+                Bench.Control("stepper.silent", "");
+            }
+            s.StopNow();
+            s.moveTime = 2000;
+            Bench.Control("stepper.X.max", "16000");
+            try
+            {
+                Run(s, Set, C.Move, At(20000, 5000, 0), false);   // not a timeout
+            }
+            finally
+            {
+                Bench.Control("stepper.X.max", "2000000");
+                Run(s, Set, C.Move, At(5000, 5000, 0));
+            }
         }
 
         [Fact]
