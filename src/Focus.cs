@@ -299,8 +299,8 @@ namespace Hardware
                 // try to initailize hardware here
                 if (!StepperCard.StepperInitialized)
                 {
-                    StepperCard.StepperInitialized = true;
-                    if (!InitStepper())
+                    StepperCard.StepperInitialized = InitStepper();
+                    if (!StepperCard.StepperInitialized)
                     {
                         strError = firmwareComm.log.GetMessage(msgID.FirmwareCommunication_Initialize_InvalidXML);
                         throw new System.Exception(strError);
@@ -845,17 +845,14 @@ namespace Hardware
 
             firmwareComm.log.WriteToLog("Focus configurations - start");
 
-            // curParams caches what the controller was last told. Any entry that still matches is
-            // skipped, so a value changed behind this cache is never resent.
+            // Every entry is sent, since homing can leave the controller with other values than
+            // curParams, the cache of what the controller was last told.
             for (int i = 0; i < 12; i++)
             {
-                if (curParams[i] != moveProf[cm, cn, i])
-                {
-                    curParams[i] = moveProf[cm, cn, i];
-                    string configCmd = axisConfigurationCommands[i] + curParams[i].ToString();
-                    firmwareComm.SendCommand(configCmd, modeStepper, false, ref retStr);
-                    Thread.Sleep(cmdDelay);
-                }
+                curParams[i] = moveProf[cm, cn, i];
+                string configCmd = axisConfigurationCommands[i] + curParams[i].ToString();
+                firmwareComm.SendCommand(configCmd, modeStepper, false, ref retStr);
+                Thread.Sleep(cmdDelay);
             }
 
             firmwareComm.log.WriteToLog("Focus configurations - completed");
@@ -1084,7 +1081,7 @@ namespace Hardware
             // Par-focal offsets are in column 5, or column 6 while the lens magnifier is active.
             int ndxGF = (bLensMagnifier) ? 6 : 5;
             curZPos = zPos;
-            if (adjParZ)
+            if (adjParZ && (_CurrentLens >= 0))
                 zPos = zPos - focusData[_CurrentLens, ndxGF];
 
             // Any read refreshes the selected saved slot with the par-focal-relative position.
@@ -1102,7 +1099,7 @@ namespace Hardware
             zPos = curZPos;
 
             int ndxGF = (bLensMagnifier) ? 6 : 5;
-            if (adjParZ)
+            if (adjParZ && (_CurrentLens >= 0))
                 zPos = zPos - focusData[_CurrentLens, ndxGF];
             return true;
         }
@@ -1223,7 +1220,7 @@ namespace Hardware
                     // The query interval is swapped only for this move. savinterval holds the
                     // previous value until it is restored.
                     this.queryInterval = 20;
-                    Movefocus(stageMoveType.zDeltabackSlow, curZPos + delta, false);
+                    bRtn = Movefocus(stageMoveType.zDeltabackSlow, curZPos + delta, false);
                     this.queryInterval = savinterval;
                 }
             }
@@ -1654,10 +1651,12 @@ namespace Hardware
                             ;
                         }
                     }
-                    // A timeout returns without clearing stepperHoming or restoring the callback.
+                    // A timeout ends homing: stepperHoming is cleared and the callback restored.
                     if (Instrument.timeoutFlag || Instrument.commandSendError)
                     {
                         _currentState = hardwareState.hsERROR;
+                        stepperHoming = false;
+                        commandEndMethod = saveEndDel;
                         return false;
                     }
                 }

@@ -227,9 +227,11 @@ namespace Hardware.Tests
         {
             Focus f = NewFocus(1);
             Exec(f, hardwareCommands.zstream, new P { Objective = 1, PositionZ = 600, singleValue1 = 200 });
+            string r = null;
+            f.firmwareComm.SendCommand("#APAMZ100", comPort.enmCOMMode.normalMode, true, ref r);   // as a homing step might
             string[] got = Bench.Received(() => Exec(f, hardwareCommands.home, null));
             Assert.Equal(new[] { "#AHMZ", "#APGG", "#ASTZ" }, got.Take(3));
-            Assert.Equal("#APVMZ300", got.Last());
+            Assert.Equal(new[] { "#APVMZ300", "#APVNZ1", "#APAMZ2047" }, got.Skip(got.Length - 7).Take(3));   // the whole profile
             Assert.Equal(0, DeviceSteps(f));
             Assert.Equal(hardwareState.hsIDLE, f.CurrentState);
         }
@@ -263,6 +265,15 @@ namespace Hardware.Tests
             Assert.Equal(480f, get(0, true));
             Assert.Equal(500f, get(0, false));
             Assert.Equal(500f, get(1, false));
+        }
+
+        [Fact]
+        public void PositionReadWithoutObjectiveHasNoParfocalOffset()
+        {
+            Focus f = NewFocus(2);
+            Move(f, -1, 500);
+            Assert.Equal(500f, Get(f, hardwareCommands.position, new P { intValue1 = 0, boolValue = true }).PositionZ);
+            Assert.Equal(500f, Get(f, hardwareCommands.position, new P { intValue1 = 1, boolValue = true }).PositionZ);
         }
 
         [Fact]
