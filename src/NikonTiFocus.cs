@@ -733,8 +733,12 @@ namespace Hardware
             firmwareComm.log.WriteToLog("TiFocus configurations - start");
 
             int i = GetBaseMoveType(_CurrentMoveType);
-            TiFocusSpeed = IntToSpeed(TiFocusProf[_CurrentLens, i, 0]);
-            TiFocusTolerance = IntToTolerance(TiFocusProf[_CurrentLens, i, 1]);
+            // With no objective there is no profile row; the first move with one sets it.
+            if (_CurrentLens >= 0)
+            {
+                TiFocusSpeed = IntToSpeed(TiFocusProf[_CurrentLens, i, 0]);
+                TiFocusTolerance = IntToTolerance(TiFocusProf[_CurrentLens, i, 1]);
+            }
 
             firmwareComm.log.WriteToLog("TiFocus configurations - completed");
 
@@ -1070,7 +1074,7 @@ namespace Hardware
                         zMaxDiff = step;
                     }
                     
-                    Movefocus(stageMoveType.ZMove, (curZPos + zdelta), false);
+                    bSuccess = Movefocus(stageMoveType.ZMove, (curZPos + zdelta), false);
 
                     queryInterval = savinterval;
                 }
@@ -1447,7 +1451,11 @@ namespace Hardware
 
             int val = Convert.ToInt32(zPos / MicronsPerStep);
 
-            TiMoveAbsolute(val);
+            if (TiMoveAbsolute(val) == false)
+            {
+                _currentState = _savedState;
+                return false;
+            }
             SendCommandToFirmware("", "", "", moveTime);
             if (Instrument.commandThread != null)
             {

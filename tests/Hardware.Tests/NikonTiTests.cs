@@ -264,6 +264,27 @@ namespace Hardware.Tests
         }
 
         [Fact]
+        public void FocusStartsWithNoObjectiveAndFailsTheMovesTheDriveRefuses()
+        {
+            NikonTiFocus f = NewFocus(-1);
+            Run(f, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = 2, PositionZ = 3000 });
+            Assert.Equal(120000, Z);
+            Assert.Equal(TISCOPELib.EnumSpeed.Table1_Speed_Z_Gross, ZDrive._Speed);  // lens 2's Z move profile
+
+            // escaped on the microscope before the next driver starts: only the drive refuses its moves
+            ZDrive.ZEscape();
+            NikonTiFocus g = new NikonTiFocus();
+            g.CurrentLens = 2;
+            Assert.True(g.Initialize());
+            Run(g, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = 2, PositionZ = 2000 }, false);
+            Run(g, hardwareAction.Set, hardwareCommands.FocusMoveDepthOfField, new HP { Objective = 2, singleValue1 = 40 }, false);
+            Assert.Equal(0, Z);
+            Run(g, hardwareAction.SetI, hardwareCommands.AutoFocusRefocus, null);
+            Run(g, hardwareAction.Set, hardwareCommands.FocusSetPosZ, new HP { Objective = 2, PositionZ = 2000 });
+            Assert.Equal(80000, Z);
+        }
+
+        [Fact]
         public void LightPathMovesByPathAndByIndexAndReportsIt()
         {
             NikonTiLightPath lp = new NikonTiLightPath();
