@@ -274,13 +274,14 @@ namespace Hardware
                         switch (command)
                         {
                             #region AF
-                            // These autofocus commands are accepted but do nothing, and they leave
-                            // the state as Executing.
+                            // These autofocus commands are accepted but do nothing, and they return
+                            // the state to the saved one.
                             case hardwareCommands.FocusMove:
                             case hardwareCommands.AutoFocusMove:
                             case hardwareCommands.AutoFocusStep:
                             case hardwareCommands.AutoFocusEyepiece:
                             case hardwareCommands.AutoFocusEyepieceAdj:
+                                _currentState = _savedState;
                                 break;
                             case hardwareCommands.AutoFocusStart:
                                 if ((bSuccess = MovefocusAFstart(out zpos)) == true)

@@ -121,6 +121,7 @@ namespace Hardware.Tests
 
             p = Run(f, hardwareAction.Set, hardwareCommands.AutoFocusStart, new HP { Objective = 2 });
             Assert.Equal(1020f, p.PositionZ);
+            Run(f, hardwareAction.Set, hardwareCommands.AutoFocusMove, new HP { Objective = 2 });   // does nothing, and leaves it ready
             Run(f, hardwareAction.Set, hardwareCommands.FocusHome, new HP { Objective = 2 });
             Assert.Equal(40800, Z);
             Assert.Equal(TISCOPELib.EnumSpeed.Table3_Speed_Z_Standard, ZDrive._Speed);
