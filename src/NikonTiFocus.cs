@@ -22,7 +22,7 @@ namespace Hardware
 
         private MipParameter TiFocusMipPosition;
         private float TiDisplayOffset = 0;
-        private bool TiFocusPosChanged = false;
+        private volatile bool TiFocusPosChanged = false;
         private MipParameter TiFocusMipZEscape;
         private bool TiFocusZEscaped = false;
         private MipParameter TiFocusMipDialSens;
@@ -434,13 +434,13 @@ namespace Hardware
                             case hardwareCommands.FocusPosZ:
                                 // intValue1 == 1 returns the cached position without reading the
                                 // drive.
-                                if (parmsIn.intValue1 == 1)
+                                if ((parmsIn != null) && (parmsIn.intValue1 == 1))
                                 {
                                     bSuccess = GetPositionMem(out zpos, parmsIn.boolValue);
                                 }
                                 else
                                 {
-                                    bSuccess = GetPosition(out zpos, parmsIn.boolValue);  // position relative to ParZ
+                                    bSuccess = GetPosition(out zpos, (parmsIn != null) && parmsIn.boolValue);  // position relative to ParZ
                                 }
                                 hp.PositionZ = zpos;
                                 hp.singleValue1 = TiDisplayOffset;
@@ -877,7 +877,7 @@ namespace Hardware
         /// <summary>
         /// Reads the drive and refreshes curZPos. A reading of 0 is treated as no reading and keeps
         /// the cached value. With adjParZ the parfocal offset of the current lens is subtracted,
-        /// which needs _CurrentLens to be 0 or more.
+        /// none with no objective.
         /// </summary>
         private bool GetPosition(out float zPos, bool adjParZ)
         {
@@ -904,7 +904,7 @@ namespace Hardware
 
             if (adjParZ == true)
             {
-                zPos = zPos - focusData[_CurrentLens, parzindex];
+                zPos = zPos - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, parzindex]);
             }
 
             // When a save slot is selected, every position read also overwrites that slot with the
@@ -930,7 +930,7 @@ namespace Hardware
 
             if (adjParZ == true)
             {
-                zPos = zPos - focusData[_CurrentLens, parzindex];
+                zPos = zPos - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, parzindex]);
             }
 
             return true;
