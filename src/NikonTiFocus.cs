@@ -22,7 +22,7 @@ namespace Hardware
 
         private MipParameter TiFocusMipPosition;
         private float TiDisplayOffset = 0;
-        private bool TiFocusPosChanged = false;
+        private volatile bool TiFocusPosChanged = false;
         private MipParameter TiFocusMipZEscape;
         private bool TiFocusZEscaped = false;
         private MipParameter TiFocusMipDialSens;
@@ -274,13 +274,14 @@ namespace Hardware
                         switch (command)
                         {
                             #region AF
-                            // These autofocus commands are accepted but do nothing, and they leave
-                            // the state as Executing.
+                            // These autofocus commands are accepted but do nothing, and they return
+                            // the state to the saved one.
                             case hardwareCommands.FocusMove:
                             case hardwareCommands.AutoFocusMove:
                             case hardwareCommands.AutoFocusStep:
                             case hardwareCommands.AutoFocusEyepiece:
                             case hardwareCommands.AutoFocusEyepieceAdj:
+                                _currentState = _savedState;
                                 break;
                             case hardwareCommands.AutoFocusStart:
                                 if ((bSuccess = MovefocusAFstart(out zpos)) == true)
@@ -433,13 +434,13 @@ namespace Hardware
                             case hardwareCommands.FocusPosZ:
                                 // intValue1 == 1 returns the cached position without reading the
                                 // drive.
-                                if (parmsIn.intValue1 == 1)
+                                if ((parmsIn != null) && (parmsIn.intValue1 == 1))
                                 {
                                     bSuccess = GetPositionMem(out zpos, parmsIn.boolValue);
                                 }
                                 else
                                 {
-                                    bSuccess = GetPosition(out zpos, parmsIn.boolValue);  // position relative to ParZ
+                                    bSuccess = GetPosition(out zpos, (parmsIn != null) && parmsIn.boolValue);  // position relative to ParZ
                                 }
                                 hp.PositionZ = zpos;
                                 hp.singleValue1 = TiDisplayOffset;
@@ -733,8 +734,12 @@ namespace Hardware
             firmwareComm.log.WriteToLog("TiFocus configurations - start");
 
             int i = GetBaseMoveType(_CurrentMoveType);
-            TiFocusSpeed = IntToSpeed(TiFocusProf[_CurrentLens, i, 0]);
-            TiFocusTolerance = IntToTolerance(TiFocusProf[_CurrentLens, i, 1]);
+            // With no objective there is no profile row; the first move with one sets it.
+            if (_CurrentLens >= 0)
+            {
+                TiFocusSpeed = IntToSpeed(TiFocusProf[_CurrentLens, i, 0]);
+                TiFocusTolerance = IntToTolerance(TiFocusProf[_CurrentLens, i, 1]);
+            }
 
             firmwareComm.log.WriteToLog("TiFocus configurations - completed");
 
@@ -872,7 +877,7 @@ namespace Hardware
         /// <summary>
         /// Reads the drive and refreshes curZPos. A reading of 0 is treated as no reading and keeps
         /// the cached value. With adjParZ the parfocal offset of the current lens is subtracted,
-        /// which needs _CurrentLens to be 0 or more.
+        /// none with no objective.
         /// </summary>
         private bool GetPosition(out float zPos, bool adjParZ)
         {
@@ -899,7 +904,7 @@ namespace Hardware
 
             if (adjParZ == true)
             {
-                zPos = zPos - focusData[_CurrentLens, parzindex];
+                zPos = zPos - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, parzindex]);
             }
 
             // When a save slot is selected, every position read also overwrites that slot with the
@@ -925,7 +930,7 @@ namespace Hardware
 
             if (adjParZ == true)
             {
-                zPos = zPos - focusData[_CurrentLens, parzindex];
+                zPos = zPos - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, parzindex]);
             }
 
             return true;
@@ -1070,7 +1075,7 @@ namespace Hardware
                         zMaxDiff = step;
                     }
                     
-                    Movefocus(stageMoveType.ZMove, (curZPos + zdelta), false);
+                    bSuccess = Movefocus(stageMoveType.ZMove, (curZPos + zdelta), false);
 
                     queryInterval = savinterval;
                 }
@@ -1447,7 +1452,11 @@ namespace Hardware
 
             int val = Convert.ToInt32(zPos / MicronsPerStep);
 
-            TiMoveAbsolute(val);
+            if (TiMoveAbsolute(val) == false)
+            {
+                _currentState = _savedState;
+                return false;
+            }
             SendCommandToFirmware("", "", "", moveTime);
             if (Instrument.commandThread != null)
             {
