@@ -113,16 +113,16 @@ namespace Hardware
                         if (CurrentState == hardwareState.Idle)
                         {
                             // Set to Action before dispatch, so a second Execute during a move is
-                            // refused. The MOVE paths do not all reset it to Idle.
+                            // refused. Every path resets it to Idle.
                             CurrentState = hardwareState.Action;   // method is non-query type
                             switch (command)
                             {
                                 case hardwareCommands.SET_CONDENSER_TYPE:
                                     {
-                                        // A null parmsIn skips the command but leaves the state at
-                                        // Action and returns true.
+                                        // A null parmsIn skips the command, returns the state to
+                                        // Idle and returns true.
                                         if (parmsIn == null)
-                                            break;
+                                        { _currentState = hardwareState.Idle; break; }
 
                                         int condtype = parmsIn.intValue1;
                                         int currentObj = parmsIn.Objective;
@@ -136,9 +136,9 @@ namespace Hardware
                                 case hardwareCommands.MOVE_CONDENSER_TURRET:
                                     {
                                         if (parmsIn == null)
-                                            break;
+                                        { _currentState = hardwareState.Idle; break; }
                                         int newPos = parmsIn.intValue1;
-                                        MoveCondenserTurret(newPos);
+                                        retVal = MoveCondenserTurret(newPos);
                                         
                                         break;
                                     }
@@ -146,7 +146,7 @@ namespace Hardware
                                 case hardwareCommands.SET_CONDENSERTURRET_POSITION:
                                     {
                                         if (parmsIn == null)
-                                            break;
+                                        { _currentState = hardwareState.Idle; break; }
                                         // Any positive value steps forward. Zero or negative steps
                                         // backward.
                                         if(parmsIn.intValue1 > 0)
@@ -162,6 +162,7 @@ namespace Hardware
 
 
                                 default:
+                                    _currentState = hardwareState.Idle;
                                     break;
 
                             }
@@ -405,8 +406,7 @@ namespace Hardware
         /// </summary>
         bool MoveCondenserTurret(int newTurretPos)
         {
-            // Out-of-range positions return false without moving. Execute ignores this result, so
-            // the caller still receives true.
+            // Out-of-range positions return false without moving, and Execute returns false.
             if (newTurretPos < 1 || newTurretPos > MaxTurretPos)
             {
                 _currentState = hardwareState.Idle;
@@ -563,6 +563,7 @@ namespace Hardware
             catch (Exception exc)
             {
                 this.firmwareComm.log.WriteToLog("NikonTi Condenser Forward: " + exc.Message);
+                _currentState = hardwareState.Idle;
                 return false;
             }
             return true;
@@ -577,6 +578,7 @@ namespace Hardware
             catch (Exception exc)
             {
                 this.firmwareComm.log.WriteToLog("NikonTi Condenser Reverse: " + exc.Message);
+                _currentState = hardwareState.Idle;
                 return false;
             }
             return true;

@@ -128,7 +128,8 @@ namespace Hardware
 
         /// <summary>
         /// Execute and Get are refused unless the state is Idle. Execute marks the driver Busy
-        /// before dispatching. The move helpers set it back to Idle, and so do forward and reverse.
+        /// before dispatching. The move helpers set it back to Idle, and so do forward and reverse
+        /// and every command that moves nothing.
         /// </summary>
         public override bool Execute(hardwareAction action, hardwareCommands command, HardwareParameters parmsIn, out HardwareParameters parms)
         {
@@ -156,13 +157,16 @@ namespace Hardware
                     switch (command)
                     {
                         case hardwareCommands.NothingSpecific:
+                            CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.SetPosition:
                             if (parmsIn != null)
                             {
                                 int i = parmsIn.intValue1;
-                                MoveFluoTurret(i);
+                                status = MoveFluoTurret(i);
                             }
+                            else
+                                CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.SetZDir:
                             if (parmsIn != null)
@@ -172,6 +176,8 @@ namespace Hardware
                                 else
                                     status = TiFluoTurretReverse();
                             }
+                            else
+                                CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.Stop:
                             StopNow();
@@ -179,8 +185,11 @@ namespace Hardware
                         case hardwareCommands.MoveToFluoFilter:
                             if (parmsIn != null)
                                 status = MoveToFluoFilter(parmsIn.intValue1);
+                            else
+                                CurrentState = hardwareState.Idle;
                             break;
                         default:
+                            CurrentState = hardwareState.Idle;
                             break;
                     }
                 }

@@ -377,6 +377,22 @@ namespace Hardware.Tests
         }
 
         [Fact]
+        public void CondenserCommandThatIsRefusedFailsOrMovesNothingLeavesItIdle()
+        {
+            NikonTiCondenser c = new NikonTiCondenser();
+            Assert.True(c.Initialize());
+            TISCOPELib.CondenserCassette cc = NikonTi.Ti.CondenserCassette;
+
+            Run(c, hardwareAction.SetParmsVal, hardwareCommands.MOVE_CONDENSER_TURRET, new HP { intValue1 = 8 }, false);
+            Run(c, hardwareAction.SetParmsVal, hardwareCommands.MOVE_CONDENSER_TURRET, null);
+            Run(c, hardwareAction.SetParmsVal, hardwareCommands.NothingSpecific, null);
+            cc.Mounted = false;
+            Run(c, hardwareAction.SetParmsVal, hardwareCommands.SET_CONDENSERTURRET_POSITION, new HP { intValue1 = 1 }, false);
+            cc.Mounted = true;
+            Assert.Equal(1, Run(c, hardwareAction.GetParmsVal, hardwareCommands.GET_CONDENSER_POSITION, null).intValue1);
+        }
+
+        [Fact]
         public void FluoTurretMovesBySlotByFilterAndStepsThenStops()
         {
             NikonTiFluoTurret t = new NikonTiFluoTurret();
@@ -421,6 +437,19 @@ namespace Hardware.Tests
             Assert.Equal(7, db.Count);
             Assert.Equal(207, ((ComponentInfo)db[6]).Code);
             Assert.Equal(ComponentSource.Database, ((ComponentInfo)db[6]).ListedFrom);
+        }
+
+        [Fact]
+        public void FluoTurretCommandThatIsRefusedOrMovesNothingLeavesItIdle()
+        {
+            NikonTiFluoTurret t = new NikonTiFluoTurret();
+            Assert.True(t.Initialize());
+
+            Run(t, hardwareAction.Execute, hardwareCommands.SetPosition, new HP { intValue1 = 7 }, false);
+            Run(t, hardwareAction.Execute, hardwareCommands.SetPosition, null);
+            Run(t, hardwareAction.Execute, hardwareCommands.NothingSpecific, null);
+            Run(t, hardwareAction.Execute, hardwareCommands.Description, null);
+            Assert.Equal(1, Run(t, hardwareAction.Get, hardwareCommands.Position, null).intValue1);
         }
 
         [Fact]
