@@ -110,8 +110,7 @@ namespace Hardware
 
             /// <summary>
             /// Polls ThreadEndCondition with ExitString until it returns true or the timer fires.
-            /// On timeout the timer is disposed and a log line is written; the delegate is not
-            /// invoked.
+            /// On timeout the timer is disposed, a log line is written and the delegate is invoked.
             /// </summary>
             public void NikonTiQueryThread()
             {
@@ -148,6 +147,7 @@ namespace Hardware
                     {
                         timerr.Dispose();
                         comm.log.WriteToLog("NikonTiQueryThread: Timeout error.");
+                        InvokeThreadDelegate();
                     }
                 }
                 catch (Exception exception)

@@ -395,6 +395,7 @@ namespace Hardware
             if (!commandSent)
             {
                 string sMsg2 = firmwareComm.log.GetMessage((msgID)4043);// ID #4043: turret not moving
+                _currentState = hardwareState.Idle;
                 throw new Exception( sMsg2);
             }
             _currentState = hardwareState.Idle;
@@ -435,6 +436,7 @@ namespace Hardware
             if (!commandSent)
             {
                 string sMsg2 = firmwareComm.log.GetMessage((msgID)4043);// ID #4043: turret not moving
+                _currentState = hardwareState.Idle;
                 throw new Exception(sMsg2);
             }
             _currentState = hardwareState.Idle;

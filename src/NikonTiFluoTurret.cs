@@ -378,10 +378,11 @@ namespace Hardware
                 else
                     status = true;
             }
-            // If every attempt times out, an exception is thrown and the state is left unchanged.
+            // If every attempt times out, the state goes back to Idle and an exception is thrown.
             if(!status)
             {
                 string mesg = firmwareComm.log.GetMessage(FileManager.msgID.I4043);
+                _currentState = hardwareState.Idle;
                 throw new Exception(mesg);
             }
             _currentState = hardwareState.Idle;
@@ -424,6 +425,7 @@ namespace Hardware
             if (!status)
             {
                 string mesg = firmwareComm.log.GetMessage(FileManager.msgID.I4043);
+                _currentState = hardwareState.Idle;
                 throw new Exception(mesg);
             }
 
