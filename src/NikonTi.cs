@@ -212,8 +212,8 @@ namespace Hardware
 
             if (_CriticalState == hardwareCriticalState.NoCritical)
             {
-                // Ti is used when it is not null even if initialization failed.
-                if (NikonTiInitialized || (Ti != null))
+                // Only a microscope that was connected is disconnected.
+                if (NikonTiInitialized && (Ti != null))
                 {
                     NikonTiInitialized = false;
 
