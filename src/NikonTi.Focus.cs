@@ -266,10 +266,10 @@ namespace Hardware
             // a needed move is skipped.
             if (eLP != (EnumLightPath)(-1) && CurLightPathPosition != eLP)
             {
-                // The cache is updated before the drive is written. If the write throws, the cache
-                // already holds the new path, and a retry of the same selection will be skipped.
-                CurLightPathPosition = eLP;
+                // The cache is updated only after the drive is written, so a write that throws
+                // leaves it unchanged and a retry of the same selection is sent.
                 NikonTi.Ti.LightPathDrive.Position = (int)eLP;
+                CurLightPathPosition = eLP;
             }
         }
 
@@ -342,13 +342,13 @@ namespace Hardware
         }
         public bool ChangeLightPath(EnumLightPath eLP)
         {
-            // retval is never set to true, so this method and its siblings always return false.
-            // Callers cannot detect success from the return value.
+            // This method and its siblings return true only when the drive call succeeds.
             bool retval = false;
             if (TiLightPathIsMounted == false) { return retval; }
             try
             {
                 NikonTi.Ti.LightPathDrive.ChangeLightPath(eLP);
+                retval = true;
             }
             catch (Exception e)
             {
@@ -363,6 +363,7 @@ namespace Hardware
             try
             {
                 NikonTi.Ti.LightPathDrive.Forward();
+                retval = true;
             }
             catch (Exception e)
             {
@@ -377,6 +378,7 @@ namespace Hardware
             try
             {
                 NikonTi.Ti.LightPathDrive.Reverse();
+                retval = true;
             }
             catch (Exception e)
             {
@@ -407,6 +409,7 @@ namespace Hardware
             try
             {
                 NikonTi.Ti.LightPathDrive.DefineLightPathPort(eLP2, eLP4);
+                retval = true;
             }
             catch (Exception e)
             {

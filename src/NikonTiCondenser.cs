@@ -373,9 +373,9 @@ namespace Hardware
             // returning false.
             while (!commandSent && retryCount < MaxRetries)
             {
-                // The result of GotoCassettePosition is ignored. If the condenser is not mounted
-                // or the call fails, the loop only ends through the timeout flag.
-                GotoCassettePosition(newTurretPos);
+                // If the condenser is not mounted or the call fails, the move ends at once.
+                if (!GotoCassettePosition(newTurretPos))
+                { _currentState = hardwareState.Idle; return false; }
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
                 // TiCondenserPosition returns -1 on a read error, so a failing read keeps the loop
                 // waiting until timeout.
@@ -418,7 +418,8 @@ namespace Hardware
             int retryCount = 0;
             while (!commandSent && retryCount < MaxRetries)
             {
-                GotoCassettePosition(newTurretPos);
+                if (!GotoCassettePosition(newTurretPos))
+                { _currentState = hardwareState.Idle; return false; }
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
                 while (!HardwareBase.Instrument.timeoutFlag && TiCondenserPosition != newTurretPos)
                 {

@@ -363,7 +363,8 @@ namespace Hardware
             while (!status && retry < MaxRetries)
             {
                 
-                GotoFluoTurretPosition(TurretPosition);
+                if (!GotoFluoTurretPosition(TurretPosition))
+                { _currentState = hardwareState.Idle; return false; }
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
                 // A failed position read returns -1, which never matches a slot. The wait then
                 // ends only through the timeout flag.
@@ -408,7 +409,8 @@ namespace Hardware
 
             while (!status && retry < MaxRetries)
             {
-                GotoFluoTurretPosition(newTurretPos);
+                if (!GotoFluoTurretPosition(newTurretPos))
+                { _currentState = hardwareState.Idle; return false; }
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
 
                 while (!Instrument.timeoutFlag && 
@@ -546,7 +548,7 @@ namespace Hardware
 
         /// <summary>
         /// Returns false without moving when the turret is not mounted or the set fails. The
-        /// callers in this file ignore this result and rely on the timeout instead.
+        /// callers in this file then return false at once.
         /// </summary>
         private bool GotoFluoTurretPosition(int ftPos)
         {
