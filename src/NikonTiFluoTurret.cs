@@ -128,7 +128,8 @@ namespace Hardware
 
         /// <summary>
         /// Execute and Get are refused unless the state is Idle. Execute marks the driver Busy
-        /// before dispatching. The move helpers set it back to Idle, and so do forward and reverse.
+        /// before dispatching. The move helpers set it back to Idle, and so do forward and reverse
+        /// and every command that moves nothing.
         /// </summary>
         public override bool Execute(hardwareAction action, hardwareCommands command, HardwareParameters parmsIn, out HardwareParameters parms)
         {
@@ -156,13 +157,16 @@ namespace Hardware
                     switch (command)
                     {
                         case hardwareCommands.NothingSpecific:
+                            CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.SetPosition:
                             if (parmsIn != null)
                             {
                                 int i = parmsIn.intValue1;
-                                MoveFluoTurret(i);
+                                status = MoveFluoTurret(i);
                             }
+                            else
+                                CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.SetZDir:
                             if (parmsIn != null)
@@ -172,6 +176,8 @@ namespace Hardware
                                 else
                                     status = TiFluoTurretReverse();
                             }
+                            else
+                                CurrentState = hardwareState.Idle;
                             break;
                         case hardwareCommands.Stop:
                             StopNow();
@@ -179,8 +185,11 @@ namespace Hardware
                         case hardwareCommands.MoveToFluoFilter:
                             if (parmsIn != null)
                                 status = MoveToFluoFilter(parmsIn.intValue1);
+                            else
+                                CurrentState = hardwareState.Idle;
                             break;
                         default:
+                            CurrentState = hardwareState.Idle;
                             break;
                     }
                 }
@@ -354,7 +363,8 @@ namespace Hardware
             while (!status && retry < MaxRetries)
             {
                 
-                GotoFluoTurretPosition(TurretPosition);
+                if (!GotoFluoTurretPosition(TurretPosition))
+                { _currentState = hardwareState.Idle; return false; }
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
                 // A failed position read returns -1, which never matches a slot. The wait then
                 // ends only through the timeout flag.
@@ -369,10 +379,11 @@ namespace Hardware
                 else
                     status = true;
             }
-            // If every attempt times out, an exception is thrown and the state is left unchanged.
+            // If every attempt times out, the state goes back to Idle and an exception is thrown.
             if(!status)
             {
                 string mesg = firmwareComm.log.GetMessage(FileManager.msgID.I4043);
+                _currentState = hardwareState.Idle;
                 throw new Exception(mesg);
             }
             _currentState = hardwareState.Idle;
@@ -398,7 +409,8 @@ namespace Hardware
 
             while (!status && retry < MaxRetries)
             {
-                GotoFluoTurretPosition(newTurretPos);
+                if (!GotoFluoTurretPosition(newTurretPos))
+                { _currentState = hardwareState.Idle; return false; }
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
 
                 while (!Instrument.timeoutFlag && 
@@ -415,6 +427,7 @@ namespace Hardware
             if (!status)
             {
                 string mesg = firmwareComm.log.GetMessage(FileManager.msgID.I4043);
+                _currentState = hardwareState.Idle;
                 throw new Exception(mesg);
             }
 
@@ -535,7 +548,7 @@ namespace Hardware
 
         /// <summary>
         /// Returns false without moving when the turret is not mounted or the set fails. The
-        /// callers in this file ignore this result and rely on the timeout instead.
+        /// callers in this file then return false at once.
         /// </summary>
         private bool GotoFluoTurretPosition(int ftPos)
         {
