@@ -507,7 +507,9 @@ namespace Hardware
                                 {
                                     bRtn = Homefocus();
                                     // Homing can leave the controller with other parameters, so
-                                    // the slow profile is reapplied afterwards.
+                                    // the cache is cleared and the slow profile reapplied afterwards.
+                                    for (int i = 0; i < 12; i++)
+                                        curParams[i] = -1;
                                     SendConfigurationParameters();
                                     break;
                                 }
@@ -845,14 +847,17 @@ namespace Hardware
 
             firmwareComm.log.WriteToLog("Focus configurations - start");
 
-            // Every entry is sent, since homing can leave the controller with other values than
-            // curParams, the cache of what the controller was last told.
+            // curParams caches what the controller was last told. Any entry that still matches is
+            // skipped, so homing, which can change values behind this cache, clears it first.
             for (int i = 0; i < 12; i++)
             {
-                curParams[i] = moveProf[cm, cn, i];
-                string configCmd = axisConfigurationCommands[i] + curParams[i].ToString();
-                firmwareComm.SendCommand(configCmd, modeStepper, false, ref retStr);
-                Thread.Sleep(cmdDelay);
+                if (curParams[i] != moveProf[cm, cn, i])
+                {
+                    curParams[i] = moveProf[cm, cn, i];
+                    string configCmd = axisConfigurationCommands[i] + curParams[i].ToString();
+                    firmwareComm.SendCommand(configCmd, modeStepper, false, ref retStr);
+                    Thread.Sleep(cmdDelay);
+                }
             }
 
             firmwareComm.log.WriteToLog("Focus configurations - completed");

@@ -567,6 +567,9 @@ namespace Hardware
 
                             case hardwareCommands.Home:
                                 bSuccess = HomeStage();
+                                // Homing can leave the card with other parameters than the cache.
+                                for (int i = 0; i < 12; i++)
+                                    curParams[i] = -1;
                                 SendConfigurationParameters();
                                 break;
 
@@ -1077,18 +1080,19 @@ namespace Hardware
             int mvt = (int)_CurrentMoveType;
 
             firmwareComm.log.WriteToLog(msgID.StageMoveParametersStart);
-            // Every entry is sent, since homing can leave the controller with other values than
-            // curParams, the cache of what the controller was last told.
             for (int i = 0; i < 12; i++)
             {
-                curParams[i] = moveProf[obj, mvt, i];
-                command = axisConfigurationCommands[i] + curParams[i].ToString();
-                this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
-                Thread.Sleep(cmdDelay);
+                if (curParams[i] != moveProf[obj, mvt, i])
+                {
+                    curParams[i] = moveProf[obj, mvt, i];
+                    command = axisConfigurationCommands[i] + curParams[i].ToString();
+                    this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
+                    Thread.Sleep(cmdDelay);
 
-                command = axisConfigurationCommands[i + k] + curParams[i].ToString();
-                this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
-                Thread.Sleep(cmdDelay);
+                    command = axisConfigurationCommands[i + k] + curParams[i].ToString();
+                    this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
+                    Thread.Sleep(cmdDelay);
+                }
             }
             firmwareComm.log.WriteToLog(msgID.StageMoveParametersDone);
             Thread.Sleep(cmdDelay);
