@@ -18,8 +18,8 @@ namespace Hardware
 	public class CaptureDevice : Instrument, ICloneable
     {
         /// <summary>
-        /// Holds at most 7 initial commands across all matching XML entries; more than that
-        /// overflows the array in InitCaptureDevice.
+        /// Holds the initial commands across all matching XML entries; InitCaptureDevice grows it
+        /// to fit them.
         /// </summary>
         public string[] initCommands = new string[7];
 
@@ -111,6 +111,7 @@ namespace Hardware
                     (serial.Commands[m].CommandID ==
                     (int)HardwareConfiguration.Configure.InitialCommands))
                 {
+                    Array.Resize(ref initCommands, n + serial.Commands[m].Commandstrings.Length);
                     for (int i = 0; i < serial.Commands[m].Commandstrings.Length; i++)
                     {
                         initCommands[n++] = serial.Commands[m].Commandstrings[i];
@@ -124,9 +125,9 @@ namespace Hardware
 
                 for (int i = 0; i < n; i++)
                 {
-                    // A send failure stops the remaining commands, is only logged, and the method
-                    // still returns true.
-                    firmwareComm.SendCommand(initCommands[i], modeCaptureDevice, false, ref reply);
+                    // A send failure stops the remaining commands and the method returns false.
+                    if (firmwareComm.SendCommand(initCommands[i], modeCaptureDevice, false, ref reply) != COMErrorCode.Success)
+                        return false;
                 }
 
             }
@@ -135,6 +136,7 @@ namespace Hardware
                 errMsg = firmwareComm.log.GetLogMessage(FileManager.msgID.Ser_Exe_Fail);
                 exeMessage = string.Format(errMsg, "capture device initialization", ex.Message);
                 firmwareComm.log.WriteToLog(exeMessage);
+                return false;
             }
 
             return true;
@@ -163,9 +165,9 @@ namespace Hardware
             {
                 ret = true;
                 actualcommand = s.Substring(0, i);
-                // The mask is taken only when the whole string is longer than 8 characters; a
-                // shorter "CMD?4" keeps the default mask "0".
-                if (s.Length > 8)
+                // The mask is taken only when text follows the '?'; a bare "CMD?" keeps the
+                // default mask "0".
+                if (s.Length > i + 1)
                 {
                     bitmask = s.Substring(i + 1);
                 }

@@ -1,6 +1,7 @@
 // Stand-in for the serial devices of the microscope: one program that answers on the shared
 // serial link as each device does. socat runs it on a pseudo-terminal (devices.sh). Every command
-// is a line ending in a carriage return, and every command gets one reply line.
+// is a line ending in a carriage return, and every command gets one reply line, but one that a
+// device is set to leave unanswered (its key mute).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,10 +11,16 @@ namespace Devices
 {
     /// <summary>
     /// One device on the link. A test changes its state through devices.ctl in the working
-    /// directory, with lines "name.key=value".
+    /// directory, with lines "name.key=value"; every device takes the key mute.
     /// </summary>
     public abstract class Device
     {
+        /// <summary>
+        /// Key mute: the device leaves a command that starts with this text unanswered (none when
+        /// empty).
+        /// </summary>
+        public string Mute = "";
+
         public abstract string Name { get; }
         public abstract bool Handles(string command);
         public abstract string Reply(string command);
@@ -73,6 +80,8 @@ namespace Devices
                         }
                     }
                 }
+                if (devices.Exists(d => d.Mute != "" && command.StartsWith(d.Mute)))
+                    continue;
                 byte[] bytes = Encoding.ASCII.GetBytes(reply + "\r");
                 output.Write(bytes, 0, bytes.Length);
                 output.Flush();
@@ -95,8 +104,11 @@ namespace Devices
                     continue;
                 string name = entry.Substring(0, dot).Trim();
                 Device d = devices.Find(x => x.Name == name);
-                if (d != null)
-                    d.Set(entry.Substring(dot + 1, eq - dot - 1).Trim(), entry.Substring(eq + 1).Trim());
+                string key = entry.Substring(dot + 1, eq - dot - 1).Trim();
+                if (d != null && key == "mute")
+                    d.Mute = entry.Substring(eq + 1).Trim();
+                else if (d != null)
+                    d.Set(key, entry.Substring(eq + 1).Trim());
             }
         }
     }

@@ -179,5 +179,25 @@ namespace Hardware.Tests
             Assert.Equal(new[] { 1500f, -2500f, 12000f }, new[] { o.PositionX, o.PositionY, o.singleValue1 });
             Assert.Equal(0f, Position(r).PositionZ);
         }
+
+        // The capture device (CaptureDevice, the base of CapRobot).
+
+        [Fact]
+        public void InitCaptureDeviceSendsMoreThanSevenInitialCommandsAndFailsOnOneUnanswered()
+        {
+            CapRobot r = new CapRobot();
+            string eight = string.Concat(Enumerable.Repeat("<string>/E1</string>", 8));
+            Bench.WithConfig("hardwareoperations.xml", "<string>/E1</string>", eight, () =>
+                Assert.Equal(Enumerable.Repeat("/E1", 8), Bench.Received(() => Assert.True(r.InitCaptureDevice()))));
+            Bench.Control("caprobot.mute", "/E");
+            try
+            {
+                Assert.Equal(new[] { "/E1" }, Bench.Received(() => Assert.False(r.InitCaptureDevice())));
+            }
+            finally
+            {
+                Bench.Control("caprobot.mute", "");
+            }
+        }
     }
 }
