@@ -190,7 +190,7 @@ namespace Hardware
 
 				if (action == hardwareAction.haDo)
 				{
-					if (CurrentState != hardwareState.HardwareIdle)
+					if (CurrentState != hardwareState.HardwareIdle && command != hardwareCommands.hcStop)
 					{
 						string msg=firmwareComm.log.GetMessage(msgID.CommandExecFailBusy);
 						throw new System.Exception(string.Format(msg, "Turret","Execute"));
@@ -282,8 +282,8 @@ namespace Hardware
 		}
 
 		/// <summary>
-		/// Runs the move and its query on a new thread. If no end method was supplied, endOfThread
-		/// restores the state when the thread ends.
+		/// Runs the move and its query on a new thread. endOfThread restores the state when the
+		/// thread ends, then an end method the caller supplied is called.
 		/// </summary>
 		public override bool SendCommandToFirmware(string c1, string c2, string exp, int timerperiod)
 		{
@@ -293,7 +293,7 @@ namespace Hardware
 			ftc.timerPeriod = timerperiod;
 			ftc.waitBetweenCommandsPeriod = queryInterval;
 			if (commandEndMethod != null)
-				ftc.commandEndMethod = commandEndMethod;
+				ftc.commandEndMethod = new instrumentDelegate(endOfThread) + commandEndMethod;
 			else
 				ftc.commandEndMethod = new instrumentDelegate(endOfThread);
 			ftc.threadEndCondition = null;
@@ -337,9 +337,11 @@ namespace Hardware
 			int counter=0;
 			
 
-			commandEndMethod = null;
-
-			if (!GetCommandIndex(out cmdIndex)) return false;
+			if (!GetCommandIndex(out cmdIndex))
+			{
+				CurrentState = hardwareState.HardwareIdle;
+				return false;
+			}
 			
 			// The target position digit is appended to the move command, and the thread waits for
 			// a reply of the query command followed by that digit.
@@ -380,6 +382,7 @@ namespace Hardware
 			// Callbacks are cleared after every move, so callers must set them again before the
 			// next move.
 			actioncallbackMethod = null; // always invalidate at the end of execution.
+			commandEndMethod = null;
 			if (!ret)
 			{
 				msg = firmwareComm.log.GetMessage(msgID.ChangingObjective);

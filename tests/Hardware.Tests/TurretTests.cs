@@ -63,6 +63,8 @@ namespace Hardware.Tests
             Turret40X t = Ready<Turret40X>();
             List<Tuple<hardwareType, hardwareState>> states = new List<Tuple<hardwareType, hardwareState>>();
             t.statuscallbackMethod = (type, state) => states.Add(Tuple.Create(type, state));
+            List<hardwareState> ends = new List<hardwareState>();
+            t.commandEndMethod = state => ends.Add(state);
 
             string[] got = Move(t);
 
@@ -70,6 +72,7 @@ namespace Hardware.Tests
             Assert.Equal(new[] { "TP", "TC4" }, got.Take(2));
             Assert.True(got.Skip(2).All(c => c == "TP") && got.Length > 2);
             Assert.Equal(new[] { Tuple.Create(hardwareType.Turret, hardwareState.Idle) }, states);
+            Assert.Equal(new[] { hardwareState.Idle }, ends.ToArray());
             Assert.Equal(hardwareState.Idle, t.CurrentState);
             string[] query = Bench.Received(() => Assert.Equal(4, Get(t, hardwareCommands.hcGetPosition).Objective));
             Assert.Equal(new[] { "TP" }, query);
@@ -127,6 +130,23 @@ namespace Hardware.Tests
             Assert.Equal(new[] { Tuple.Create(callbackAction.caSleep, 1000f), Tuple.Create(callbackAction.caSleep, 1000f) }, actions);
             Assert.Equal(new[] { Tuple.Create(hardwareType.Turret, hardwareState.Error) }, states);
             Assert.Equal(2, Get(Ready<Turret10X>(), hardwareCommands.hcGetPosition).Objective);
+        }
+
+        [Fact]
+        public void AMoveWithNoPositionReplyFailsAndLeavesTheTurretFree()
+        {
+            Turret40X t = Ready<Turret40X>();
+            HardwareParameters p;
+            Bench.Control("turret.mute", "TP");
+            try
+            {
+                Assert.Equal(new[] { "TP", "TP", "TP", "TP" }, Bench.Received(() => Assert.False(t.Execute(hardwareAction.haDo, hardwareCommands.hcMove, null, out p))));
+            }
+            finally
+            {
+                Bench.Control("turret.mute", "");
+            }
+            Move(t);
         }
 
         [Fact]
