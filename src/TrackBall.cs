@@ -29,6 +29,7 @@ namespace Hardware
 		private Timer queryTimer;
 		private TimerCallback timerDelegate;
 		private AutoResetEvent autoEvent;
+		private object timerLock = new object();
 		private float curXPos;
 		private float curYPos;
 		private bool stageMoving = false;
@@ -125,7 +126,7 @@ namespace Hardware
 				if (_isSwitchedOn)
 				{
 					_isSwitchedOn=false;
-					queryTimer.Dispose();
+					lock (timerLock) queryTimer.Dispose();
 
 					// The switch-off command is sent only while the critical state is normal; the
 					// timer is disposed either way.
@@ -304,7 +305,7 @@ namespace Hardware
 			// overlapping with the next tick.
 			procRunning=true;
 
-			queryTimer.Change(Timeout.Infinite, Timeout.Infinite);			
+			lock (timerLock) if (_isSwitchedOn) queryTimer.Change(Timeout.Infinite, Timeout.Infinite);			
 
 			float tmpCurXPos=0, tmpCurYPos=0;
 
@@ -321,7 +322,7 @@ namespace Hardware
 			{
 				procRunning=false;
                 firmwareComm.log.WriteToLog(msgID.QueryTrackBallFailed);
-				if (_isSwitchedOn) queryTimer.Change(200,200);
+				lock (timerLock) if (_isSwitchedOn) queryTimer.Change(200,200);
 				return;
 			}
 
@@ -370,8 +371,8 @@ namespace Hardware
 			procRunning=false;
 
 			// The timer is restarted only while switched on, so a switch-off during the query
-			// leaves it stopped.
-			if (_isSwitchedOn) queryTimer.Change(200,200);
+			// leaves it stopped; the lock keeps a switch-off from disposing it in between.
+			lock (timerLock) if (_isSwitchedOn) queryTimer.Change(200,200);
 		}
 
 		#endregion
@@ -398,15 +399,15 @@ namespace Hardware
                 firmwareComm.SendCommand(cmd, comPort.enmCOMMode.SEND_CMD_ONLY, true, ref returnString);
 
 				// The reply must hold "@t", one lens digit and two seven-character coordinate
-				// fields, 20 characters from pos in all.
-				if (returnString.Length > 18)
+				// fields, 17 characters from pos in all.
+				if (returnString.Length > 16)
 				{
 
 					int pos = returnString.IndexOf("@t");
 
 					if (pos >= 0)
 					{
-                        firmwareComm.log.WriteToLog(returnString.Substring(pos,20));
+                        firmwareComm.log.WriteToLog(returnString.Substring(pos));
 
 						char c = Convert.ToChar(returnString.Substring(pos+2,1));
 						// The digit after "@t" packs both lenses, as tens and units of its value
@@ -438,7 +439,7 @@ namespace Hardware
 			// runs against a trackball that is turning off.
 			if (!_isSwitchedOn)
 			{
-				if (queryTimer != null) queryTimer.Dispose();
+				if (queryTimer != null) lock (timerLock) queryTimer.Dispose();
 				System.Threading.Thread.Sleep(10);
 			}
             

@@ -8,8 +8,8 @@ namespace Devices
     ///   @t   poll: while on, reply @t + code + X + Y, where code is the character '0' + current
     ///        objective position * 10 + target position, and X, Y are the counts (7 digits each)
     ///        kept within the registration limits, then the number of polls since switch-on
-    ///        (3 digits, modulo 1000), which the driver logs but does not read; while off, reply
-    ///        @t alone.
+    ///        (3 digits, modulo 1000, unless the key count is 0), which the driver logs but does
+    ///        not read; while off, reply @t alone.
     /// </summary>
     public class TrackBall : Device
     {
@@ -17,6 +17,7 @@ namespace Devices
         private int polls = 0;
         private int x = 0, y = 0;
         private int current = 0, target = 0;
+        private bool count = true;
         private int minX = 0, maxX = 9999999, minY = 0, maxY = 9999999;
 
         public override string Name { get { return "trackball"; } }
@@ -39,7 +40,7 @@ namespace Devices
                     return "@t";
                 polls = (polls + 1) % 1000;
                 return "@t" + (char)('0' + current * 10 + target) + Clamp(x, minX, maxX).ToString("0000000")
-                    + Clamp(y, minY, maxY).ToString("0000000") + polls.ToString("000");
+                    + Clamp(y, minY, maxY).ToString("0000000") + (count ? polls.ToString("000") : "");
             }
             if (command == "@n" || command == "@f")
             {
@@ -61,7 +62,8 @@ namespace Devices
         }
 
         /// <summary>
-        /// Keys: x, y (counts), current, target (objective positions 0-6, 0 for none).
+        /// Keys: x, y (counts), current, target (objective positions 0-6, 0 for none), count (0: the
+        /// poll reply ends after Y).
         /// </summary>
         public override void Set(string key, string value)
         {
@@ -76,6 +78,8 @@ namespace Devices
                 current = v;
             else if (key == "target")
                 target = v;
+            else if (key == "count")
+                count = v != 0;
         }
     }
 }

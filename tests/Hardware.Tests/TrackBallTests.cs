@@ -150,6 +150,23 @@ namespace Hardware.Tests
         }
 
         [Fact]
+        public void AReplyEndingWithThePositionRecordUpdatesThePosition()
+        {
+            Bench.Control("trackball.count", "0");
+            TrackBall tb = Ready(2000, 3000, 0, 0);
+            try
+            {
+                Switch(tb, 1);
+                Assert.Contains(Call(callbackAction.caStageMoved, 2000, 3000), WaitFor(callbackAction.caStageMoved));
+            }
+            finally
+            {
+                Switch(tb, 0);
+                Bench.Control("trackball.count", "1");
+            }
+        }
+
+        [Fact]
         public void ShutdownDuringAPollStopsPollingAndSwitchesOff()
         {
             TrackBall tb = Ready(1000, 1000, 0, 0);
