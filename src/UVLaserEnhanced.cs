@@ -47,18 +47,19 @@ namespace Hardware
             FileManager.ehLaserThresholdSerializer laserThreshold = new ehLaserThresholdSerializer();
             FileManager.fileManager filemgr = new fileManager();
             string filename = filemgr.GetXMLFilename(XMLFile.eh_laser_threshold_enhanced, false);
+            FileStream fs = null;
             try
             {
                 // Any open or parse failure leaves the default serializer object, so the threshold
                 // then comes from that object's default.
-                FileStream fs = new FileStream(filename, FileMode.Open);
+                fs = new FileStream(filename, FileMode.Open);
                 XmlSerializer formatter = new XmlSerializer(typeof(FileManager.ehLaserThresholdSerializer));
                 laserThreshold = (FileManager.ehLaserThresholdSerializer)formatter.Deserialize(fs);
                 fs.Close();
             }
             catch
             {
-
+                if (fs != null) fs.Close();
             }
             // The value is scaled by ten, so 33.0 in the file becomes 330 and is sent as "330".
             this.uvEmitthreshold = (int)(laserThreshold.uvEmitThreshold * 10f);
@@ -248,12 +249,13 @@ namespace Hardware
         }
 
         /// <summary>
-        /// The duration is in milliseconds and blocks the calling thread. Send results are ignored,
-        /// and the method always returns true.
+        /// The duration is in milliseconds and blocks the calling thread. A failed pre-cut setup
+        /// returns false with nothing fired; the other send results are ignored.
         /// </summary>
         public bool FireSingleLaserShot(int durationInMiniSec)
         {
-            this.PreCutCommanding();
+            if (!this.PreCutCommanding())
+                return false;
             this.UVSetPower2(this.uvLaserPower);
             this.UVSendStandbyCmd(1);
             System.Threading.Thread.Sleep(durationInMiniSec);
@@ -281,7 +283,8 @@ namespace Hardware
 
         public bool TurnOnLaser()
         {
-            this.PreCutCommanding();
+            if (!this.PreCutCommanding())
+                return false;
             this.UVSetPower2(this.uvLaserPower);
             this.UVSendStandbyCmd(1);
             return true;

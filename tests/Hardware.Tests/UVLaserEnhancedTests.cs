@@ -85,6 +85,26 @@ namespace Hardware.Tests
         }
 
         [Fact]
+        public void ThresholdUnansweredFiresNothing()
+        {
+            UVLaserEnhanced uv = Ready();
+            Run(uv, hardwareAction.heCommand, hardwareCommands.heLaserPower, power: 500);
+            Bench.Control("uv.mute", "&i1");
+            try
+            {
+                Assert.Equal(new[] { "&i1330", "&i1330" }, Bench.Received(() =>
+                {
+                    Assert.False(uv.TurnOnLaser());
+                    Assert.False(uv.FireSingleLaserShot(50));
+                }));
+            }
+            finally
+            {
+                Bench.Control("uv.mute", "");
+            }
+        }
+
+        [Fact]
         public void PulseFrequencyIsSentInFourDigits()
         {
             UVLaserEnhanced uv = Ready();
