@@ -409,9 +409,8 @@ namespace Hardware
             uvLaserPower = uvPowerPct * 255 / 100;
             if (uvLaserPower < 1) uvLaserPower = 1;
 
-            // Power is resent only while firing. actualUVPower is 0 after a shot off, and the
-            // check for more than 1 skips the minimum value.
-            if (this.actualUVPower != uvLaserPower && this.actualUVPower > 1)
+            // Power is resent only while firing. actualUVPower is 0 after a shot off.
+            if (this.actualUVPower != uvLaserPower && this.actualUVPower > 0)
             {
                 this.UVShotOn(uvLaserPower, capInView);
             }

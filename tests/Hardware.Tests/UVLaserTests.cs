@@ -113,7 +113,7 @@ namespace Hardware.Tests
             Assert.Empty(Command(uv, hardwareCommands.heLaserPower, power: 150));
             Assert.Equal(new[] { "&q", "&p102" }, Command(uv, hardwareCommands.heLaserPower, power: 40));
             Assert.Equal(new[] { "&q", "&p001" }, Command(uv, hardwareCommands.heLaserPower, power: -5));
-            Assert.Empty(Command(uv, hardwareCommands.heLaserPower, power: 50));   // not resent from 1
+            Assert.Equal(new[] { "&q", "&p127" }, Command(uv, hardwareCommands.heLaserPower, power: 50));   // resent from 1 too
             Command(uv, hardwareCommands.heEmitEnable, 0);
         }
 
