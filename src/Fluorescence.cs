@@ -261,9 +261,7 @@ namespace Hardware
                                 retVal = ClearAlarm();
                                 break;
                             case hardwareCommands.LOCKFRONTPANEL:
-                                // The result of LockFrontPanel is not kept, so this call always
-                                // reports true.
-                                LockFrontPanel(parmsIn.boolValue);
+                                retVal = LockFrontPanel(parmsIn.boolValue);
                                 break;
                             case hardwareCommands.LAMPON:
                                 retVal = LampOn((parmsIn.OnOff == (int)enumOnOffType.ON), out ret.stringValue);
@@ -603,6 +601,8 @@ namespace Hardware
                     this.flLampHours = Convert.ToInt32(retstr);
                     vals.lamphours = this.flLampHours;
                 }
+                else
+                    retVal = false;
             }
             if (getindex == (int)fluorGetState.ALL || getindex == (int)fluorGetState.INTENSITY)
             {
@@ -611,6 +611,8 @@ namespace Hardware
                     this.flIntensity = Convert.ToInt32(retstr);
                     vals.intensity = this.flIntensity;
                 }
+                else
+                    retVal = false;
             }
             if (getindex == (int)fluorGetState.ALL || getindex == (int)fluorGetState.EXPOSTIME)
             {
@@ -619,6 +621,8 @@ namespace Hardware
                     this.flExposureTime = Convert.ToInt32(retstr);
                     vals.exposuretime = this.flExposureTime;
                 }
+                else
+                    retVal = false;
             }
             if (getindex == (int)fluorGetState.ALL || getindex == (int)fluorGetState.UNITSTATUS)
             {
@@ -626,6 +630,8 @@ namespace Hardware
                 {
                     vals.unitstatus = Convert.ToInt32(retstr);
                 }
+                else
+                    retVal = false;
             }
             
             return retVal;
@@ -776,11 +782,11 @@ namespace Hardware
             
             fluorUnitStatus ustat;
             // If the status cannot be read, this check is skipped and the shutter command is still
-            // sent. A readable status showing the lamp not ready returns false with an empty error
-            // string.
+            // sent. A readable status showing the lamp not ready refuses an opening with false and
+            // an empty error string; a close is still sent.
             if (GetUnitStatus(out ustat))
             {
-                if (!ustat.LampReady)
+                if (bOpen && !ustat.LampReady)
                     return false;
             }
 

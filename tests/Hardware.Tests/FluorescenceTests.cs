@@ -122,6 +122,12 @@ namespace Hardware.Tests
             Assert.Equal(new[] { "+QS", "+CS" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.SHUTTEROPEN, 0, out text))));
             s = Status(f);
             Assert.True(!s.Shutter && s.ShutterHome);
+
+            // A shutter left open when the lamp goes off still closes.
+            Assert.True(Set(f, hardwareCommands.SHUTTEROPEN, 1, out text));
+            Lamp(f, false);
+            Assert.Equal(new[] { "+QS", "+CS" }, Bench.Received(() => Assert.True(Set(f, hardwareCommands.SHUTTEROPEN, 0, out text))));
+            Assert.False(Status(f).Shutter);
         }
 
         private static void ShutterClosesBy(Fluorescence f, double seconds)
