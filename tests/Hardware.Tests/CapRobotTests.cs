@@ -186,14 +186,14 @@ namespace Hardware.Tests
             r.moveTime = 100;   // the move down takes 300 ms on the stand-in
             Assert.False(r.Execute(hardwareAction.actionSET, hardwareCommands.CMD_MOVEEX, new P { intValue1 = 2 }, out o));
             r = NewRobot();
-            Bench.Control("caprobot.silent", "/Q");   // homing never hears the home switch
+            Bench.Control("caprobot.mute", "/Q");   // homing never hears the home switch
             try
             {
                 Assert.False(r.Execute(hardwareAction.actionSET, hardwareCommands.CMD_HOME, null, out o));
             }
             finally
             {
-                Bench.Control("caprobot.silent", "");
+                Bench.Control("caprobot.mute", "");
             }
         }
 
@@ -209,6 +209,26 @@ namespace Hardware.Tests
             o = Get(r, hardwareCommands.CMD_GET_OFFSET);
             Assert.Equal(new[] { 1500f, -2500f, 12000f }, new[] { o.PositionX, o.PositionY, o.singleValue1 });
             Assert.Equal(0f, Position(r).PositionZ);
+        }
+
+        // The capture device (CaptureDevice, the base of CapRobot).
+
+        [Fact]
+        public void InitCaptureDeviceSendsMoreThanSevenInitialCommandsAndFailsOnOneUnanswered()
+        {
+            CapRobot r = new CapRobot();
+            string eight = string.Concat(Enumerable.Repeat("<string>/E1</string>", 8));
+            Bench.WithConfig("hardwareoperations.xml", "<string>/E1</string>", eight, () =>
+                Assert.Equal(Enumerable.Repeat("/E1", 8), Bench.Received(() => Assert.True(r.InitCaptureDevice()))));
+            Bench.Control("caprobot.mute", "/E");
+            try
+            {
+                Assert.Equal(new[] { "/E1" }, Bench.Received(() => Assert.False(r.InitCaptureDevice())));
+            }
+            finally
+            {
+                Bench.Control("caprobot.mute", "");
+            }
         }
     }
 }

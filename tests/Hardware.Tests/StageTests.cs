@@ -403,14 +403,14 @@ namespace Hardware.Tests
         public void FailedStepperInitFailsInitializeAndIsRetried()
         {
             StepperCard.StepperInitialized = false;
-            Bench.Control("stepper.silent", "#ARSA");
+            Bench.Control("stepper.mute", "#ARSA");
             try
             {
                 Assert.Throws<Exception>(() => new Stage().Initialize());
             }
             finally
             {
-                Bench.Control("stepper.silent", "");
+                Bench.Control("stepper.mute", "");
             }
             Assert.Equal("#ARSA", Bench.Received(() => NewStage(0))[0]);
         }
@@ -429,14 +429,14 @@ namespace Hardware.Tests
         public void AfterAFailedHomeALimitSwitchHitStillEndsTheWait()
         {
             Stage s = NewStage(0);
-            Bench.Control("stepper.silent", "#ASTX");   // the homing wait fails
+            Bench.Control("stepper.mute", "#ASTX");   // the homing wait fails
             try
             {
                 Run(s, Set, C.Home, At(0, 0, 0), false);
             }
             finally
             {
-                Bench.Control("stepper.silent", "");
+                Bench.Control("stepper.mute", "");
             }
             s.StopNow();
             s.moveTime = 2000;
