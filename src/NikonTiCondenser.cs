@@ -386,6 +386,7 @@ namespace Hardware
                 if (HardwareBase.Instrument.timeoutFlag)
                 {
                     retryCount++;
+                    KillCommandThread();
                 }
                 else
                 {
@@ -428,6 +429,7 @@ namespace Hardware
                 if (HardwareBase.Instrument.timeoutFlag)
                 {
                     retryCount++;
+                    KillCommandThread();
                 }
                 else
                 {

@@ -375,7 +375,10 @@ namespace Hardware
                 }
                 
                 if (Instrument.timeoutFlag)
+                {
                     retry++;
+                    KillCommandThread();
+                }
                 else
                     status = true;
             }
@@ -420,7 +423,10 @@ namespace Hardware
                 }
 
                 if (Instrument.timeoutFlag)
+                {
                     retry++;
+                    KillCommandThread();
+                }
                 else
                     status=true;
             }

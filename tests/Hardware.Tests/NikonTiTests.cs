@@ -415,19 +415,20 @@ namespace Hardware.Tests
         }
 
         [Fact]
-        public void CondenserMoveThatNeverArrivesReportsErrorToTheEndCallbackAndLeavesItIdle()
+        public void CondenserMoveThatNeverArrivesReportsErrorToTheStatusCallbackAndLeavesItIdle()
         {
             NikonTiCondenser c = new NikonTiCondenser();
             Assert.True(c.Initialize());
             TISCOPELib.CondenserCassette cc = NikonTi.Ti.CondenserCassette;
             hardwareState? end = null;
-            c.commandEndMethod = s => end = s;
+            c.statuscallbackMethod = (t, s) => end = s;
 
             cc.Jammed = true;
             HP p;
             Assert.Throws<Exception>(() => c.Execute(hardwareAction.SetParmsVal, hardwareCommands.MOVE_CONDENSER_TURRET, new HP { intValue1 = 3 }, out p));
             Instrument.commandThread.Join();
             Assert.Equal(hardwareState.Error, end);
+            Assert.Equal(hardwareState.Idle, c.CurrentState);
             cc.Jammed = false;
             Run(c, hardwareAction.SetParmsVal, hardwareCommands.MOVE_CONDENSER_TURRET, new HP { intValue1 = 3 });
             Assert.Equal(3, cc.Position);
