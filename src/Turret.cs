@@ -46,6 +46,7 @@ namespace Hardware
 		public int objective100XPosition=0;
 		public int moveTime=15000;
 		private int MaxRetries=3;
+		private volatile bool stopRequested=false;	// set by a stop through Execute; ends a move's retries.
 			
 		/// <summary>
 		/// Constructor
@@ -203,6 +204,7 @@ namespace Hardware
 					switch (command)
 					{
 						case hardwareCommands.hcStop:
+							stopRequested=true;
 							StopNow();
 							break;
 
@@ -335,6 +337,7 @@ namespace Hardware
 			bool ret=false;
 			moveCommandIndex cmdIndex;
 			int counter=0;
+			stopRequested=false;
 			
 
 			if (!GetCommandIndex(out cmdIndex))
@@ -352,8 +355,8 @@ namespace Hardware
 			string msg;
 
 			// Each retry first stops the turret and asks the caller to sleep for 1000 ms. After
-			// MaxRetries timeouts, the method throws.
-			while (!ret && counter < MaxRetries)
+			// MaxRetries timeouts, or a stop through Execute, the method throws.
+			while (!ret && counter < MaxRetries && !stopRequested)
 			{
 				if (counter >0)
 				{
@@ -374,6 +377,8 @@ namespace Hardware
 				}
 				else ret=true;
 			}
+			// The stopped attempt ends in a timeout; the turret stays idle as the stop left it.
+			if (stopRequested) _currentState = hardwareState.HardwareIdle;
             if (statuscallbackMethod != null)
             {
                 statuscallbackMethod(hardwareType.Turret, (ret) ? hardwareState.HardwareIdle : hardwareState.Error);

@@ -100,6 +100,23 @@ namespace Hardware.Tests
             Assert.Equal(new[] { "TS" }, got);
             Assert.Equal(hardwareState.Idle, t.CurrentState);
             Assert.InRange(Get(t, hardwareCommands.hcGetPosition).Objective, 1, 6);
+
+            // A stop during a move ends it there: the move fails and is not sent again.
+            Move(Ready<Turret4X>());
+            Exception moveEx = null;
+            got = Bench.Received(() =>
+            {
+                HardwareParameters mp;
+                Thread move = new Thread(() => moveEx = Record.Exception(() => t.Execute(hardwareAction.haDo, hardwareCommands.hcMove, null, out mp)));
+                move.Start();
+                Thread.Sleep(400);
+                Assert.True(t.Execute(hardwareAction.haDo, hardwareCommands.hcStop, null, out p));
+                move.Join();
+            });
+            Assert.NotNull(moveEx);
+            Assert.Equal(1, got.Count(c => c == "TC5"));
+            Assert.NotEqual(5, Get(t, hardwareCommands.hcGetPosition).Objective);
+            Move(t);
         }
 
         [Fact]
