@@ -178,7 +178,6 @@ namespace Hardware
             forcedStopCut = true;
 
             Thread.Sleep(cmdDelay);
-            bool bSuccess = true;
             string reply = null, command;
             for(int i = 0; i < stopCommands.Length; i++)
             {
@@ -189,7 +188,7 @@ namespace Hardware
             firmwareComm.log.WriteToLog(msgID.HardwareStageStopped);
             Thread.Sleep(cmdDelay);
            _currentState = hardwareState.Idle;
-            return bSuccess;
+            return true;
         }
 
         /// <summary>
@@ -225,18 +224,18 @@ namespace Hardware
             if (firmwareComm.simulate)
                 return true;
 
-            bool isAdd = false;
+            bool waitForClear = false;
             if (s[0] == '-')
-                isAdd = true;
+                waitForClear = true;
 
             int testVal = Convert.ToInt32(s);
             testVal = Math.Abs(testVal);
 
             if (firmwareComm.commandReturnString.Length > 5)
             {
-                int bit1, bit2;
-                GetReplyDigits(out bit1, out bit2);
-                if (!stepperHoming && !GetStepperStatus(bit1, bit2, out CurrentStepperStatus))
+                int status, switches;
+                GetReplyDigits(out status, out switches);
+                if (!stepperHoming && !GetStepperStatus(status, switches, out CurrentStepperStatus))
                 {
                     string errS = firmwareComm.log.GetLogMessage(msgID.StepperStatusUnknown);
                     if (CurrentStepperStatus == stepperStatus.AtLeftLimit)
@@ -247,10 +246,10 @@ namespace Hardware
                     return true;
                 }
 
-                if (isAdd == false)
-                    return ((bit1 & testVal) == testVal);
+                if (waitForClear == false)
+                    return ((status & testVal) == testVal);
                 else
-                    return (!((bit1 & testVal) == testVal));
+                    return (!((status & testVal) == testVal));
         
             }
             else
@@ -320,7 +319,7 @@ namespace Hardware
 
             // m is reset for each command group, but k is not, so init strings from several groups
             // are added together.
-            int k = 0; int m = 0, h; ;
+            int k = 0; int m = 0, h;
             for (int i = 0; i < ho.Commands.Length; i++)
             {
                 m = 0;
@@ -454,7 +453,7 @@ namespace Hardware
             string s;
             string r="";
             int i;
-            string useA;
+            string msgFormat;
 
             try
             {
@@ -471,8 +470,8 @@ namespace Hardware
             }
             catch (Exception e)
             {
-                useA = firmwareComm.log.GetLogMessage(msgID.HardwareDeviceException);
-                s = string.Format(useA, "stage shutdown", e.Message);
+                msgFormat = firmwareComm.log.GetLogMessage(msgID.HardwareDeviceException);
+                s = string.Format(msgFormat, "stage shutdown", e.Message);
                 if(firmwareComm != null)
                    firmwareComm.log.WriteToLog(s);
             }
@@ -546,9 +545,7 @@ namespace Hardware
                             case hardwareCommands.StageMoveRel:
                                 if (parmsIn != null)
                                 {
-                                    float parms_x = parmsIn.PositionX;
-                                    float parms_y = parmsIn.PositionY;
-                                    bSuccess = MoveStageRel(parmsIn.typeMove, parms_x, parms_y);
+                                    bSuccess = MoveStageRel(parmsIn.typeMove, parmsIn.PositionX, parmsIn.PositionY);
                                 }
                                 break;
                             case hardwareCommands.Move:
@@ -595,7 +592,7 @@ namespace Hardware
                                     stopStageOps = false;
                                     ArrayList points = (ArrayList)parmsIn.O;
                                     bSuccess = CutPoints(ref points, parmsIn.intValue1, out parmsReturn.intValue1);
-                                    parmsReturn.O = (object)points;
+                                    parmsReturn.O = points;
                                 }
                                 break;
 
@@ -795,8 +792,8 @@ namespace Hardware
                             }
                             break;
                         case hardwareCommands.StageUVLaserMoveSpeedMin:
-                            parmsReturn.PositionX = CalcSpeed(moveProf[_CurrentLens, (int)parmsIn.typeMove, 5]);
-                            parmsReturn.PositionY = CalcSpeed(moveProf[_CurrentLens, (int)parmsIn.typeMove, 6]);
+                            parmsReturn.PositionX = CalcSpeed(moveProf[_CurrentLens, (int)parmsIn.typeMove, (int)config364CmdIndex.velocityMax]);
+                            parmsReturn.PositionY = CalcSpeed(moveProf[_CurrentLens, (int)parmsIn.typeMove, (int)config364CmdIndex.velocityMin]);
 
                             // The minimum speed returned is always 1000, whatever the profile
                             // calculation above gave.
@@ -902,19 +899,19 @@ namespace Hardware
 
             // The second axis uses the same settings, stored 13 entries later. This matches the i
             // + 13 offset used when the commands are sent.
-            int n1 = 13;
-            axisConfigurations[n1] = os.PhaseCurrent;
-            axisConfigurations[1 + n1] = os.RunCurrent;
-            axisConfigurations[2 + n1] = os.AccelCurrent;
-            axisConfigurations[3 + n1] = os.HoldCurrent;
-            axisConfigurations[4 + n1] = os.StepResolution;
-            axisConfigurations[5 + n1] = os.VelocityMax;
-            axisConfigurations[6 + n1] = os.VelocityMin;
-            axisConfigurations[7 + n1] = os.AccelMax;
-            axisConfigurations[8 + n1] = os.RampDivisor;
-            axisConfigurations[9 + n1] = os.PulseDivisor;
-            axisConfigurations[11 + n1] = os.StopLeft;
-            axisConfigurations[10 + n1] = os.ZeroOffset;
+            int secondAxisOffset = 13;
+            axisConfigurations[secondAxisOffset] = os.PhaseCurrent;
+            axisConfigurations[1 + secondAxisOffset] = os.RunCurrent;
+            axisConfigurations[2 + secondAxisOffset] = os.AccelCurrent;
+            axisConfigurations[3 + secondAxisOffset] = os.HoldCurrent;
+            axisConfigurations[4 + secondAxisOffset] = os.StepResolution;
+            axisConfigurations[5 + secondAxisOffset] = os.VelocityMax;
+            axisConfigurations[6 + secondAxisOffset] = os.VelocityMin;
+            axisConfigurations[7 + secondAxisOffset] = os.AccelMax;
+            axisConfigurations[8 + secondAxisOffset] = os.RampDivisor;
+            axisConfigurations[9 + secondAxisOffset] = os.PulseDivisor;
+            axisConfigurations[11 + secondAxisOffset] = os.StopLeft;
+            axisConfigurations[10 + secondAxisOffset] = os.ZeroOffset;
 
             axisConfigurations[26] = os.StopRight;
             axisConfigurations[27] = os.StopRight;
@@ -970,11 +967,11 @@ namespace Hardware
             catch (Exception e)
             {
                 s = firmwareComm.log.GetMessage(msgID.NoInstrumentDescriptionFound);
-                string useA = string.Format(s, "Stage", n);
-                firmwareComm.log.WriteToLog(useA);
+                string errMsg = string.Format(s, "Stage", n);
+                firmwareComm.log.WriteToLog(errMsg);
                 firmwareComm.log.WriteToLog(e.Message);
                 bSuccess = false;
-                throw new Exception(useA);
+                throw new Exception(errMsg);
             }
 
             return bSuccess;
@@ -1071,7 +1068,7 @@ namespace Hardware
         {
             string command;
             string replyMsg = null;
-            int k = 13;
+            int secondAxisOffset = 13;
 
             _CurrentMoveType = stageMoveType.Speed;
             curmoveLens = _CurrentLens;
@@ -1089,7 +1086,7 @@ namespace Hardware
                     this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
                     Thread.Sleep(cmdDelay);
 
-                    command = axisConfigurationCommands[i + k] + curParams[i].ToString();
+                    command = axisConfigurationCommands[i + secondAxisOffset] + curParams[i].ToString();
                     this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
                     Thread.Sleep(cmdDelay);
                 }
@@ -1098,12 +1095,12 @@ namespace Hardware
             Thread.Sleep(cmdDelay);
 
 
-            Amax = moveProf[obj, mvt, 7];
-            Vmax = moveProf[obj, mvt, 5];
-            Vmin = moveProf[obj, mvt, 6];
-            stepResolution = moveProf[obj, mvt, 4];
-            pulseDivisor = moveProf[obj, mvt, 9];
-            rampDivisor = moveProf[obj, mvt, 8];
+            Amax = moveProf[obj, mvt, (int)config364CmdIndex.accelMax];
+            Vmax = moveProf[obj, mvt, (int)config364CmdIndex.velocityMax];
+            Vmin = moveProf[obj, mvt, (int)config364CmdIndex.velocityMin];
+            stepResolution = moveProf[obj, mvt, (int)config364CmdIndex.stepResolution];
+            pulseDivisor = moveProf[obj, mvt, (int)config364CmdIndex.pulseDivisor];
+            rampDivisor = moveProf[obj, mvt, (int)config364CmdIndex.rampDivisor];
 
             // Microns per microstep = pitch / (full steps × 2^resolution). Example: 2000 / (200 ×
             // 16) = 0.625 µm.
@@ -1165,7 +1162,7 @@ namespace Hardware
                 return true;
             }
 
-            float d, dd;
+            float hopX, hopY;
 
             TestTimer t = new TestTimer();
             t.Start();
@@ -1175,8 +1172,8 @@ namespace Hardware
 
             // Faster polling is used while shooting, and the normal 100/50 ms values are restored
             // on exit.
-            queryInterval = (int)25;
-            sleeptime = (int)10;
+            queryInterval = 25;
+            sleeptime = 10;
 
             mp2 = (MicronPoint)points[0];
             // Targets are shifted by the IR offset so that the IR beam, not the lens centre, lands
@@ -1202,21 +1199,21 @@ namespace Hardware
                 // Points already marked Complete are skipped, but they still count in pointsDone.
                 if (mp2.Status != drawingItemStatus.Complete)
                 {
-                    d = mp2.X - mp1.X;
-                    dd = mp2.Y - mp1.Y;
+                    hopX = mp2.X - mp1.X;
+                    hopY = mp2.Y - mp1.Y;
 
                     // Hops under 2000 microns are timed open-loop with fire-and-forget commands.
                     // Longer hops use a verified move, which waits for the stage and checks where
                     // it ended up.
-                    if (d * d + dd * dd < 2000 * 2000)
+                    if (hopX * hopX + hopY * hopY < 2000 * 2000)
                     {
                         moveTime = CalcAsyncMoveTime(mp2.X - irOffsetX, mp2.Y - irOffsetY);
 
                         // Extra settling time is added for medium hops before the IR shot: 0.15 s
                         // over 800 microns and 0.075 s over 200 microns.
-                        if(d*d + dd*dd > 800*800)
+                        if(hopX*hopX + hopY*hopY > 800*800)
                             moveTime += 0.15f;
-                        else if(d*d + dd*dd > 200*200)
+                        else if(hopX*hopX + hopY*hopY > 200*200)
                             moveTime += 0.075f;
 
                         MoveStageAsync(mp2.X - irOffsetX, mp2.Y - irOffsetY);
@@ -1254,8 +1251,8 @@ namespace Hardware
             }
 
             _currentState = hardwareState.Idle;
-            queryInterval = (int)100;
-            sleeptime = (int)50;
+            queryInterval = 100;
+            sleeptime = 50;
            return bSuccess;
         }
 
@@ -1448,17 +1445,17 @@ namespace Hardware
             int k = 0;
             // points must be non-empty and hold MicronPoint objects. CutPoints returns early on an
             // empty list before calling this.
-            int c = (points[0] as MicronPoint).captureGroupIndex;
-            int d = (points[0] as MicronPoint).itemsIndex;
+            int groupIndex = (points[0] as MicronPoint).captureGroupIndex;
+            int itemIndex = (points[0] as MicronPoint).itemsIndex;
 
             int j2 = 1;
             float accumulatedDistance = 0.0f;
             for (j2 = 1; j2 < points.Count; j2++)
             {
-                MicronPoint b2 = points[j2] as MicronPoint;
+                MicronPoint mp = points[j2] as MicronPoint;
                 if (k == 0)
                 {
-                    accumulatedDistance += DistanceBetweenPoints((MicronPoint)points[j2 - 1], b2);
+                    accumulatedDistance += DistanceBetweenPoints((MicronPoint)points[j2 - 1], mp);
                     if (accumulatedDistance > overcutLength)
                     {
                         // k marks one point beyond the point where the running length first
@@ -1468,7 +1465,7 @@ namespace Hardware
                         k = j2 + 1;
                     }
                 }
-                if (c != b2.captureGroupIndex || d != b2.itemsIndex)
+                if (groupIndex != mp.captureGroupIndex || itemIndex != mp.itemsIndex)
                 {
                     j = j2;
                     break;
@@ -1497,7 +1494,7 @@ namespace Hardware
                 {
                     // Copies are inserted, not the original objects, so status changes on the
                     // overcut points do not mark the original points.
-                    points.Insert(j++, ((points[i] as MicronPoint)).Copy());
+                    points.Insert(j++, (points[i] as MicronPoint).Copy());
                 }
             }
         }
@@ -1562,7 +1559,7 @@ namespace Hardware
 
             // axisConfigurationCommands[5] and [18] are the velocity-max commands for the first
             // and second axis, because the second axis block is offset by 13 (5 + 13 = 18).
-            vXs = (int)CalcVmax(vX);
+            vXs = CalcVmax(vX);
             // A speed that rounds to 0 register units while the axis still has distance to cover
             // is raised to 1, so the axis is never commanded to a standstill short of its target.
             if (vXs == 0 && dX > 0.0f)
@@ -1572,7 +1569,7 @@ namespace Hardware
 
             firmwareComm.SendFast(cutString1, false);
 
-            vYs = (int)CalcVmax(vY);
+            vYs = CalcVmax(vY);
             if (vYs == 0 && dY > 0.0f)
                 cutString2 = axisConfigurationCommands[18] + "1";
             else
@@ -1581,12 +1578,12 @@ namespace Hardware
             firmwareComm.SendFast(cutString2, false);
 
 
-            Xs = (int)MicronToStep(targetX);
-            cutString1 = moveCommands[0] + Xs.ToString();
-            Ys = (int)MicronToStep(targetY);
-            cutString2 = moveCommands[1] + Ys.ToString();
+            Xs = MicronToStep(targetX);
+            cutString1 = moveCommands[(int)moveCommandIndex.MoveXPos] + Xs.ToString();
+            Ys = MicronToStep(targetY);
+            cutString2 = moveCommands[(int)moveCommandIndex.MoveYPos] + Ys.ToString();
 
-            firmwareComm.SendFast(cutString1, cutString2, moveCommands[3]);
+            firmwareComm.SendFast(cutString1, cutString2, moveCommands[(int)moveCommandIndex.APGGWoutQuery]);
 
 
             // Per-axis move time for a trapezoidal profile: if the distance exceeds v*v/a the axis
@@ -1645,10 +1642,10 @@ namespace Hardware
             string replyMsg = null;
             int x = 0;
             int y = 0;
-            int k = 13;
+            int secondAxisOffset = 13;
             int sres = stepResolution;
 
-            stepResolution = moveProf[_CurrentLens, nbmt, 4];
+            stepResolution = moveProf[_CurrentLens, nbmt, (int)config364CmdIndex.stepResolution];
             // The position register counts microsteps. When the step resolution changes, the
             // position is read before the change so it can be rescaled afterwards.
             if (sres != stepResolution)
@@ -1665,7 +1662,7 @@ namespace Hardware
                     this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
                     Thread.Sleep(cmdDelay);
 
-                    command = axisConfigurationCommands[i + k] + curParams[i].ToString();
+                    command = axisConfigurationCommands[i + secondAxisOffset] + curParams[i].ToString();
                     this.firmwareComm.SendCommand(command, modeStepper, false, ref replyMsg);
                     Thread.Sleep(cmdDelay);
                 }
@@ -1675,11 +1672,11 @@ namespace Hardware
             curmoveLens = _CurrentLens;
             Thread.Sleep(cmdDelay);
 
-            Amax = moveProf[_CurrentLens, nbmt, 7];
-            Vmax = moveProf[_CurrentLens, nbmt, 5];
-            Vmin = moveProf[_CurrentLens, nbmt, 6];
-            pulseDivisor = moveProf[_CurrentLens, nbmt, 9];
-            rampDivisor = moveProf[_CurrentLens, nbmt, 8];
+            Amax = moveProf[_CurrentLens, nbmt, (int)config364CmdIndex.accelMax];
+            Vmax = moveProf[_CurrentLens, nbmt, (int)config364CmdIndex.velocityMax];
+            Vmin = moveProf[_CurrentLens, nbmt, (int)config364CmdIndex.velocityMin];
+            pulseDivisor = moveProf[_CurrentLens, nbmt, (int)config364CmdIndex.pulseDivisor];
+            rampDivisor = moveProf[_CurrentLens, nbmt, (int)config364CmdIndex.rampDivisor];
             if (sres != stepResolution)
             {
                 // Rescales the step count by 2^(new-old) so the physical position stays the same.
@@ -1841,7 +1838,6 @@ namespace Hardware
 
         private bool GetStatus(out int xstat, out int ystat, out int xswitch, out int yswitch)
         {
-            bool bSuccess = true;
             string r ="";
 
             string s = "";
@@ -1866,7 +1862,7 @@ namespace Hardware
                 r = GetReplyDigits(out ystat, out yswitch);
             }
 
-            return bSuccess;
+            return true;
         }
 
         /// <summary>
@@ -1880,15 +1876,15 @@ namespace Hardware
 
             if (lenX == 0 && lenY == 0)
             {
-                maxRegionX = (float)Xmax + unknownSafeLen;
-                maxRegionY = (float)Ymax + unknownSafeLen;
-                minRegionX = (float)Xmax - unknownSafeLen;
-                minRegionY = (float)Ymax - unknownSafeLen;
+                maxRegionX = Xmax + unknownSafeLen;
+                maxRegionY = Ymax + unknownSafeLen;
+                minRegionX = Xmax - unknownSafeLen;
+                minRegionY = Ymax - unknownSafeLen;
             }
             else
             {
-                maxRegionX = (float)Xmax;
-                maxRegionY = (float)Ymax;
+                maxRegionX = Xmax;
+                maxRegionY = Ymax;
                 minRegionX = maxRegionX - lenX;
                 minRegionY = maxRegionY - lenY;
             }
@@ -1962,11 +1958,11 @@ namespace Hardware
             string cutString2;
 
             Xstp = Convert.ToInt32(curXPos / MicronsPerStep);
-            cutString1 = moveCommands[0] + Xstp.ToString();
+            cutString1 = moveCommands[(int)moveCommandIndex.MoveXPos] + Xstp.ToString();
             Ystp = Convert.ToInt32(curYPos / MicronsPerStep);
-            cutString2 = moveCommands[1] + Ystp.ToString();
+            cutString2 = moveCommands[(int)moveCommandIndex.MoveYPos] + Ystp.ToString();
 
-            firmwareComm.SendFast(cutString1, cutString2, moveCommands[3]);
+            firmwareComm.SendFast(cutString1, cutString2, moveCommands[(int)moveCommandIndex.APGGWoutQuery]);
 
             this.CurrentState = hardwareState.Idle;
             
@@ -2056,7 +2052,6 @@ namespace Hardware
         /// </summary>
         private bool MoveStageRel(stageMoveType typeMove, float x, float y)
         {
-            bool bSuccess = false;
             float curX, curY;
 
             if((int)typeMove >= 10 && (int)typeMove<20)
@@ -2071,9 +2066,7 @@ namespace Hardware
                     GetPosition(out curX, out curY, false);
             }
 
-            bSuccess = MoveStageVerified(typeMove, curX + x, curY + y, Retries, micronDiff);
-
-            return bSuccess;
+            return MoveStageVerified(typeMove, curX + x, curY + y, Retries, micronDiff);
         }
 
         /// <summary>
@@ -2124,8 +2117,8 @@ namespace Hardware
         private bool MoveStage(stageMoveType typeMove, float x, float y)
         {
             bool bSuccess = true;
-            string useA = "";
-            string useD = "";
+            string bitmask = "";
+            string actualCommand = "";
             string command = "";
             string lastresult = null;
 
@@ -2159,20 +2152,20 @@ namespace Hardware
 
             int steps;
             steps = Convert.ToInt32(moveX / MicronsPerStep);
-            command = moveCommands[0] + steps.ToString();
+            command = moveCommands[(int)moveCommandIndex.MoveXPos] + steps.ToString();
             this.firmwareComm.SendCommand(command, modeStepper, false, ref lastresult);
 
             steps = Convert.ToInt32(moveY / MicronsPerStep);
-            command = moveCommands[1] + steps.ToString();
+            command = moveCommands[(int)moveCommandIndex.MoveYPos] + steps.ToString();
             this.firmwareComm.SendCommand(command, modeStepper, false, ref lastresult);
 
-            command = moveCommands[2];
+            command = moveCommands[(int)moveCommandIndex.APGGWithQuery];
 
-            CheckQueryStatusCommand(command, out useA, out useD);
-            this.firmwareComm.SendCommand(useD, modeStepper, false, ref lastresult);
+            CheckQueryStatusCommand(command, out bitmask, out actualCommand);
+            this.firmwareComm.SendCommand(actualCommand, modeStepper, false, ref lastresult);
 
-            useD = getStatusCommands[0];
-            command = useD;
+            actualCommand = getStatusCommands[0];
+            command = actualCommand;
 
           
             if (typeMove == stageMoveType.AsyncFast)
@@ -2181,7 +2174,7 @@ namespace Hardware
                 sleeptime = 25;
             }
 
-            if (!SendCommandToFirmware(command, useD, useA, moveTime))
+            if (!SendCommandToFirmware(command, actualCommand, bitmask, moveTime))
             {
                 this.CurrentState = hardwareState.Error;
                 bSuccess = false;
@@ -2224,7 +2217,6 @@ namespace Hardware
         /// </summary>
         private bool MoveStageAsync(float x, float y)
         {
-            bool bSuccess = true;
             string command = "";
             string lastresult = null;
 
@@ -2242,14 +2234,14 @@ namespace Hardware
 
             int steps;
             steps = Convert.ToInt32(moveX / MicronsPerStep);
-            command = moveCommands[0] + steps.ToString();
+            command = moveCommands[(int)moveCommandIndex.MoveXPos] + steps.ToString();
             this.firmwareComm.SendCommand(command, comPort.enmCOMMode.CharNoQuery, false, ref lastresult);
 
             steps = Convert.ToInt32(moveY / MicronsPerStep);
-            command = moveCommands[1] + steps.ToString();
+            command = moveCommands[(int)moveCommandIndex.MoveYPos] + steps.ToString();
             this.firmwareComm.SendCommand(command, comPort.enmCOMMode.CharNoQuery, false, ref lastresult);
 
-            command = moveCommands[3];
+            command = moveCommands[(int)moveCommandIndex.APGGWoutQuery];
             this.firmwareComm.SendCommand(command, comPort.enmCOMMode.CharNoQuery, false, ref lastresult);
 
             curXPos = moveX;
@@ -2257,7 +2249,7 @@ namespace Hardware
 
             this._currentState = hardwareState.Idle;
 
-            return bSuccess;
+            return true;
         }
 
         /// <summary>
@@ -2343,8 +2335,8 @@ namespace Hardware
         /// </summary>
         private void CalcSpeedMult()
         {
-            float dsdenom = (float)(Math.Pow(2, (pulseDivisor + stepResolution + 16)) / clkFrequency);
-            speedToVmax = dsdenom * _FullStepsPerRound / _MicronPerRound;
+            float speedScale = (float)(Math.Pow(2, (pulseDivisor + stepResolution + 16)) / clkFrequency);
+            speedToVmax = speedScale * _FullStepsPerRound / _MicronPerRound;
         }
         
         private int CalcVmax(float speed)
@@ -2356,7 +2348,7 @@ namespace Hardware
     
         private float CalcSpeed(int Vel)
         {
-            return (float)((Vel) / speedToVmax);
+            return Vel / speedToVmax;
         }
 
         /// <summary>
@@ -2365,9 +2357,9 @@ namespace Hardware
         /// </summary>
         private void CalcAccelMult()
         {
-            float aY_scale_factor = (float)(Math.Pow(2, (pulseDivisor + stepResolution + rampDivisor + 29)) / clkFrequency);
-            aY_scale_factor /= clkFrequency;
-            accelToAmax = aY_scale_factor * _FullStepsPerRound / _MicronPerRound;
+            float accelScale = (float)(Math.Pow(2, (pulseDivisor + stepResolution + rampDivisor + 29)) / clkFrequency);
+            accelScale /= clkFrequency;
+            accelToAmax = accelScale * _FullStepsPerRound / _MicronPerRound;
         }
         
         private int CalcAmax(float accel)
@@ -2377,14 +2369,14 @@ namespace Hardware
 
         private float CalcAccel(int Amax)
         {
-          return (float)((Amax) / accelToAmax);
+          return Amax / accelToAmax;
         }
 
 
 
         private float StepToMicron(int steps)
         {
-            return (float)(steps * MicronsPerStep);
+            return steps * MicronsPerStep;
         }
         
         private int MicronToStep(float microns)
@@ -2406,8 +2398,8 @@ namespace Hardware
              XmlSerializer ser;
              stageSerializer os;
            
-             string useA;
-             string useD;
+             string errMsg;
+             string msgFormat;
 
             try
             {
@@ -2418,31 +2410,31 @@ namespace Hardware
             catch (Exception e)
             {
                 fs.Close();
-                useD = firmwareComm.log.GetMessage(msgID.NoInstrumentDescriptionFound);
-                useA = string.Format(useD, "Stage", r);
-                firmwareComm.log.WriteToLog(useA);
+                msgFormat = firmwareComm.log.GetMessage(msgID.NoInstrumentDescriptionFound);
+                errMsg = string.Format(msgFormat, "Stage", r);
+                firmwareComm.log.WriteToLog(errMsg);
                 firmwareComm.log.WriteToLog(e.Message);
-                throw new Exception(useA);
+                throw new Exception(errMsg);
             }
 
             try
             {
                 if (!bRead)
                 {
-                    var dbfile2 = new StreamWriter(r);
+                    var writer = new StreamWriter(r);
                     os.IROffsetX = irOffsetX;
                     os.IROffsetY = irOffsetY;
-                    ser.Serialize(dbfile2, os);
-                    dbfile2.Close();
+                    ser.Serialize(writer, os);
+                    writer.Close();
                 }
             }
             catch (Exception e)
             {
-                useD = firmwareComm.log.GetMessage(msgID.ErrorWritingXMLFile);
-                useA = string.Format(useD, "Stage", r);
-                firmwareComm.log.WriteToLog(useA);
+                msgFormat = firmwareComm.log.GetMessage(msgID.ErrorWritingXMLFile);
+                errMsg = string.Format(msgFormat, "Stage", r);
+                firmwareComm.log.WriteToLog(errMsg);
                 firmwareComm.log.WriteToLog(e.Message);
-                throw new Exception(useA);
+                throw new Exception(errMsg);
             }
 
             r = files.GetXMLFilename(XMLFile.LensTurretMove, false);
@@ -2457,11 +2449,11 @@ namespace Hardware
             catch (Exception e)
             {
                 fs.Close();
-                useD = firmwareComm.log.GetMessage(msgID.NoInstrumentDescriptionFound);
-                useA = string.Format(useD, "Stage", r);
-                firmwareComm.log.WriteToLog(useA);
+                msgFormat = firmwareComm.log.GetMessage(msgID.NoInstrumentDescriptionFound);
+                errMsg = string.Format(msgFormat, "Stage", r);
+                firmwareComm.log.WriteToLog(errMsg);
                 firmwareComm.log.WriteToLog(e.Message);
-                throw new Exception(useA);
+                throw new Exception(errMsg);
             }
             try
             {
@@ -2469,19 +2461,19 @@ namespace Hardware
                 {
                     if (ts.SetObjStageInfo(moveProf, ParXY, SafeXYZone))
                     {
-                        var dbfile2 = new StreamWriter(r);
-                        ser.Serialize(dbfile2, ts);
-                        dbfile2.Close();
+                        var writer = new StreamWriter(r);
+                        ser.Serialize(writer, ts);
+                        writer.Close();
                     }
                 }
             }
             catch (Exception e)
             {
-                useD = firmwareComm.log.GetMessage(msgID.ErrorWritingXMLFile);
-                useA = string.Format(useD, "Stage", r);
-                firmwareComm.log.WriteToLog(useA);
+                msgFormat = firmwareComm.log.GetMessage(msgID.ErrorWritingXMLFile);
+                errMsg = string.Format(msgFormat, "Stage", r);
+                firmwareComm.log.WriteToLog(errMsg);
                 firmwareComm.log.WriteToLog(e.Message);
-                throw new Exception(useA);
+                throw new Exception(errMsg);
             }
         }
     }

@@ -170,7 +170,7 @@ namespace Hardware
                 // "4".
                 if (s.Length > 6)
                 {
-                    bitmask = Convert.ToString(s.Substring(6, s.Length - 6));
+                    bitmask = s.Substring(6, s.Length - 6);
                 }
             }
             return ret;
