@@ -91,7 +91,6 @@ namespace Hardware
         /// </summary>
         public override bool StopNow()
         {
-            bool bReturn = true;
             string cmdS;
             string pszReturn = null;
 
@@ -108,7 +107,7 @@ namespace Hardware
             firmwareComm.log.WriteToLog(msgID.FirmwareCommunication_StopNow);
             _currentState = hardwareState.hsIDLE;
             Thread.Sleep(cmdDelay);
-            return bReturn;
+            return true;
         }
 
         /// <summary>
@@ -210,48 +209,48 @@ namespace Hardware
                 throw new System.Exception(strError);
             }
 
-            int cm = 0, cn = 0;
+            int initCount = 0, cmdIndex = 0;
             for (int i = 0; i < hwOperations.Commands.Length; i++)
             {
-                // cn restarts at zero for each command block, so a repeated block for the same
-                // command overwrites the earlier one. Initialize commands accumulate through cm
-                // across blocks, up to 15.
-                cn = 0;
+                // cmdIndex restarts at zero for each command block, so a repeated block for the
+                // same command overwrites the earlier one. Initialize commands accumulate through
+                // initCount across blocks, up to 15.
+                cmdIndex = 0;
                 if (hwOperations.Commands[i].HardwareType == (int)hardwareType.hwFOCUS)
                 {
                     if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.initialize)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            initializeCommands[cm++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            initializeCommands[initCount++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                     else if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.axisConfigurations)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            axisConfigurationCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            axisConfigurationCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                     else if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.getPosition)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            getPositionCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            getPositionCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                     else if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.move)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            moveCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            moveCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                     else if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.home)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            homeCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            homeCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                             // Records the last homing step that waits on a status bit. Homing
                             // hands the caller's completion callback back only at that step, so
                             // the callback fires once at the end. j is the index within this
@@ -264,21 +263,21 @@ namespace Hardware
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            stopCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            stopCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                     else if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.shutdown)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            shutdownCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            shutdownCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                     else if (hwOperations.Commands[i].CommandID == (int)CommonTypesParms.commandType.getStatus)
                     {
                         for (int j = 0; j < hwOperations.Commands[i].Commandstrings.Length; j++)
                         {
-                            getStatusCommands[cn++] = (hwOperations.Commands[i].Commandstrings[j]);
+                            getStatusCommands[cmdIndex++] = (hwOperations.Commands[i].Commandstrings[j]);
                         }
                     }
                 }
@@ -318,7 +317,7 @@ namespace Hardware
                 string localCmdS = "";
                 string bitExpected = "";
                 int timerPeriod = 45000;
-                for (int i = 0; i < cm; i++)
+                for (int i = 0; i < initCount; i++)
                 {
                     Thread.Sleep(queryDelay);
                     localCmdS = initializeCommands[i];
@@ -709,19 +708,19 @@ namespace Hardware
                 strLog = firmwareComm.log.GetMessage(msgID.ControlFileWriteError);
                 throw new System.Exception(string.Format(strLog, "Focus", xmlName));
             }
-            axisConfigurations[0] = focuscfg.PhaseCurrent; //phaseCurrent
-            axisConfigurations[1] = focuscfg.RunCurrent; //runCurrent
-            axisConfigurations[2] = focuscfg.AccelCurrent; //accelCurrent
-            axisConfigurations[3] = focuscfg.HoldCurrent; //holdCurrent
-            axisConfigurations[4] = focuscfg.StepResolution; //stepResolution
-            axisConfigurations[5] = focuscfg.VelocityMax; //velocityMax
-            axisConfigurations[6] = focuscfg.VelocityMin; //velocityMin
-            axisConfigurations[7] = focuscfg.AccelMax; //accelMax
-            axisConfigurations[8] = focuscfg.RampDivisor; //rampDivisor
-            axisConfigurations[9] = focuscfg.PulseDivisor; //pulseDivisor
-            axisConfigurations[10] = focuscfg.ZeroOffset; //zeroOffset
-            axisConfigurations[11] = focuscfg.StopLeft; //stopLeft
-            axisConfigurations[12] = focuscfg.StopRight; //stopRight
+            axisConfigurations[(int)config364CmdIndex.phaseCurrent] = focuscfg.PhaseCurrent;
+            axisConfigurations[(int)config364CmdIndex.runCurrent] = focuscfg.RunCurrent;
+            axisConfigurations[(int)config364CmdIndex.accelCurrent] = focuscfg.AccelCurrent;
+            axisConfigurations[(int)config364CmdIndex.holdCurrent] = focuscfg.HoldCurrent;
+            axisConfigurations[(int)config364CmdIndex.stepResolution] = focuscfg.StepResolution;
+            axisConfigurations[(int)config364CmdIndex.velocityMax] = focuscfg.VelocityMax;
+            axisConfigurations[(int)config364CmdIndex.velocityMin] = focuscfg.VelocityMin;
+            axisConfigurations[(int)config364CmdIndex.accelMax] = focuscfg.AccelMax;
+            axisConfigurations[(int)config364CmdIndex.rampDivisor] = focuscfg.RampDivisor;
+            axisConfigurations[(int)config364CmdIndex.pulseDivisor] = focuscfg.PulseDivisor;
+            axisConfigurations[(int)config364CmdIndex.zeroOffset] = focuscfg.ZeroOffset;
+            axisConfigurations[(int)config364CmdIndex.stopLeft] = focuscfg.StopLeft;
+            axisConfigurations[(int)config364CmdIndex.stopRight] = focuscfg.StopRight;
             axisConfigurations[13] = focuscfg.SoftStop; //softStop
             axisConfigurations[14] = focuscfg.RefRight; //refRight
             Zero2Stage = focuscfg.Z60ToStage;
@@ -842,8 +841,8 @@ namespace Hardware
             _CurrentMoveType = stageMoveType.zAbsoluteslow;
             curmoveLens = _CurrentLens;
             string retStr = null;
-            int cm = _CurrentLens;
-            int cn = (int)_CurrentMoveType;
+            int lens = _CurrentLens;
+            int moveType = (int)_CurrentMoveType;
 
             firmwareComm.log.WriteToLog("Focus configurations - start");
 
@@ -851,9 +850,9 @@ namespace Hardware
             // skipped, so homing, which can change values behind this cache, clears it first.
             for (int i = 0; i < 12; i++)
             {
-                if (curParams[i] != moveProf[cm, cn, i])
+                if (curParams[i] != moveProf[lens, moveType, i])
                 {
-                    curParams[i] = moveProf[cm, cn, i];
+                    curParams[i] = moveProf[lens, moveType, i];
                     string configCmd = axisConfigurationCommands[i] + curParams[i].ToString();
                     firmwareComm.SendCommand(configCmd, modeStepper, false, ref retStr);
                     Thread.Sleep(cmdDelay);
@@ -863,11 +862,11 @@ namespace Hardware
             firmwareComm.log.WriteToLog("Focus configurations - completed");
             Thread.Sleep(cmdDelay);
 
-            Amax = moveProf[cm, cn, 7];
-            Vmax = moveProf[cm, cn, 5];
-            stepResolution = moveProf[cm, cn, 4];
-            pulseDivisor = moveProf[cm, cn, 9];
-            rampDivisor = moveProf[cm, cn, 8];
+            Amax = moveProf[lens, moveType, (int)config364CmdIndex.accelMax];
+            Vmax = moveProf[lens, moveType, (int)config364CmdIndex.velocityMax];
+            stepResolution = moveProf[lens, moveType, (int)config364CmdIndex.stepResolution];
+            pulseDivisor = moveProf[lens, moveType, (int)config364CmdIndex.pulseDivisor];
+            rampDivisor = moveProf[lens, moveType, (int)config364CmdIndex.rampDivisor];
 
             // The step size is recomputed because the profile can change the microstep resolution.
             MicronsPerStep = (MicronPerRound / (float)(FocusGearRatio * FullStepsPerRound * (Math.Pow(2, stepResolution))));
@@ -961,7 +960,7 @@ namespace Hardware
             // The profile table only has two move-type columns (0 and 1), so every base type above
             // 1 shares the profile in column 1.
             newtype = newtype > 1 ? 1 : newtype;
-            stepResolution = moveProf[_CurrentLens, newtype, 4];
+            stepResolution = moveProf[_CurrentLens, newtype, (int)config364CmdIndex.stepResolution];
             // The current step count is read before the new resolution is sent. After the change
             // it is still in old-resolution units, which the rescale below relies on.
             if (curStepResolution != stepResolution)
@@ -990,11 +989,11 @@ namespace Hardware
 
             Thread.Sleep(cmdDelay);
 
-            Amax = moveProf[_CurrentLens, newtype, 7];
-            Vmax = moveProf[_CurrentLens, newtype, 5];
-            Vmin = moveProf[_CurrentLens, newtype, 6];
-            pulseDivisor = moveProf[_CurrentLens, newtype, 9];
-            rampDivisor = moveProf[_CurrentLens, newtype, 8];
+            Amax = moveProf[_CurrentLens, newtype, (int)config364CmdIndex.accelMax];
+            Vmax = moveProf[_CurrentLens, newtype, (int)config364CmdIndex.velocityMax];
+            Vmin = moveProf[_CurrentLens, newtype, (int)config364CmdIndex.velocityMin];
+            pulseDivisor = moveProf[_CurrentLens, newtype, (int)config364CmdIndex.pulseDivisor];
+            rampDivisor = moveProf[_CurrentLens, newtype, (int)config364CmdIndex.rampDivisor];
 
             this.CalcAccelMult();
             this.CalcSpeedMult();
@@ -1004,7 +1003,7 @@ namespace Hardware
                 // Rescales the step count when the microstep resolution changes, so the physical
                 // position keeps its value. Going from resolution 4 to 6 multiplies by 2^2: 1000
                 // steps become 4000 steps.
-                newZSteps = Convert.ToInt32(((double)zSteps) * Math.Pow(2, (stepResolution - curStepResolution)));
+                newZSteps = Convert.ToInt32(zSteps * Math.Pow(2, (stepResolution - curStepResolution)));
                 SetStepPosition(newZSteps);
 
                 MicronsPerStep = (MicronPerRound / (float)(FocusGearRatio * FullStepsPerRound * (Math.Pow(2, stepResolution))));
@@ -1038,7 +1037,6 @@ namespace Hardware
 
         private bool GetStepPosition(out int zSteps)
         {
-            bool rtn = true;
             string ret = "";
             string getZPosCommand = "";
             int i = 0;
@@ -1057,11 +1055,10 @@ namespace Hardware
                     zSteps = Convert.ToInt32(ret.Substring(ndx + 5));
                 }
             }
-            return rtn;
+            return true;
         }
         private bool GetPosition(out float zPos, bool adjParZ)
         {
-            bool rtn = true;
             string ret = "";
             string getZPosCommand = "";
             int i = 0;
@@ -1093,7 +1090,7 @@ namespace Hardware
             if ((savedZindex >= 0) && (savedZindex < 5) && (savedZindex != -1))
                 savedZpos[savedZindex] = curZPos - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, ndxGF]);
 
-            return rtn;
+            return true;
         }
 
         /// <summary>
@@ -1168,8 +1165,6 @@ namespace Hardware
 
         private bool MovefocusAFstart(out float zpos)
         {
-            bool bRtn = true;
-
             zpos = curZPos;
             // The stage offset and the margin and focal columns are read here but not used. The
             // method only reports the current Z.
@@ -1182,13 +1177,13 @@ namespace Hardware
 
             this.CurrentState = hardwareState.hsIDLE;
 
-            return bRtn;
+            return true;
         }
 
         private bool MovefocusDoF(float dof, out float zpos, bool bNoWait)
         {
             bool bRtn = true;
-            float ztmp = curZPos;
+            float zStart = curZPos;
             // The move distance is the requested multiple of this objective's depth of field
             // (column 8).
             float delta = dof * focusData[_CurrentLens, 8];
@@ -1204,7 +1199,7 @@ namespace Hardware
                 // with the Z stage. The odb commands are verified when they complete
                 // but the Z may still be moving. The sleep compensates
 
-                float dZ = (float)Math.Abs(delta);
+                float dZ = Math.Abs(delta);
 
                 // Short moves use a fire-and-forget send followed by a timed sleep. Longer moves
                 // use the polled move with a faster 20 ms query interval, which is restored
@@ -1212,7 +1207,7 @@ namespace Hardware
                 if (dZ < 50)
                 {
                     bRtn = MovefocusSFF(stageMoveType.zDeltabackSlow, curZPos + delta, false);
-                    dZ = (float)Math.Abs(curZPos - ztmp);
+                    dZ = Math.Abs(curZPos - zStart);
                     float ms = this.CalcSpeed(Vmax);
                     // Waits three times the nominal travel time (1000 * dZ / speed ms). For
                     // example, 20 µm at 100 µm/s gives (1000 * 20 / 100) * 3 = 600 ms.
@@ -1237,7 +1232,7 @@ namespace Hardware
         {
             tperf.Start();
             int zStep;
-            string strReturn = null, cmdS, pszReturn;
+            string strReturn = null, cmdS, queryCmd;
             string strExp = "";
             int i = 0;
             movedDeltaZ = 0;
@@ -1252,11 +1247,11 @@ namespace Hardware
             else
                 SendConfigParameter(config364CmdIndex.velocityMax, Vmax);
 
-            float zret = z;
+            float zSaved = z;
             // In this method curZPos becomes the clamped target before the drive has arrived.
-            this.curZPos = VerifyZTarget(z, out zret, adjParZ);
+            this.curZPos = VerifyZTarget(z, out zSaved, adjParZ);
             if ((savedZindex >= 0) && (savedZindex < 5) && (savedZindex != -1))
-                savedZpos[savedZindex] = zret;
+                savedZpos[savedZindex] = zSaved;
             zStep = Convert.ToInt32(this.curZPos / MicronsPerStep);
 
             cmdS = moveCommands[i++] + zStep.ToString();
@@ -1265,8 +1260,8 @@ namespace Hardware
 
             //wait for stage to arrive using poll on query command
             cmdS = moveCommands[i];
-            CheckQueryStatusCommand(cmdS, out strExp, out pszReturn);
-            firmwareComm.SendCommand(pszReturn, comPort.enmCOMMode.normalMode, false, ref strReturn);
+            CheckQueryStatusCommand(cmdS, out strExp, out queryCmd);
+            firmwareComm.SendCommand(queryCmd, comPort.enmCOMMode.normalMode, false, ref strReturn);
             // ***          the wait for note has been disabled to improve performance
 
             // hardware does not wait - assuming the GUI is polling
@@ -1327,7 +1322,7 @@ namespace Hardware
                 else if (zret > focusData[_CurrentLens, 3])
                     zret = focusData[_CurrentLens, 3];
 
-                zsav = (zret - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, ndxGF])); ;
+                zsav = (zret - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, ndxGF]));
             }
             return zret;
         }
@@ -1388,7 +1383,7 @@ namespace Hardware
         {
             bool bRtn = true;
             string cmdS = "";
-            string pszReturn;
+            string statusCmd;
             string cmdFeature, strExp;
             int i = 0;
 
@@ -1401,11 +1396,11 @@ namespace Hardware
 
             int zStep;
 
-            float zret = z;
-            // zsav here receives the clamped absolute target (the return value). zret is the
+            float zSaved = z;
+            // zTarget receives the clamped absolute target (the return value). zSaved is the
             // offset-adjusted value kept for the saved slot.
-            float zsav = VerifyZTarget(z, out zret, adjParZ);
-            zStep = Convert.ToInt32(zsav / MicronsPerStep);
+            float zTarget = VerifyZTarget(z, out zSaved, adjParZ);
+            zStep = Convert.ToInt32(zTarget / MicronsPerStep);
 
             cmdFeature = moveCommands[i++];
             cmdFeature += zStep.ToString();
@@ -1421,10 +1416,10 @@ namespace Hardware
 	        // hardware does not wait - assuming the GUI is polling
 	        // focus like the stage does not wait for arrival
 
-		    pszReturn = getStatusCommands[0];
-		    cmdS = pszReturn;
+		    statusCmd = getStatusCommands[0];
+		    cmdS = statusCmd;
 
-            if (!SendCommandToFirmware(cmdS, pszReturn, strExp, moveTime))
+            if (!SendCommandToFirmware(cmdS, statusCmd, strExp, moveTime))
             {
 				//setting state will terminate the instrument
 				this.CurrentState = hardwareState.hsERROR;
@@ -1452,16 +1447,15 @@ namespace Hardware
                 return false;
             }
             _currentState = hardwareState.hsIDLE;
-            this.curZPos = zsav;
+            this.curZPos = zTarget;
             if ((savedZindex >= 0) && (savedZindex < 5) && (savedZindex != -1))
-                savedZpos[savedZindex] = zret;
+                savedZpos[savedZindex] = zSaved;
 
             return bRtn;
         }
 
         private bool MovefocusSFF(stageMoveType typeMove, float z, bool adjParZ)
         {
-            bool bRtn = true;
             string cmdS = "";
             int i = 0;
 
@@ -1472,9 +1466,9 @@ namespace Hardware
 
             int zStep;
 
-            float zret = z;
-            float zsav = VerifyZTarget(z, out zret, adjParZ);
-            zStep = Convert.ToInt32(zsav / MicronsPerStep);
+            float zSaved = z;
+            float zTarget = VerifyZTarget(z, out zSaved, adjParZ);
+            zStep = Convert.ToInt32(zTarget / MicronsPerStep);
 
             cmdS = moveCommands[i++];
             cmdS += zStep.ToString();
@@ -1482,11 +1476,11 @@ namespace Hardware
             // measured position.
             firmwareComm.SendFast(cmdS, true);
             this._currentState = hardwareState.hsIDLE;
-            this.curZPos = zsav;
+            this.curZPos = zTarget;
             if ((savedZindex >= 0) && (savedZindex < 5) && (savedZindex != -1))
-                savedZpos[savedZindex] = zret;
+                savedZpos[savedZindex] = zSaved;
 
-            return bRtn;
+            return true;
         }
 
         private bool MovefocusRel(stageMoveType moveType, float z, bool adjParZ)
@@ -1580,8 +1574,6 @@ namespace Hardware
 
         private bool MovefocusParZUV(int curobj, int mult)
         {
-            bool bRtn = false;
-
             if (curobj < 0)
                 return false;
 
@@ -1592,8 +1584,7 @@ namespace Hardware
                 return true;
             }
 
-            bRtn = MovefocusRel(stageMoveType.zDeltabackSlow, ((float)mult) * focusData[curobj, 7], false);
-            return bRtn;
+            return MovefocusRel(stageMoveType.zDeltabackSlow, mult * focusData[curobj, 7], false);
         }
 
         private bool FocusSetSavedIndex(int savindex)
@@ -1613,7 +1604,7 @@ namespace Hardware
             string cmdFeature = "";
             string cmdS;
             string strReturn = null;
-            string pszReturn = getStatusCommands[0];
+            string statusCmd = getStatusCommands[0];
             int i;
             int timerPeriod = 45000;
             CommonTypesParms.instrumentDelegate saveEndDel = commandEndMethod;
@@ -1639,7 +1630,7 @@ namespace Hardware
                     if (i == lastHomeAPGG)
                         commandEndMethod = saveEndDel;
 
-			        localCmdS = pszReturn;
+			        localCmdS = statusCmd;
 			        cmdS = localCmdS;
 			        if(!SendCommandToFirmware(localCmdS, cmdS, bitExpected, timerPeriod))
 			        {
@@ -1703,7 +1694,7 @@ namespace Hardware
             // and is divided by the clock twice, because acceleration is steps per second squared.
             // It is then converted to microns using the gear ratio, full steps and MicronPerRound.
             float pPart = (float)(Math.Pow(2, pulseDivisor + stepResolution + rampDivisor + 29) / clkFrequency);
-            pPart = (float)(pPart / clkFrequency);
+            pPart = pPart / clkFrequency;
             //scale correction to steps/usec2 and to actual stepsize
             accelToAmax = pPart * ((float)(FocusGearRatio * FullStepsPerRound) / (_MicronPerRound));
         }

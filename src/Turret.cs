@@ -69,8 +69,6 @@ namespace Hardware
 			if (_CriticalState != hardwareCriticalState.HCSNormal)
 				return false;
 
-			bool ret=true;
-
 			string cmd=stopCommands[0];
 			string returnString=null;
   
@@ -80,7 +78,7 @@ namespace Hardware
 			// The state is set idle directly, bypassing the CurrentState setter.
 			_currentState = hardwareState.HardwareIdle;
 
-			return ret;
+			return true;
 		}
 
 		/// <summary>
@@ -440,7 +438,7 @@ namespace Hardware
 		private bool GetPosition(out int ipos)
 		{
 			string cmd2 = queryCommands[0];
-			string number=null;
+			string reply=null;
 
 			bool ret=false;
 
@@ -459,16 +457,16 @@ namespace Hardware
 			while (counter <= maxCounter)
 			{
 				counter++;
-                firmwareComm.SendCommand(cmd2, comPort.enmCOMMode.SEND_CMD_ONLY, true, ref number);
+                firmwareComm.SendCommand(cmd2, comPort.enmCOMMode.SEND_CMD_ONLY, true, ref reply);
 				Thread.Sleep(100);
 
 				if (firmwareComm.commandReturnString.Length > 2)
 				{
-					pos = number.IndexOf(cmd2);
+					pos = reply.IndexOf(cmd2);
 					if (pos > -1) 
 					{
 						// The single digit after the two-character query prefix is the position.
-						ipos = Convert.ToInt32(number.Substring(pos+2,1));
+						ipos = Convert.ToInt32(reply.Substring(pos+2,1));
 						ret=true;
 						break;
 					}
@@ -505,8 +503,8 @@ namespace Hardware
 		private bool GetCommandIndex(out moveCommandIndex cmdIndex)
 		{
 			int curposition=0;
-			int curHeight=0;
-			int diff=0;
+			int stepsToTarget=0;
+			int stepsTo100X=0;
 
 			cmdIndex=moveCommandIndex.gotoPositionCounter;
 
@@ -514,19 +512,19 @@ namespace Hardware
                       
 			// This is the forward step count to the target on six positions. For example, current
 			// 2 and target 5 gives 6+2-5=3.
-			curHeight = curposition > ID ? (curposition - ID): (6+curposition - ID);
+			stepsToTarget = curposition > ID ? (curposition - ID): (6+curposition - ID);
 
 			// Without a 100X position to avoid, the turret turns clockwise only for more than 3
 			// steps. Otherwise it goes clockwise only when that does not pass the 100X position
 			// first.
 			if (objective100XPosition == 0 || objective100XPosition == ID || curposition == 0 ||curposition == objective100XPosition) 
 			{
-				if (curHeight > 3 ) cmdIndex =moveCommandIndex.gotoPositionClkwise;
+				if (stepsToTarget > 3 ) cmdIndex =moveCommandIndex.gotoPositionClkwise;
 			}
 			else
 			{
-				diff = curposition > objective100XPosition ? (curposition - objective100XPosition): (6+curposition - objective100XPosition);
-				if (curHeight > diff) cmdIndex =moveCommandIndex.gotoPositionClkwise;
+				stepsTo100X = curposition > objective100XPosition ? (curposition - objective100XPosition): (6+curposition - objective100XPosition);
+				if (stepsToTarget > stepsTo100X) cmdIndex =moveCommandIndex.gotoPositionClkwise;
 			}
 
 			return true;
