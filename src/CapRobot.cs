@@ -128,25 +128,25 @@ namespace Hardware
                 invert = true;
             // Convert.ToInt32 keeps the sign of "-4", so Math.Abs gives the mask 4 while invert
             // records the sign. A "-0" string would still read as 0.
-            int c = Convert.ToInt32(s);
-            c = Math.Abs(c);
-            int stepper0 = 0;
+            int mask = Convert.ToInt32(s);
+            mask = Math.Abs(mask);
+            int status = 0;
             if (firmwareComm.commandReturnString.Length > 5)
             {
-                int stepper1 = 0;
-                int switch1 = 0;
+                int motionDigit = 0;
+                int switchDigit = 0;
 
-                GetReplyDigits(out stepper0, out stepper1, out switch1);
+                GetReplyDigits(out status, out motionDigit, out switchDigit);
 
                 if (!invert)
                 {
                     // True only when every bit of the mask is set; an inverted check is true when
                     // any of those bits is missing.
-                    return ((stepper0 & c) == c);
+                    return ((status & mask) == mask);
                 }
                 else
                 {
-                    return ((stepper0 & c) != c);
+                    return ((status & mask) != mask);
                 }
             }
             // Replies of 5 characters or fewer never satisfy the condition, so the thread keeps
@@ -300,13 +300,13 @@ namespace Hardware
                                 }
                                 switch (parmsIn.intValue1)
                                 {
-                                    case 0:
+                                    case (int)crPosition.up:
                                         ret = MoveCapRobotEx(crPosition.up);
                                         break;
-                                    case 1:
+                                    case (int)crPosition.middle:
                                         ret = MoveCapRobotEx(crPosition.middle);
                                         break;
-                                    case 2:
+                                    case (int)crPosition.down:
                                         ret = MoveCapRobotEx(crPosition.down);
                                         break;
                                     default:
@@ -444,9 +444,9 @@ namespace Hardware
             axisConfigurations[(int)configCommandIndex.DriveCurrent] = param.DriveCurrent;
             SwitchReleaseSpeed = param.SwitchRelSpeed;
             Speed = param.Speed;
-            CapRobotPosition[0] = param.TopPosition;
-            CapRobotPosition[1] = param.MidPosition;
-            CapRobotPosition[2] = param.BottomPosition;
+            CapRobotPosition[(int)crPosition.up] = param.TopPosition;
+            CapRobotPosition[(int)crPosition.middle] = param.MidPosition;
+            CapRobotPosition[(int)crPosition.down] = param.BottomPosition;
             CaptureOffsetX = param.CaptureOffsetX;
             CaptureOffsetY = param.CaptureOffsetY;
             ForkLength = param.ForkLength;
@@ -621,7 +621,7 @@ namespace Hardware
         public void SendConfigurationParameters()
         {
             firmwareComm.log.WriteToLog(FileManager.msgID.Ser_Init_Start);
-            string logMessage;
+            string command;
             string reply = null;
             // Only Speed, HoldCurrent and DriveCurrent are sent. Speed is padded to 4 digits (300
             // becomes "0300") and the others to 3 digits.
@@ -629,15 +629,15 @@ namespace Hardware
             {
                 if (i == (int)configCommandIndex.Speed)
                 {
-                    logMessage = axisConfigurationCommands[i] +
+                    command = axisConfigurationCommands[i] +
                         axisConfigurations[i].ToString("0000");
                 }
                 else
                 {
-                    logMessage = axisConfigurationCommands[i] +
+                    command = axisConfigurationCommands[i] +
                         axisConfigurations[i].ToString("000");
                 }
-                firmwareComm.SendCommand(logMessage, comPort.enmCOMMode.COMMAND_MODE, true, ref reply);
+                firmwareComm.SendCommand(command, comPort.enmCOMMode.COMMAND_MODE, true, ref reply);
             }
             firmwareComm.log.WriteToLog(FileManager.msgID.Ser_Init_Success);
         }
@@ -717,7 +717,7 @@ namespace Hardware
         private bool MoveCapRobotEx(crPosition pos)
         {
             // Only up, middle and down (0 to 2) have stored coordinates.
-            if ((int)pos > 2)
+            if ((int)pos > (int)crPosition.down)
                 return false;
             bool ret = MoveCapRobot(CapRobotPosition[(int)pos]);
             // The named position is recorded only when the move reports success.
@@ -844,7 +844,6 @@ namespace Hardware
         /// </summary> 
         private bool HomeCapRobot()
         {
-            bool ret = true;
             bool needquery = false;
 
             string command, query, bitmask, actualcommand;
@@ -877,8 +876,7 @@ namespace Hardware
                     if (!SendCommandToFirmware(command, query, bitmask, timerperiod))
                     {
                         CurrentState = hardwareState.Error;
-                        ret = false;
-                        return ret;
+                        return false;
                     }
                     if (commandThread != null)
                     {
@@ -902,7 +900,7 @@ namespace Hardware
             commandEndMethod = savedEndMethod;
             // The home position becomes step 0.
             curPos = 0;
-            return ret;
+            return true;
         }
 
 
@@ -911,7 +909,6 @@ namespace Hardware
         /// </summary> 
         private bool StopCapRobot()
         {
-            bool ret = true;
             string command;
             string reply = "";
             // Set before the stop commands are sent, so pending pickup or drop steps are skipped.
@@ -934,19 +931,19 @@ namespace Hardware
                     // Reads the 6 digits after "/e" in the last reply as the steps that were not
                     // travelled. curPos holds the target: with stepsToMove 500 and 120 left, it goes
                     // back by 120.
-                    int pos = Convert.ToInt32(reply.Substring(index + 2, 6));
+                    int stepsLeft = Convert.ToInt32(reply.Substring(index + 2, 6));
                     if (stepsToMove > 0)
                     {
-                        curPos -= pos;
+                        curPos -= stepsLeft;
                     }
                     else
                     {
-                        curPos += pos;
+                        curPos += stepsLeft;
                     }
                 }
             }
 
-            return ret;
+            return true;
         }
 
         private bool GetCapRobotStatus(out int still0, out int switch0)
@@ -1024,7 +1021,7 @@ namespace Hardware
                         ret = MoveCapRobotEx(crPosition.middle);
                         // A slide drop with capWeight 1 stores false; any other weight stores
                         // true.
-                        WeightOnCap = capWeight == 1 ? false : true;
+                        WeightOnCap = capWeight != 1;
                     }
                     else
                     {
@@ -1047,7 +1044,7 @@ namespace Hardware
 
         private float StepToMicron(int stepz)
         {
-            return (float)(stepz * MicronsPerStep);
+            return stepz * MicronsPerStep;
         }
 
         private int MicronToStep(float micronz)

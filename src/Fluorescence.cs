@@ -68,7 +68,7 @@ namespace Hardware
         bool fluoInitialized = false;
         JH.CommBase.comPort.enmCOMMode fluCOMMode = default(comPort.enmCOMMode);
 
-        private static object uvLock = new object();
+        private static object sendLock = new object();
 
         #endregion attributes
 
@@ -80,11 +80,11 @@ namespace Hardware
             // The file is read from the current working directory; a missing file throws from this
             // line, before the try.
             FileStream ofile = new FileStream(filename, FileMode.Open);
-            commPortSerializer getCommPorts;
+            commPortSerializer commPorts;
             try
             {
-                XmlSerializer xmlOut = new XmlSerializer(typeof(commPortSerializer));
-                getCommPorts = (commPortSerializer)xmlOut.Deserialize(ofile);
+                XmlSerializer serializer = new XmlSerializer(typeof(commPortSerializer));
+                commPorts = (commPortSerializer)serializer.Deserialize(ofile);
                 ofile.Close();
             }
             catch
@@ -94,12 +94,12 @@ namespace Hardware
                 throw new Exception(String.Format(errstr, "Fluorescence", filename));
             }
 
-            exfoportstr = getCommPorts.exfoPort;
-            exfobaud = (int)getCommPorts.exfoBaudRate;
-            simComm = getCommPorts.simulate == 0 ? false : true;
-            checksum = getCommPorts.checksum;
-            s364Delay = getCommPorts.StepperDelay;
-            ccuDelay = getCommPorts.CCUDelay;
+            exfoportstr = commPorts.exfoPort;
+            exfobaud = commPorts.exfoBaudRate;
+            simComm = commPorts.simulate != 0;
+            checksum = commPorts.checksum;
+            s364Delay = commPorts.StepperDelay;
+            ccuDelay = commPorts.CCUDelay;
             // The unit gets its own serial port only when both baud rate and port number are
             // positive. Otherwise it counts as already connected through a shared link, and no
             // port is opened here.
@@ -128,8 +128,8 @@ namespace Hardware
 			try
 			{
 				// Construct and initialize settings for a XmlSerializer.
-				XmlSerializer xmlOut = new XmlSerializer(typeof(HardwareOperations));
-				Device = (HardwareOperations)xmlOut.Deserialize(ofile);
+				XmlSerializer serializer = new XmlSerializer(typeof(HardwareOperations));
+				Device = (HardwareOperations)serializer.Deserialize(ofile);
 				ofile.Close();
 			}
 			catch
@@ -232,8 +232,8 @@ namespace Hardware
 		public override bool Execute(hardwareAction action, hardwareCommands command, HardwareParameters parmsIn, out HardwareParameters parms)
 		{
             bool retVal = true;
-            HardwareParameters ret = new HardwareParameters();
-            parms = ret;
+            HardwareParameters parmsOut = new HardwareParameters();
+            parms = parmsOut;
             // Before both the link and the unit are initialized, only CONNECT commands get
             // through, COMINIT included; everything else returns false.
             if (!fluoInitialized || !commInitialized)
@@ -255,7 +255,7 @@ namespace Hardware
                                 retVal = ConnectFluor();
                                 break;
                             case hardwareCommands.TIMEDEXPOSURE:
-                                retVal = RunTimedExposure(out ret.stringValue);
+                                retVal = RunTimedExposure(out parmsOut.stringValue);
                                 break;
                             case hardwareCommands.CLEARALARM:
                                 retVal = ClearAlarm();
@@ -264,10 +264,10 @@ namespace Hardware
                                 retVal = LockFrontPanel(parmsIn.boolValue);
                                 break;
                             case hardwareCommands.LAMPON:
-                                retVal = LampOn((parmsIn.OnOff == (int)enumOnOffType.ON), out ret.stringValue);
+                                retVal = LampOn((parmsIn.OnOff == (int)enumOnOffType.ON), out parmsOut.stringValue);
                                 break;
                             case hardwareCommands.SHUTTEROPEN:
-                                retVal = OpenShutter((parmsIn.OnOff == (int)enumOnOffType.ON), out ret.stringValue);
+                                retVal = OpenShutter((parmsIn.OnOff == (int)enumOnOffType.ON), out parmsOut.stringValue);
                                 break;
                             case hardwareCommands.COMINIT:
                                 // COMINIT reopens the port only if the link is down, then sends
@@ -299,28 +299,28 @@ namespace Hardware
                     switch (command)
                     {
                         case hardwareCommands.CONNECT:
-                            ret.boolValue = commInitialized && fluoInitialized;
+                            parmsOut.boolValue = commInitialized && fluoInitialized;
                             break;
                         case hardwareCommands.STATUS:
                             retVal = GetUnitStatus(out ustat);
-                            ret.O = ustat;
+                            parmsOut.O = ustat;
                             break;
                         case hardwareCommands.VERSION:
-                            retVal = GetSoftwareVersion(out ret.stringValue);
+                            retVal = GetSoftwareVersion(out parmsOut.stringValue);
                             break;
 
                         case hardwareCommands.FLUORINFO:
                             if (parmsIn == null)
-                                break;;
+                                break;
                             retVal = GetFluorInfo(parmsIn.intValue1, out ffvals);
-                            ret.O = ffvals;
+                            parmsOut.O = ffvals;
                             break;
 
                         case hardwareCommands.FLUORINFOCASHED:
                             if (parmsIn == null)
-                                break; ;
+                                break;
                             retVal = GetFluorInfoMem(parmsIn.intValue1, out fvals);
-                            ret.O = fvals;
+                            parmsOut.O = fvals;
                             break;
 
                         default:
@@ -356,12 +356,12 @@ namespace Hardware
                     base.firmwareComm.log.WriteToLog(String.Format(errstr, "Fluorescence", action, command));
                     base.firmwareComm.log.WriteToLog(ex.Message);
                 }
-                parms = ret;
+                parms = parmsOut;
                 // Throwing ex again this way resets its stack trace to this point.
                 throw ex;
             }
 
-            parms = ret;
+            parms = parmsOut;
             return retVal;
 		}
         #endregion operations
@@ -393,7 +393,7 @@ namespace Hardware
                 fluCOMMode = comPort.enmCOMMode.CCU;
                 try
                 {
-                    base.firmwareComm = new comPort((int)exfobaud, exfoportstr, simComm, checksum, s364Delay, ccuDelay);
+                    base.firmwareComm = new comPort(exfobaud, exfoportstr, simComm, checksum, s364Delay, ccuDelay);
                     if (!base.firmwareComm.Init(exfoportstr, comPort.enmCOMMode.CCU))
                     {
                         retVal = false;
@@ -463,27 +463,21 @@ namespace Hardware
         }
         private bool SendFluorExeCommand(flExeCommandIndex cmd, out string retString, bool getresponse, float delay)
         {
-            bool retVal = true;
             retString = "";
             string scmnd = this.flExecutionCommands[(int)cmd];
-            retVal = SendCommand(scmnd, false, getresponse, out retString, delay);
-            return retVal;
+            return SendCommand(scmnd, false, getresponse, out retString, delay);
         }
         private bool SendFluorConfigCommand(flConfigCommandIndex cmd, string valstr, out string retString, float delay)
         {
-            bool retVal = true;
             retString = "";
             string scmnd = this.flConfigCommands[(int)cmd] + valstr;
-            retVal = SendCommand(scmnd, false, true, out retString, delay);
-            return retVal;
+            return SendCommand(scmnd, false, true, out retString, delay);
         }
         private bool SendFluorQueryCommand(flQueryCommandIndex cmd, out string retString, float delay)
         {
-            bool retVal = true;
             retString = "";
             string scmnd = this.flQueryCommands[(int)cmd];
-            retVal = SendCommand(scmnd, true, true, out retString, delay);
-            return retVal;
+            return SendCommand(scmnd, true, true, out retString, delay);
         }
 
         private bool SendCommand(string cmd, bool retry, bool getresponse, out string retString, float delay)
@@ -494,7 +488,7 @@ namespace Hardware
 
             // All instances share one static lock, so pacing and the send/receive pair stay
             // together and no two threads interleave frames on the line.
-            lock (uvLock)
+            lock (sendLock)
             {
                 // Waits until the settle time requested by the previous command has passed since
                 // that command was sent; dtimer restarts after every send, so a command's delay
@@ -552,7 +546,6 @@ namespace Hardware
         #region Config commands
         private bool SetIntensityLevel(int ilevel)
         {
-            bool retVal = false;
             // The level is clamped to 0..4 and sent as one digit. Example: 7 becomes "4" and -1
             // becomes "0".
             this.flIntensity = ilevel < 0 ? 0 : (ilevel > 4 ? 4 : ilevel);
@@ -561,9 +554,7 @@ namespace Hardware
             float delay = this.flShutterOpen ? 0.65f : this.PWDELAY;            
             string retstr;
 
-            retVal = SendFluorConfigCommand(flConfigCommandIndex.Intensity, strval, out retstr, delay);
-            
-            return retVal;
+            return SendFluorConfigCommand(flConfigCommandIndex.Intensity, strval, out retstr, delay);
         }
         private bool SetExposureTime(int exptime)
         {
@@ -573,9 +564,7 @@ namespace Hardware
             string strval = this.flExposureTime.ToString("0000");
             float delay = this.PWDELAY;
             string retstr;
-            bool retVal = SendFluorConfigCommand(flConfigCommandIndex.ExposureTime, strval, out retstr, delay);
-
-            return retVal;
+            return SendFluorConfigCommand(flConfigCommandIndex.ExposureTime, strval, out retstr, delay);
         }
         private bool SetTimedExposure(bool btimed)
         {
@@ -690,8 +679,8 @@ namespace Hardware
                         ustat.LampOn = ((stat & 0x02) == 0x02);
                         ustat.Shutter = ((stat & 0x04) == 0x04);
                         ustat.ShutterHome = ((stat & 0x08) == 0x08);
-                        ustat.LampReady = ((stat & 0x010) == 0x010);
-                        ustat.FrontLocked = ((stat & 0x020) == 0x020);
+                        ustat.LampReady = ((stat & 0x10) == 0x10);
+                        ustat.FrontLocked = ((stat & 0x20) == 0x20);
                         retVal = true;
                     }
                 }
@@ -708,8 +697,7 @@ namespace Hardware
         private bool GetSoftwareVersion(out string swVersion)
         {
             float delay = this.PWDELAY;
-            bool retVal = SendFluorQueryCommand(flQueryCommandIndex.Version, out swVersion, delay);
-            return retVal;
+            return SendFluorQueryCommand(flQueryCommandIndex.Version, out swVersion, delay);
         }
 
         #endregion Query commands
@@ -720,8 +708,7 @@ namespace Hardware
             string retstr;
             float delay = this.PWDELAY;
             // acknowledgement only
-            bool retVal = SendFluorExeCommand(flExeCommandIndex.ConnectFluor, out retstr, true, delay);
-            return retVal;
+            return SendFluorExeCommand(flExeCommandIndex.ConnectFluor, out retstr, true, delay);
         }
         private bool LockFrontPanel(bool bLock)
         {

@@ -46,7 +46,7 @@ namespace Hardware
         /// Holds the lampDiffState of the current diffuser. MoveDiffuserEx reads it to find the old
         /// brightness before changing it.
         /// </summary>
-        int lampDiffTaught = 0;
+        int curDiffState = 0;
 
         public MicroscopeLamp()
             : base()
@@ -173,7 +173,7 @@ namespace Hardware
 
                         case hardwareCommands.microscopeLamp:
                             // This case moves to a raw motor position and does not update
-                            // lampDiffTaught or give a multiplier.
+                            // curDiffState or give a multiplier.
                             MoveDiffuser(parmsIn.intValue1);
                             break;
 
@@ -191,7 +191,7 @@ namespace Hardware
                         case hardwareCommands.microscopeLampConfigurationGet:
                             parmsOut.Power = lampPower;
                             parmsOut.OnOff = lampOnOff;
-                            parmsOut.intValue1 = lampDiffTaught;
+                            parmsOut.intValue1 = curDiffState;
                             break;
 
                         case hardwareCommands.microscopeLampBrightnessGet:
@@ -301,23 +301,23 @@ namespace Hardware
             brightnessID newID = brightnessID.bidMedium;
             brightnessID oldID = brightnessID.bidMedium;
 
-            // An unknown taught state leaves oldID at medium.
-            if (lampDiffTaught == (int)lampDiffState.lampBottomDiffuser)
+            // An unknown diffuser state leaves oldID at medium.
+            if (curDiffState == (int)lampDiffState.lampBottomDiffuser)
             {
                 oldID = brightnessID.bidMedium;
             }
-            else if (lampDiffTaught == (int)lampDiffState.lampTopDiffuser)
+            else if (curDiffState == (int)lampDiffState.lampTopDiffuser)
             {
                 oldID = brightnessID.bidHigh;
             }
-            else if (lampDiffTaught == (int)lampDiffState.lampNoDiffuser)
+            else if (curDiffState == (int)lampDiffState.lampNoDiffuser)
             {
                 oldID = brightnessID.bidLow;
             }
 
             // Updated before the move, so a failed send still records the new state. An unknown
             // idiff moves nothing and keeps newID medium.
-            lampDiffTaught = (int)idiff;
+            curDiffState = idiff;
 
             if (idiff == (int)lampDiffState.lampNoDiffuser)
             {
