@@ -121,7 +121,7 @@ namespace Hardware
                 Instrument.timeoutFlag = false;
                 Instrument.commandSendError = false;
 
-                Timer timerr = new Timer(
+                Timer timer = new Timer(
                     new TimerCallback(TimerMethod),
                     autoEvent, TimeoutPeriod, TimeoutPeriod);
 
@@ -131,7 +131,7 @@ namespace Hardware
                     {
                         if (ThreadEndCondition(ExitString))
                         {
-                            timerr.Dispose();
+                            timer.Dispose();
 
                             InvokeThreadDelegate();
 
@@ -145,14 +145,14 @@ namespace Hardware
 
                     if (Instrument.timeoutFlag)
                     {
-                        timerr.Dispose();
+                        timer.Dispose();
                         comm.log.WriteToLog("NikonTiQueryThread: Timeout error.");
                         InvokeThreadDelegate();
                     }
                 }
                 catch (Exception exception)
                 {
-                    timerr.Dispose();
+                    timer.Dispose();
 
                     comm.log.WriteToLog("NikonTiQueryThread: Exception in query thread.");
 
@@ -265,8 +265,7 @@ namespace Hardware
 
         protected string ReadVersion(int iController)
         {
-            string Version = Ti.ReadVersion(iController);
-            return Version;
+            return Ti.ReadVersion(iController);
         }
 
         public bool TiMainControllerMounted

@@ -143,7 +143,7 @@ namespace Hardware
                 {
                     // Compared under thisLock because curZPos and zMicronTarget are written by
                     // other threads.
-                    float diff = (float)Math.Abs(curZPos - zMicronTarget);
+                    float diff = Math.Abs(curZPos - zMicronTarget);
                     status = (diff <= zMaxDiff);
                 }
                 else
@@ -887,7 +887,6 @@ namespace Hardware
                 return false;
             }
 
-            bool bSuccess = true;
             // get current position in steps and convert it in microns
             // adjusted to parfocal position
             zPos = TiFocusStepPosition * MicronsPerStep;
@@ -915,7 +914,7 @@ namespace Hardware
                 savedZpos[savedZindex] = curZPos - ((_CurrentLens < 0) ? 0 : focusData[_CurrentLens, parzindex]);
             }
 
-            return bSuccess;
+            return true;
         }
 
         /// <summary>
@@ -1009,7 +1008,6 @@ namespace Hardware
         private bool MovefocusAFstart(out float zpos)
         {
             // move with AF approaching Z speed.
-            bool bSuccess = true;
             zpos = curZPos;
             float zsoft = this.Zero2Stage;
             float zstart = this.focusData[_CurrentLens, 1];
@@ -1019,7 +1017,7 @@ namespace Hardware
 
             CurrentState = hardwareState.Ready;
 
-            return bSuccess;
+            return true;
         }
 
         private bool MovefocusDoF(float dof, out float zpos, bool bNoWait)
@@ -1049,16 +1047,15 @@ namespace Hardware
             else
             {
                 //move synchronized
-                float zdiff = (float)Math.Abs(zdelta);
+                float zdiff = Math.Abs(zdelta);
                 // Below 50 um the drive is moved and the thread sleeps 100 ms plus 2 ms per micron
                 // moved. Example: 20 um gives a 140 ms sleep.
                 if (zdiff < 50) // micro
                 {
                     bSuccess = MovefocusSFF(stageMoveType.Move, (curZPos + zdelta), false);
-                    zdiff = (float)Math.Abs(curZPos - curz);
+                    zdiff = Math.Abs(curZPos - curz);
 
-                    int savtimer = 100 + (int)(zdiff * 2);
-                    Thread.Sleep(savtimer);
+                    Thread.Sleep(100 + (int)(zdiff * 2));
 
                 }
                 else
@@ -1151,7 +1148,7 @@ namespace Hardware
             thrMicronDiff = Math.Abs(thrMicronPerMove / 8);
             // Distance left to the limit in the direction of travel, in steps. Example: maximumZ
             // 10000 um (400000 steps) and raw 100000 give maxdiff 300000.
-            int maxdiff = (int)((moveup ? maximumZ : minimumZ) / MicronsPerStep) - (int)(TiFocusMipPosition).RawValue;
+            int maxdiff = (int)((moveup ? maximumZ : minimumZ) / MicronsPerStep) - (int)TiFocusMipPosition.RawValue;
             // Number of fixed-size moves the thread may make before it stops. Example: 300000 steps
             // * 0.025 um / 100 um per move gives 75 moves. A negative maxdiff on the way down
             // divided by a negative step still gives a positive count.
@@ -1187,8 +1184,8 @@ namespace Hardware
 
             EnumSpeed currSpeed = this.TiFocusSpeed;
             int curpos = (int)(TiFocusMipPosition.RawValue);
-            int savcurpos = curpos;
-            float savmicpos = savcurpos * MicronsPerStep;
+            int targetpos = curpos;
+            float targetmicpos = targetpos * MicronsPerStep;
 
             string msg;
 
@@ -1204,13 +1201,13 @@ namespace Hardware
                 }
 
                 // enter a new position
-                savcurpos = curpos + Convert.ToInt32(thrMicronPerMove / MicronsPerStep);
-                savmicpos = savcurpos * MicronsPerStep;
-                msg = string.Format("Loop[{0}], to={1}, s={2}, d={3}", i, savmicpos, thrMicronPerMove, thrMicronDiff);
+                targetpos = curpos + Convert.ToInt32(thrMicronPerMove / MicronsPerStep);
+                targetmicpos = targetpos * MicronsPerStep;
+                msg = string.Format("Loop[{0}], to={1}, s={2}, d={3}", i, targetmicpos, thrMicronPerMove, thrMicronDiff);
                 // Cleared before the move so the wait below sees only the position-change event
                 // caused by this command.
                 TiFocusPosChanged = false;
-                ((INikonTi)NikonTi.Ti).ZDrive.MoveAbsolute(savcurpos);
+                ((INikonTi)NikonTi.Ti).ZDrive.MoveAbsolute(targetpos);
                 Thread.Sleep(40); // wait at least 20 ms
 
                 // First wait until TI accept the command
@@ -1228,13 +1225,13 @@ namespace Hardware
                 // curZPos is updated by the position-changed callback on another thread. This loop
                 // only reads it.
                 while (this.thrKeepMoving && (max > j++) &&
-                    (Math.Abs(savmicpos - curZPos) > this.thrMicronDiff))
+                    (Math.Abs(targetmicpos - curZPos) > this.thrMicronDiff))
                 {
                     Thread.Sleep(20); // move delays
-                    msg = string.Format("cur={0}, to={1}, d={2}", curZPos, savmicpos, thrMicronDiff);
+                    msg = string.Format("cur={0}, to={1}, d={2}", curZPos, targetmicpos, thrMicronDiff);
                 }
 
-                msg = string.Format("cur={0}, to={1}, d={2}", curZPos, savmicpos, thrMicronDiff);
+                msg = string.Format("cur={0}, to={1}, d={2}", curZPos, targetmicpos, thrMicronDiff);
 
                 curpos = (int)(TiFocusMipPosition.RawValue);
 
@@ -1270,16 +1267,15 @@ namespace Hardware
 
         public void MoveFocusThr()
         {
-            // Despite the name, this holds drive steps, converted from microns.
-            int microntarget = Convert.ToInt32(this.thrGotoZmicron / MicronsPerStep);
+            int steptarget = Convert.ToInt32(this.thrGotoZmicron / MicronsPerStep);
 
             if (thrMoveRel == true)
             {
-                TiMoveRelative(microntarget);
+                TiMoveRelative(steptarget);
             }
             else
             {
-                TiMoveAbsolute(microntarget);
+                TiMoveAbsolute(steptarget);
             }
 
             // let the thread exists.
@@ -1435,7 +1431,6 @@ namespace Hardware
             {
                 return false;
             }
-            bool bSuccess = true;
 
             if ((TiFocusDialSensChanged == true) ||
                 (typeMove != _CurrentMoveType) ||
@@ -1485,7 +1480,7 @@ namespace Hardware
             }
 
 
-            return bSuccess;
+            return true;
         }
 
         /// <summary>
@@ -1501,7 +1496,6 @@ namespace Hardware
             {
                 return false;
             }
-            bool bSuccess = true;
             if ((TiFocusDialSensChanged == true) ||
                 (typeMove != _CurrentMoveType) ||
                 (curmoveLens != _CurrentLens))
@@ -1526,7 +1520,7 @@ namespace Hardware
                 savedZpos[savedZindex] = zsav;
             }
 
-            return bSuccess;
+            return true;
 
         }
 
@@ -1541,11 +1535,11 @@ namespace Hardware
                 return false;
             }
             // this version will be only used for set ParZ
-            int microntarget = Convert.ToInt32(z / MicronsPerStep);
+            int steptarget = Convert.ToInt32(z / MicronsPerStep);
 
             _currentState = hardwareState.Ready; // let as remains interactive
 
-            return TiMoveRelative(microntarget);
+            return TiMoveRelative(steptarget);
         }
 
         private void MovefocusFromSwitch()
@@ -1691,15 +1685,13 @@ namespace Hardware
                 return true;
             }
 
-            bool bSuccess = true;
-
             firmwareComm.log.WriteToLog(msgID.Focus_Homing);
 
             firmwareComm.log.WriteToLog(msgID.Focus_HomingResult);
 
             _currentState = hardwareState.Ready;
 
-            return bSuccess;
+            return true;
         }
 
         /// <summary>
