@@ -39,7 +39,7 @@ namespace Hardware
             CurrentState = state;
             // statuscallbackMethod is cleared after one call, so each status callback fires once
             // per registered request.
-            if (statuscallbackMethod != null && statuscallbackMethod != null)
+            if (statuscallbackMethod != null)
             {
                 statuscallbackMethod((hardwareType)1, state);
                 statuscallbackMethod = null;
@@ -47,7 +47,7 @@ namespace Hardware
         }
         public bool threadCondition(string s)
         {
-            bool b = false;
+            bool conditionMet = false;
             // In simulation there is no hardware to poll, so the exit condition is met at once.
             if (firmwareComm.simulate)
                 return true;
@@ -58,17 +58,17 @@ namespace Hardware
                     // StopAt compares the live position against TargetPosition, which the move
                     // methods set before starting the query thread.
                     if (TiCondenserPosition == TargetPosition)
-                        b = true;
+                        conditionMet = true;
                 }
                 else if (s == ExitCondition.StoppedMoving.ToString())
                 {
                     if ((!TurretMoving))
                     {
-                        b = true;
+                        conditionMet = true;
                     }
                 }
             }
-            return b;
+            return conditionMet;
         }
         #endregion
 
@@ -82,14 +82,13 @@ namespace Hardware
             TiCondenserMipPosition_OnValueChanged();
             GetConfigParameters();
             CurrentState = hardwareState.Idle;
-            CurrentState = hardwareState.Idle;
             return true;
         }
 
         public override bool Shutdown()
         {
             base.Shutdown();
-            firmwareComm.log.WriteToLog((msgID)9508);// "NikonTiTurret");
+            firmwareComm.log.WriteToLog(msgID.I9508);// "NikonTiTurret");
             Thread.Sleep(cmdDelay);
             return true;
         }
@@ -169,7 +168,7 @@ namespace Hardware
                         }
                         else
                         {
-                            sMsg = firmwareComm.log.GetMessage((msgID)4035); // ID #4035: "{0} Execute -> Instrument is not in idle state!"
+                            sMsg = firmwareComm.log.GetMessage(msgID.I4035); // ID #4035: "{0} Execute -> Instrument is not in idle state!"
                             throw new Exception(string.Format(sMsg, "TiCondenserTurret", "Execute"));
                         }
                         break;
@@ -224,7 +223,7 @@ namespace Hardware
                         }
                         else
                         {
-                            sMsg = firmwareComm.log.GetMessage((msgID)4035); // ID #4035: "{0} Execute -> Instrument is not in idle state!"
+                            sMsg = firmwareComm.log.GetMessage(msgID.I4035); // ID #4035: "{0} Execute -> Instrument is not in idle state!"
                             throw new Exception(string.Format(sMsg, "TiCondenserTurret", "Get"));
                         }
                         break;
@@ -232,7 +231,7 @@ namespace Hardware
             }
             catch (Exception exc)
             {
-                sMsg = firmwareComm.log.GetLogMessage((msgID)4041);// ID #4041:  "{0} {1}({2}) -> Error"
+                sMsg = firmwareComm.log.GetLogMessage(msgID.I4041);// ID #4041:  "{0} {1}({2}) -> Error"
                 firmwareComm.log.WriteToLog(string.Format(sMsg,"TiCondenserTurret", action, command));
                 firmwareComm.log.WriteToLog(exc.Message);
                 parms = parmsOut;
@@ -266,7 +265,7 @@ namespace Hardware
             catch
             {
                 myFileStream.Close();
-                string sMsg2 = firmwareComm.log.GetMessage((msgID)2011);// ID #2011: {0} Configuration File {1} not found
+                string sMsg2 = firmwareComm.log.GetMessage(msgID.I2011);// ID #2011: {0} Configuration File {1} not found
                 throw new System.Exception(string.Format(sMsg2, "NikonTiCondenserTurret", sCfgFile));
             }
             DICEnabled = (nikMotor.CondenserTurret.DIC == 1);
@@ -290,23 +289,23 @@ namespace Hardware
         public override bool SendCommandToFirmware(string c1, string c2, string exp, int timerperiod)
         {
 
-            NikonTiQueryClass motor = new NikonTiQueryClass(exp, firmwareComm, timerperiod);
-            motor.WaitBetweenCommandsPeriod = queryInterval;
+            NikonTiQueryClass query = new NikonTiQueryClass(exp, firmwareComm, timerperiod);
+            query.WaitBetweenCommandsPeriod = queryInterval;
             if (commandEndMethod != null)
             {
-                motor.CommandEndMethod = commandEndMethod;
+                query.CommandEndMethod = commandEndMethod;
             }
             else
             {
 
                 // When no caller-supplied end method exists, endOfThread records the final state
                 // and fires the status callback.
-                motor.CommandEndMethod = new instrumentDelegate(endOfThread);
+                query.CommandEndMethod = new instrumentDelegate(endOfThread);
             }
-            motor.ThreadEndCondition = new conditionDelegate(threadCondition);
+            query.ThreadEndCondition = new conditionDelegate(threadCondition);
             // The poll runs on a separate thread. commandThread is overwritten on each retry, so
             // StopNow only reaches the latest one.
-            commandThread = new Thread(new ThreadStart(motor.NikonTiQueryThread));
+            commandThread = new Thread(new ThreadStart(query.NikonTiQueryThread));
             Instrument.timeoutFlag = false;
             commandThread.Start();
             return true;
@@ -366,12 +365,12 @@ namespace Hardware
                 return false;  // Out of bounds
             }
             TargetPosition = newTurretPos;
-            bool commandSent = false;
+            bool arrived = false;
             int retryCount = 0;
             // Each attempt reissues the move and waits until the position matches or the shared
             // timeout flag is set. After MaxRetries timeouts (3 by default) it throws instead of
             // returning false.
-            while (!commandSent && retryCount < MaxRetries)
+            while (!arrived && retryCount < MaxRetries)
             {
                 // If the condenser is not mounted or the call fails, the move ends at once.
                 if (!GotoCassettePosition(newTurretPos))
@@ -390,17 +389,17 @@ namespace Hardware
                 }
                 else
                 {
-                    commandSent = true;
+                    arrived = true;
                 }
             }
-            if (!commandSent)
+            if (!arrived)
             {
-                string sMsg2 = firmwareComm.log.GetMessage((msgID)4043);// ID #4043: turret not moving
+                string sMsg2 = firmwareComm.log.GetMessage(msgID.I4043);// ID #4043: turret not moving
                 _currentState = hardwareState.Idle;
                 throw new Exception( sMsg2);
             }
             _currentState = hardwareState.Idle;
-            return commandSent;
+            return arrived;
         }
         /// <summary>
         /// Same move-and-retry sequence as MoveToCondenser, but the target is a raw 1-based
@@ -415,9 +414,9 @@ namespace Hardware
                 return false;  // Out of bounds
             }
             TargetPosition = newTurretPos;
-            bool commandSent = false;
+            bool arrived = false;
             int retryCount = 0;
-            while (!commandSent && retryCount < MaxRetries)
+            while (!arrived && retryCount < MaxRetries)
             {
                 if (!GotoCassettePosition(newTurretPos))
                 { _currentState = hardwareState.Idle; return false; }
@@ -433,17 +432,17 @@ namespace Hardware
                 }
                 else
                 {
-                    commandSent = true;
+                    arrived = true;
                 }
             }
-            if (!commandSent)
+            if (!arrived)
             {
-                string sMsg2 = firmwareComm.log.GetMessage((msgID)4043);// ID #4043: turret not moving
+                string sMsg2 = firmwareComm.log.GetMessage(msgID.I4043);// ID #4043: turret not moving
                 _currentState = hardwareState.Idle;
                 throw new Exception(sMsg2);
             }
             _currentState = hardwareState.Idle;
-            return commandSent;
+            return arrived;
         }
         /// <summary>
         /// Always returns true. Information is missing while moving, or when the lookup yields
@@ -451,14 +450,12 @@ namespace Hardware
         /// </summary>
         private bool GetCondenserPosition(out ComponentInfo ci)
         {
-            bool retVal = false;
             GetCurrentCondenserInfo(out ci);
             if (ci == null)
                 ci = new ComponentInfo();
             ci.Position = TiCondenserPosition;
             ci.Moving = TurretMoving;
-            retVal = true;
-            return retVal;
+            return true;
         }
 
         //////// Ti stuff
@@ -466,13 +463,13 @@ namespace Hardware
         {
             // A raw value of 0 is read as "in motion". Any other value is stored as the settled
             // 1-based position.
-            int r = (int)((IMipParameter)TiCondenserMipPosition).RawValue;
-            if (r == 0)
+            int position = (int)TiCondenserMipPosition.RawValue;
+            if (position == 0)
             {
                 TurretMoving = true;
                 return;
             }
-            CurrentTurretPosition = r;
+            CurrentTurretPosition = position;
             TurretMoving = false;
         }
 
@@ -605,7 +602,7 @@ namespace Hardware
                     MipParameter p = (MipParameter)(Ti.CondenserCassette.IsMounted);
                     // Mounted only when the raw status equals statusIsMounted. A null Ti or any
                     // read error counts as not mounted.
-                    return ((TISCOPELib.EnumStatus)(((IMipParameter)p).RawValue) == TISCOPELib.EnumStatus.statusIsMounted);
+                    return ((TISCOPELib.EnumStatus)p.RawValue == TISCOPELib.EnumStatus.statusIsMounted);
                 }
                 catch (Exception exc)
                 {
@@ -622,7 +619,7 @@ namespace Hardware
 
                 try
                 {
-                    return (int)(((IMipParameter)TiCondenserMipPosition).RawValue);
+                    return (int)TiCondenserMipPosition.RawValue;
                 }
                 catch (Exception exc)
                 {
@@ -640,7 +637,7 @@ namespace Hardware
                 try
                 {
                     MipParameter p = (MipParameter)(Ti.CondenserCassette.Value);
-                    return (int)(((IMipParameter)p).RawValue);
+                    return (int)p.RawValue;
                 }
                 catch (Exception exc)
                 {
@@ -656,7 +653,7 @@ namespace Hardware
                 try
                 {
                     MipParameter p = (MipParameter)(Ti.CondenserCassette.UpperLimit);
-                    return (int)(((IMipParameter)p).RawValue);
+                    return (int)p.RawValue;
                 }
                 catch (Exception exc)
                 {
@@ -675,7 +672,7 @@ namespace Hardware
                 try
                 {
                     MipParameter p = (MipParameter)(Ti.CondenserCassette.LowerLimit);
-                    return (int)(((IMipParameter)p).RawValue);
+                    return (int)p.RawValue;
                 }
                 catch (Exception exc)
                 {
@@ -694,7 +691,7 @@ namespace Hardware
                 try
                 {
                     MipParameter p = (MipParameter)(Ti.CondenserCassette.Resolution);
-                    return (int)(((IMipParameter)p).RawValue);
+                    return (int)p.RawValue;
                 }
                 catch (Exception exc)
                 {

@@ -162,8 +162,7 @@ namespace Hardware
                         case hardwareCommands.SetPosition:
                             if (parmsIn != null)
                             {
-                                int i = parmsIn.intValue1;
-                                status = MoveFluoTurret(i);
+                                status = MoveFluoTurret(parmsIn.intValue1);
                             }
                             else
                                 CurrentState = hardwareState.Idle;
@@ -267,10 +266,10 @@ namespace Hardware
             // configuration error, not returned as false.
             XmlSerializer xml = new XmlSerializer(typeof(NikonMotorizationSerializer));
             FileStream fs = new FileStream(xmlCfgFile, FileMode.Open);
-            NikonMotorizationSerializer mds;
+            NikonMotorizationSerializer nikMotor;
             try
             {
-                mds = (NikonMotorizationSerializer)xml.Deserialize(fs);
+                nikMotor = (NikonMotorizationSerializer)xml.Deserialize(fs);
                 fs.Close();
             }
             catch
@@ -285,10 +284,10 @@ namespace Hardware
             // One slot per cassette position; slots not listed hold 0.
             MaxTurretPos = TiFluoTurretUpperLimit;
             InstalledFiltersOnTurret = new int[MaxTurretPos];
-            foreach (TurretItem ti in mds.FluorescenceTurret.FilterCubes)
+            foreach (TurretItem item in nikMotor.FluorescenceTurret.FilterCubes)
             {
-                if (ti.TurretPosition > 0 && ti.TurretPosition <= InstalledFiltersOnTurret.Length)
-                    InstalledFiltersOnTurret[ti.TurretPosition - 1] = ti.Type;
+                if (item.TurretPosition > 0 && item.TurretPosition <= InstalledFiltersOnTurret.Length)
+                    InstalledFiltersOnTurret[item.TurretPosition - 1] = item.Type;
             }
 
             return true;
@@ -306,17 +305,17 @@ namespace Hardware
         /// </summary>
         public override bool SendCommandToFirmware(string c1, string c2, string exp, int timerperiod)
         {
-            NikonTiQueryClass tiOb = new NikonTiQueryClass(exp, firmwareComm, timerperiod);
+            NikonTiQueryClass query = new NikonTiQueryClass(exp, firmwareComm, timerperiod);
 
-            tiOb.WaitBetweenCommandsPeriod = queryInterval;
+            query.WaitBetweenCommandsPeriod = queryInterval;
             // A caller-supplied end method takes precedence over the default endOfThread.
             if (commandEndMethod != null)
-                tiOb.CommandEndMethod = commandEndMethod;
+                query.CommandEndMethod = commandEndMethod;
             else
-                tiOb.CommandEndMethod = new instrumentDelegate(endOfThread);
-            tiOb.ThreadEndCondition = new conditionDelegate(threadCondition);
+                query.CommandEndMethod = new instrumentDelegate(endOfThread);
+            query.ThreadEndCondition = new conditionDelegate(threadCondition);
 
-            commandThread = new Thread(tiOb.NikonTiQueryThread);
+            commandThread = new Thread(query.NikonTiQueryThread);
             Instrument.timeoutFlag = false;
             commandThread.Start();
             return true;
@@ -369,7 +368,7 @@ namespace Hardware
                 // A failed position read returns -1, which never matches a slot. The wait then
                 // ends only through the timeout flag.
                 while (!Instrument.timeoutFlag 
-                    && ((int)this.TiFluoTurretPosition != TurretPosition))
+                    && (this.TiFluoTurretPosition != TurretPosition))
                 {
                     Thread.Sleep(queryDelay);
                 }
@@ -417,7 +416,7 @@ namespace Hardware
                 SendCommandToFirmware("", "", ExitCondition.StopAt.ToString(), moveTime);
 
                 while (!Instrument.timeoutFlag && 
-                    ((int)this.TiFluoTurretPosition != newTurretPos))
+                    (this.TiFluoTurretPosition != newTurretPos))
                 {
                     Thread.Sleep(queryDelay);
                 }
@@ -446,8 +445,6 @@ namespace Hardware
 
         private bool GetFilterBlockPosition(out ComponentInfo ci)
         {
-            bool status = false;
-
             // If the info cannot be read, an empty ComponentInfo stands in, so the live position
             // and motion flag are still reported.
             if (!GetCurrentFilterBlockInfo(out ci))
@@ -455,8 +452,7 @@ namespace Hardware
             ci.Position = TiFluoTurretPosition;
             ci.Moving = TurretMoving;
 
-            status = true;
-            return status;
+            return true;
         }
         /// <summary>
         /// A raw value of 0 means the turret is between slots. Any other value is the slot it has
@@ -503,13 +499,13 @@ namespace Hardware
             {
                 FilterBlock fb;
                 fb = NikonTi.Ti.FilterBlockCassette1.FilterBlocks[i];
-                ComponentInfo cii = new ComponentInfo();
-                cii.Name = fb.Name;
-                cii.Code = fb.Code;
-                cii.Desc = fb.Name;
-                cii.Position = fb.Position;
-                cii.FirmwareVer = fb.SupportFirmVersion;
-                FilterBlocks.Add(cii);
+                ComponentInfo ci = new ComponentInfo();
+                ci.Name = fb.Name;
+                ci.Code = fb.Code;
+                ci.Desc = fb.Name;
+                ci.Position = fb.Position;
+                ci.FirmwareVer = fb.SupportFirmVersion;
+                FilterBlocks.Add(ci);
             }
             return true;
         }
@@ -521,16 +517,16 @@ namespace Hardware
             {
                 DbFilterBlock fb;
                 fb = NikonTi.Ti.Database.FilterBlocks[i];
-                ComponentInfo cii = new ComponentInfo();
-                cii.Name = fb.Name;
-                cii.Code = fb.Code;
-                cii.Desc = fb.Name;
-                cii.Position = fb.Position;
-                cii.FirmwareVer = fb.SupportFirmVersion;
+                ComponentInfo ci = new ComponentInfo();
+                ci.Name = fb.Name;
+                ci.Code = fb.Code;
+                ci.Desc = fb.Name;
+                ci.Position = fb.Position;
+                ci.FirmwareVer = fb.SupportFirmVersion;
                 // Only database entries are tagged with their source. Cassette entries keep the
                 // default ListedFrom.
-                cii.ListedFrom = ComponentSource.Database;
-                FilterBlocks.Add(cii);
+                ci.ListedFrom = ComponentSource.Database;
+                FilterBlocks.Add(ci);
             }
             return true;
         }
@@ -620,10 +616,10 @@ namespace Hardware
                     return false;
                 try
                 {
-                    MipParameter mPos = (MipParameter)NikonTi.Ti.FilterBlockCassette1.IsMounted;
-                    EnumStatus mRetVal = (EnumStatus)mPos.RawValue;
+                    MipParameter mip = (MipParameter)NikonTi.Ti.FilterBlockCassette1.IsMounted;
+                    EnumStatus mountStatus = (EnumStatus)mip.RawValue;
 
-                    if (mRetVal == EnumStatus.TELESTATUS2_ON)
+                    if (mountStatus == EnumStatus.TELESTATUS2_ON)
                         return true;
                     else
                         return false;
@@ -659,8 +655,8 @@ namespace Hardware
             {
                 try
                 {
-                    MipParameter mPos = (MipParameter)NikonTi.Ti.FilterBlockCassette1.Value;
-                    return (int)mPos.RawValue;
+                    MipParameter mip = (MipParameter)NikonTi.Ti.FilterBlockCassette1.Value;
+                    return (int)mip.RawValue;
                 }
                 catch (Exception e)
                 {
@@ -678,8 +674,8 @@ namespace Hardware
             {
                 try
                 {
-                    MipParameter mPos = (MipParameter)NikonTi.Ti.FilterBlockCassette1.UpperLimit;
-                    return (int)mPos.RawValue;
+                    MipParameter mip = (MipParameter)NikonTi.Ti.FilterBlockCassette1.UpperLimit;
+                    return (int)mip.RawValue;
                 }
                 catch (Exception e)
                 {
@@ -694,8 +690,8 @@ namespace Hardware
             {
                 try
                 {
-                    MipParameter mPos = (MipParameter)NikonTi.Ti.FilterBlockCassette1.LowerLimit;
-                    return (int)mPos.RawValue;
+                    MipParameter mip = (MipParameter)NikonTi.Ti.FilterBlockCassette1.LowerLimit;
+                    return (int)mip.RawValue;
                 }
                 catch (Exception e)
                 {
@@ -715,8 +711,8 @@ namespace Hardware
                     return -1;
                 try
                 {
-                    MipParameter mPos = (MipParameter)NikonTi.Ti.FilterBlockCassette1.Resolution;
-                    return (int)mPos.RawValue;
+                    MipParameter mip = (MipParameter)NikonTi.Ti.FilterBlockCassette1.Resolution;
+                    return (int)mip.RawValue;
                 }
                 catch (Exception e)
                 {

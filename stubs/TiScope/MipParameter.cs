@@ -8,16 +8,11 @@ namespace MIPPARAMLib
     /// </summary>
     public delegate void MipValueChangedHandler();
 
-    public interface IMipParameter
-    {
-        int RawValue { get; }
-    }
-
     /// <summary>
     /// One value of a drive (position, limit, mounted status, ...). The drive keeps the same
     /// object for its whole life, so a handler added to OnValueChanged stays attached.
     /// </summary>
-    public class MipParameter : IMipParameter
+    public class MipParameter
     {
         // volatile: drivers poll RawValue from other threads while a move writes it.
         private volatile int rawValue;
