@@ -514,11 +514,11 @@ namespace Hardware
             // rows, and spotindex is ignored.
             int spotsizeindex = (int)spotsize;
 
-            irConfigurations[spotsizeindex, 0] = irbias;
+            irConfigurations[spotsizeindex, (int)irConfigCommandIndex.BiasSetting] = irbias;
 
-            irConfigurations[spotsizeindex, 2] = irduration;
+            irConfigurations[spotsizeindex, (int)irConfigCommandIndex.DurationSetting] = irduration;
 
-            irConfigurations[spotsizeindex, 1] = irpower;
+            irConfigurations[spotsizeindex, (int)irConfigCommandIndex.PowerSetting] = irpower;
         }
     }
 }

@@ -151,7 +151,6 @@ namespace Hardware
 		public override bool Execute(hardwareAction action, hardwareCommands command, HardwareParameters parmsIn, 
 			out HardwareParameters parms)
 		{
-			bool ret=true;
 			HardwareParameters tmpParms=new HardwareParameters();
 			parms = tmpParms;
 
@@ -227,7 +226,7 @@ namespace Hardware
 			}
 
 			parms = tmpParms;
-			return ret;
+			return true;
 		}
 
 		/// <summary>
@@ -236,8 +235,6 @@ namespace Hardware
 		/// <returns></returns>
 		private bool GetConfigurationParameters()
 		{
-			bool ret=true;
-
 			string configfile = files.GetXMLFilename(XMLFile.Turret,false);
 			System.IO.FileStream fs = new System.IO.FileStream(configfile,System.IO.FileMode.Open);
 			turretSerializer tser;
@@ -263,7 +260,7 @@ namespace Hardware
 			objPosition[5]=tser.objective60X;
 			objPosition[6]=tser.objective100X;
 
-			return ret;
+			return true;
 		}
 
 		/// <summary>
@@ -528,8 +525,8 @@ namespace Hardware
 			{
 				// This is the forward distance around a six-position turret, wrapping at 6. For
 				// example, current 5 and target 2 gives 6+2-5=3.
-				int diff1=position >curposition? (position-curposition): (6+position-curposition);
-				if (diff1 < 3) objective=targetMaxIndex;
+				int diff=position >curposition? (position-curposition): (6+position-curposition);
+				if (diff < 3) objective=targetMaxIndex;
 				else objective=targetMinIndex;
 			}
 

@@ -97,7 +97,7 @@ namespace Hardware
 
             for (int i = 0; i < hardwareOperations.Commands.Length; i++)
             {
-                if ((int)hardwareOperations.Commands[i].HardwareType == (int)hardwareType.heLaser)
+                if (hardwareOperations.Commands[i].HardwareType == (int)hardwareType.heLaser)
                 {
                     // Fewer than four strings means at least one of SetPower, StandbyOn, Query or
                     // Read has no entry. The warning is shown, but loading continues.
@@ -152,7 +152,7 @@ namespace Hardware
         public override bool Execute(CommonTypesParms.hardwareAction action, CommonTypesParms.hardwareCommands command, HardwareBase.HardwareParameters parmsIn, out HardwareBase.HardwareParameters parms)
         {
             bool val = true;
-            string stringy;
+            string message;
 
             HardwareParameters parmsOut = new HardwareParameters();
             parms = parmsOut;
@@ -241,8 +241,8 @@ namespace Hardware
             }
             catch (Exception ex)
             {
-                stringy = firmwareComm.log.GetLogMessage(msgID.exTestFail);
-                firmwareComm.log.WriteToLog(String.Format(stringy, "UV Laser", action, command));
+                message = firmwareComm.log.GetLogMessage(msgID.exTestFail);
+                firmwareComm.log.WriteToLog(String.Format(message, "UV Laser", action, command));
                 firmwareComm.log.WriteToLog(ex.Message);
                 parms = parmsOut;
                 // The exception is rethrown after logging, so callers still see the failure.
@@ -265,16 +265,16 @@ namespace Hardware
         protected virtual bool GetUVStandby(out int OnOff)
         {
             bool val = false;
-            string stringy = "";
+            string statusString = "";
             OnOff = 0;
 
             for (int i = 0; i < StandbyQueries; i++ )
             { 
-                if (GetStatusString(out stringy, true))
+                if (GetStatusString(out statusString, true))
                 {
-                    if (stringy.StartsWith("&q") && stringy.Length > 5)
+                    if (statusString.StartsWith("&q") && statusString.Length > 5)
                     {
-                        OnOff = (stringy[5] == 'U') ? 1 : 0;
+                        OnOff = (statusString[5] == 'U') ? 1 : 0;
                         val = true;
                         if (OnOff == 0)
                             break;
@@ -344,18 +344,18 @@ namespace Hardware
             errormsg = "";
             lstatus = new laserStatus();
             lstatus.goodread = false;
-            string stringy;
+            string statusString;
 
             //Get the latest status because the actual status reading is not very responsive.
-            if (uvgood = GetStatusString(out stringy, true))
+            if (uvgood = GetStatusString(out statusString, true))
             {
-                lstatus.status = stringy;
+                lstatus.status = statusString;
 
                 //this may not be perfect but it will stop seeing, but not reporting the Tower Tilt message.
-                if (stringy.Length > 5)
+                if (statusString.Length > 5)
                 {
                     lstatus.goodread = true;
-                    if (lstatus.towerTilted = (stringy[2] == 'T'))
+                    if (lstatus.towerTilted = (statusString[2] == 'T'))
                     {
                         errormsg = firmwareComm.log.GetMessage(msgID.laserOpsTowerTilt);
                         uvgood = false;
@@ -365,7 +365,7 @@ namespace Hardware
 
                     // Each status read refreshes the cached hardware bypass flag, which
                     // UVSetSoftwareInterlock depends on.
-                    this.hwInterlockBypass = (stringy[4] == 'B');
+                    this.hwInterlockBypass = (statusString[4] == 'B');
                     lstatus.bypassInterlock = hwInterlockBypass;
                     if (!lstatus.capweightFound)
                     {
@@ -381,7 +381,7 @@ namespace Hardware
                         }
                     }
                     // laserOn needs both a nonzero commanded power and the 'U' flag at index 5.
-                    lstatus.laserOn = (actualUVPower > 0) && (stringy[5] == 'U');
+                    lstatus.laserOn = (actualUVPower > 0) && (statusString[5] == 'U');
                     lstatus.swInterlockBypass = swInterlockBypass;
                 }
             }
@@ -424,7 +424,6 @@ namespace Hardware
         /// </summary>
         protected virtual bool UVStandbyOn(int OnOff, bool capInView)
         {
-            bool val = true;
             int mode = 0;
 
             // Before turning on, check status
@@ -445,20 +444,19 @@ namespace Hardware
             }
 
             GetUVStandby(out mode);
-            return val;
+            return true;
         }
 
         protected virtual bool UVSendStandbyCmd(int OnOff)
         {
-            bool val = true;
             string command = "";
 
             command = commandPrefix + uvExecutionCommands[(int)uvExeCommandIndex.StandbyOn] + OnOff.ToString();
 
-            string str2 = null;
-            firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref str2);
+            string reply = null;
+            firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref reply);
 
-            return val;
+            return true;
         }
 
         /// <summary>
@@ -471,21 +469,20 @@ namespace Hardware
             if ((uvpower > 0) && !CheckUVStatus(capInView))
                 return false;
 
-            bool val = true;
             string command = "";
 
             this.actualUVPower = uvpower;
             command = commandPrefix + this.uvExecutionCommands[(int)uvExeCommandIndex.SetPower] + uvpower.ToString("000");
 
-            string str2 = null;
-            firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref str2);
+            string reply = null;
+            firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref reply);
 
             if (uvpower > 0)
                 firstTimeOn = false;
             else
                 idleTimer.Start();
 
-            return val;
+            return true;
         }
 
         public virtual bool PreCutCommanding()

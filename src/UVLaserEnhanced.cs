@@ -74,8 +74,8 @@ namespace Hardware
             // Three-digit formatting, so values of 1000 or more produce four digits.
             command = commandPrefix+"i1" + uvEmitthreshold.ToString("000");
             this.firmwareComm.log.WriteToLog("Sending UV Command: " + command);
-            string str2 = null;
-            JH.CommBase.COMErrorCode comm = this.firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref str2);
+            string reply = null;
+            JH.CommBase.COMErrorCode comm = this.firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref reply);
             
             this.firmwareComm.log.WriteToLog("Command return code: " + comm.ToString());
             if (JH.CommBase.COMErrorCode.comNoError==comm)
@@ -88,9 +88,8 @@ namespace Hardware
         /// </summary>
         protected override bool GetUVStandby(out int OnOff)
         {
-            bool val = true;
             OnOff = 1;
-            return val;
+            return true;
         }
 
 
@@ -142,18 +141,18 @@ namespace Hardware
             lstatus = new laserStatus();
             lstatus.goodread = false;
 
-            string stringy;
+            string statusString;
 
             //Get the latest status because the actual status reading is not very responsive.
-            if (uvgood = GetStatusString(out stringy, true))
+            if (uvgood = GetStatusString(out statusString, true))
             {
-                lstatus.status = stringy;
+                lstatus.status = statusString;
 
                 //this may not be perfect but it will stop seeing, but not reporting the Tower Tilt message.
-                if (stringy.Length > 5)
+                if (statusString.Length > 5)
                 {
                     lstatus.goodread = true;
-                    if (lstatus.towerTilted = (stringy[2] == 'T'))
+                    if (lstatus.towerTilted = (statusString[2] == 'T'))
                     {
                         errormsg = firmwareComm.log.GetMessage(msgID.laserOpsTowerTilt);
                         uvgood = false;
@@ -161,7 +160,7 @@ namespace Hardware
 
                     lstatus.capweightFound = capInView;
 
-                    this.hwInterlockBypass = (stringy[4] == 'B');
+                    this.hwInterlockBypass = (statusString[4] == 'B');
                     lstatus.bypassInterlock = this.hwInterlockBypass;
                     if (!lstatus.capweightFound)
                     {
@@ -176,7 +175,7 @@ namespace Hardware
                             uvgood = false;
                         }
                     }
-                    lstatus.laserOn = (actualUVPower > 0) && (stringy[5] == 'U');
+                    lstatus.laserOn = (actualUVPower > 0) && (statusString[5] == 'U');
                     lstatus.swInterlockBypass = this.swInterlockBypass;
                 }
             }
@@ -195,9 +194,9 @@ namespace Hardware
             this.uvLaserPower = this.uvPowerPct = uvpower;
             //if we are on send the pulsed command
             if (this.uvCutting)
-                UVSetPower2(uvpower);
+                UVSendPowerCmd(uvpower);
         }
-        void UVSetPower2(int uvpower)
+        void UVSendPowerCmd(int uvpower)
         {
             string command = "";
             string buf = "";
@@ -227,8 +226,8 @@ namespace Hardware
 
             command = commandPrefix + uvExecutionCommands[(int)uvExeCommandIndex.StandbyOn] + OnOff.ToString();
             this.firmwareComm.log.WriteToLog("Sending UV Command: " + command);
-            string str2 = null;
-            JH.CommBase.COMErrorCode comm=firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref str2);
+            string reply = null;
+            JH.CommBase.COMErrorCode comm=firmwareComm.SendCommand(command, comPort.enmCOMMode.modeTrap, true, ref reply);
             this.firmwareComm.log.WriteToLog("Command return code: " + comm.ToString());
             
             return (comm == JH.CommBase.COMErrorCode.comNoError);
@@ -256,7 +255,7 @@ namespace Hardware
         {
             if (!this.PreCutCommanding())
                 return false;
-            this.UVSetPower2(this.uvLaserPower);
+            this.UVSendPowerCmd(this.uvLaserPower);
             this.UVSendStandbyCmd(1);
             System.Threading.Thread.Sleep(durationInMiniSec);
             this.UVSendStandbyCmd(0);
@@ -285,7 +284,7 @@ namespace Hardware
         {
             if (!this.PreCutCommanding())
                 return false;
-            this.UVSetPower2(this.uvLaserPower);
+            this.UVSendPowerCmd(this.uvLaserPower);
             this.UVSendStandbyCmd(1);
             return true;
         }
