@@ -88,7 +88,6 @@ namespace Hardware
 
         public override bool Execute(hardwareAction action, hardwareCommands command, HardwareParameters parmsIn, out HardwareParameters parms)
         {
-            bool retVal = true;
             parms = new HardwareParameters();
 
             try
@@ -112,8 +111,8 @@ namespace Hardware
                                 // count. For example, -3 means three Reverse calls and 2 means two
                                 // Forward calls. Zero moves nothing but still sets the state back
                                 // to Idle.
-                                int index = Math.Abs(parmsIn.intValue1);
-                                for (int i = 0; i < index; i++)
+                                int steps = Math.Abs(parmsIn.intValue1);
+                                for (int i = 0; i < steps; i++)
                                 {
                                     // Each step re-checks whether the drive is mounted and logs
                                     // its own failure, so a failed step does not stop the
@@ -160,7 +159,6 @@ namespace Hardware
             {
                 // The error is logged and rethrown, so callers see the exception and never receive
                 // false. lastAction and lastCommand are only recorded on success.
-                retVal = false;
                 string s = firmwareComm.log.GetLogMessage(msgID.HW_DEVICE_ERR);
                 firmwareComm.log.WriteToLog(string.Format(s, "FocusNikonLightPath", action, command));
                 firmwareComm.log.WriteToLog(e.Message);
@@ -170,7 +168,7 @@ namespace Hardware
             lastAction = action;
             lastCommand = command;
 
-            return retVal;
+            return true;
         }
 
         public override bool GetConfigParameters()
@@ -299,7 +297,7 @@ namespace Hardware
                     // property is called before every drive operation, so each operation costs an
                     // extra COM round trip.
                     MipParameter mip = (MipParameter)NikonTi.Ti.LightPathDrive.IsMounted;
-                    isMounted = ((EnumStatus)mip.RawValue == EnumStatus.IsOn) ? true : false;
+                    isMounted = ((EnumStatus)mip.RawValue == EnumStatus.IsOn);
                 }
                 catch (Exception e)
                 {
